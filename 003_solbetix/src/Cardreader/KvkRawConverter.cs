@@ -1,0 +1,135 @@
+namespace solbetix.Cardreader;
+
+using solbetix.Model;
+
+/// <summary>
+/// Maps the raw card fields, keyed by two-character tags, onto an existing Kostenträger; it only
+/// assigns properties and never clears ones it does not set.
+/// </summary>
+public static class KvkRawConverter
+{
+    public static void Convert(Dictionary<string, string> kvkFelder, Kostenträger result)
+    {
+        // A missing tag yields an empty string, so later steps see "" rather than null.
+        string GetKvkFeld(string key) => (!kvkFelder.TryGetValue(key, out var v)) ? string.Empty : v;
+
+        result.KassenName = GetKvkFeld("80");
+
+        string iknr = GetKvkFeld("81");
+        // A seven-digit number gets the prefix "10", e.g. "1234567" becomes "101234567"; other
+        // lengths pass through unchanged.
+        if (iknr.Length == 7)
+            iknr = "10" + iknr;
+
+        result.KassenNummer = iknr;
+        result.VersNummer = GetKvkFeld("82");
+
+        string calt = GetKvkFeld("83");
+        // Throws when field 83 is missing or empty.
+        result.VersArt = calt.Substring(0, 1);
+
+        // Besondere Personengruppe und DMP-Kennzeichnung
+        string cbpd = GetKvkFeld("90") + " ";
+        // The appended space keeps cbpd[0] valid when field 90 is empty, and the space then falls
+        // through to default.
+        switch (cbpd[0])
+        {
+            case 'M':
+            case 'X':
+                result.DmpKennzeichen = "1";
+                break;
+            case 'A':
+            case 'C':
+                result.DmpKennzeichen = "2";
+                break;
+            case 'K':
+            case 'L':
+                result.DmpKennzeichen = "3";
+                break;
+            case 'E':
+            case 'N':
+                result.DmpKennzeichen = "4";
+                break;
+            case 'D':
+            case 'F':
+                result.DmpKennzeichen = "5"; break;
+            case 'P':
+            case 'S':
+                result.DmpKennzeichen = "6";
+                break;
+
+            case '4':
+            case '6':
+            case '7':
+            case '8':
+                result.BesPersGruppe = cbpd[0].ToString();
+                break;
+
+            default:
+                // ignorieren
+                break;
+        }
+
+        // WOP
+        var cVkg = GetKvkFeld("8F");
+        // Only a five-character value starting with "000" sets Wop, e.g. "00017" gives "17";
+        // anything else leaves Wop untouched.
+        if (!string.IsNullOrEmpty(cVkg)
+            && cVkg.Length == 5
+            && cVkg.Substring(0, 3) == "000")
+        {
+            result.Wop = cVkg.Substring(3, 2);
+        }
+
+        // Name (Nachname ohne Namenszusatz), z.B. "von Neuenstein"
+        result.Titel = GetKvkFeld("84");
+        result.Vorname = GetKvkFeld("85");
+        result.Nachname = GetKvkFeld("87");
+        result.Namenszusatz = GetKvkFeld("86");
+
+        // Geburtsdatum
+        string cerdat = GetKvkFeld("88");
+        // An undotted date such as "01021980" becomes "01.02.1980"; shorter undotted input throws.
+        if (!cerdat.Contains('.'))
+            cerdat = cerdat.Substring(0, 2) + "." + cerdat.Substring(2, 2) + "." + cerdat.Substring(4, 4);
+        result.Geburtsdatum = IntDate.Parse(cerdat);
+
+        // Strasse und Hausnummer
+        var cstr = GetKvkFeld("89");
+        var cnr = "";
+        var idx = cstr.LastIndexOf(' ');
+        // idx > 0 keeps a value starting with a space whole; the trailing word only counts as a
+        // house number when it starts with a digit.
+        if (idx > 0)
+        {
+            var s = cstr.Substring(idx).Trim();
+            if (Char.IsDigit(s.FirstOrDefault()))
+            {
+                cstr = cstr.Substring(0, idx);
+                cnr = s;
+            }
+        }
+
+        result.Strasse = cstr;
+        result.Hausnummer = cnr;
+
+        // Land, PLZ und Ort
+        string cStaat = GetKvkFeld("8A");
+        if (string.IsNullOrEmpty(cStaat)) cStaat = "D";
+        result.Land = cStaat;
+        result.Plz = GetKvkFeld("8B");
+        result.Ort = GetKvkFeld("8C");
+
+        // Versicherungsschutz
+        var cvalid = GetKvkFeld("8D");
+        if (!string.IsNullOrEmpty(cvalid))
+        {
+            // Field 8D is read as MMYY; coverage ends on the month's last day, e.g. "0224" gives
+            // 2024-02-29.
+            int m = int.Parse(cvalid.Substring(0, 2));
+            int y = 2000 + int.Parse(cvalid.Substring(2, 2));
+            int d = DateTime.DaysInMonth(y, m);
+            result.VersSchutzEnde = new IntDate(y, m, d);
+        }
+    }
+}
