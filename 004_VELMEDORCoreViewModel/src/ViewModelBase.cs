@@ -80,7 +80,7 @@ namespace VELMEDOR.Core.ViewModel
             this.View = ViewService.CreateView(parent, viewClass);
         }
 
-        public MessageBoxResult MessageBox(string message, string caption, MessageBoxButton button, MessageBoxImage image)
+        public MessageBoxResult MessageBox(string message, string caption, MessageBoxButton button = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.None)
         {
             IMessageBoxService service;
             // The first call registers a default service, so later calls reuse that same instance.
@@ -92,7 +92,7 @@ namespace VELMEDOR.Core.ViewModel
                 ServiceLocator.RegisterService<IMessageBoxService>(service);
             }
 
-            return service.Show(this, message, caption, button, image);
+            return service.Show(this, message, caption, button, icon);
         }
 
         public IViewBase ParentView
