@@ -5,10 +5,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
 
-using LZMA;
-
-using Updater.Npgsql;
-
 using Path = System.IO.Path;
 
 /// <summary>

@@ -445,6 +445,7 @@ namespace Updater.ViewModel
                 isInstalling = value;
                 OnPropertyChanged();
                 InstallCommand.RaiseCanExecuteChanged();
+                InstallFilePackageCommand.RaiseCanExecuteChanged();
                 CancelCommand.RaiseCanExecuteChanged();
             }
         }
@@ -459,6 +460,7 @@ namespace Updater.ViewModel
                 isDownloading = value;
                 OnPropertyChanged();
                 InstallCommand.RaiseCanExecuteChanged();
+                InstallFilePackageCommand.RaiseCanExecuteChanged();
             }
         }
 
@@ -472,6 +474,7 @@ namespace Updater.ViewModel
                 isBusy = value;
                 OnPropertyChanged();
                 InstallCommand.RaiseCanExecuteChanged();
+                InstallFilePackageCommand.RaiseCanExecuteChanged();
             }
         }
 

@@ -107,7 +107,7 @@ public class Update : INotifyPropertyChanged
         update.minVersion   = xml.Attribute("minversion")?.Value ?? "0.0.0.0";
         update.maxVersion   = xml.Attribute("maxversion")?.Value ?? "9999.9999.9999.9999";
         update.flags        = int. Parse(xml.Attribute("flags")?.Value ?? "0");
-        update.modulName    = xml.Attribute("modul")!   .Value   ?? "";
+        update.modulName    = xml.Attribute("modul")?   .Value   ?? "";
         // This is parsed with the invariant culture to match what AsXml writes.
         update.gueltigAb    = DateTime.Parse(xml.Attribute("date")?.Value  ?? "01.01.2020", CultureInfo.InvariantCulture);
         update.beschreibung = xml.Element("beschreibung")!.Value ?? "";

@@ -1,0 +1,43 @@
+namespace Updater;
+
+using System;
+using System.IO;
+using System.IO.Compression;
+
+/// <summary>
+/// Ein Update-Paket: ein ZIP-Archiv, dessen Einträge relativ zum Installationsverzeichnis liegen
+/// (z.B. bin/solbetix.exe, stammdaten/...).
+/// </summary>
+public class SetupPackage
+{
+    private readonly string packageFile;
+
+    public SetupPackage(string packageFile)
+    {
+        this.packageFile = packageFile;
+    }
+
+    /// <summary>
+    /// Entpackt das Paket in das Installationsverzeichnis und überschreibt vorhandene Dateien.
+    /// </summary>
+    public void Execute(string baseDir)
+    {
+        try
+        {
+            ZipFile.ExtractToDirectory(packageFile, baseDir, true);
+        }
+        catch (Exception ex)
+        {
+            throw new ScriptException($"Das Update-Paket {Path.GetFileName(packageFile)} konnte nicht installiert werden: {ex.Message}", ex);
+        }
+    }
+
+    /// <summary>
+    /// Löscht die Paketdatei.
+    /// </summary>
+    public void Cleanup()
+    {
+        if (File.Exists(packageFile))
+            File.Delete(packageFile);
+    }
+}
