@@ -129,6 +129,9 @@ namespace LANMELOR
         dp.ignoreYearMonthChanges = false;
         dp.BuildCalendarDays();
       }
+      // Before the template is applied there is no list to select in.
+      if (dp.dayListBox == null)
+        return;
       // The grid now covers the date's month, and the padding cells belong to other months, so
       // exactly one cell matches.
       DayPicker.CalendarDay item = dp.CalendarDays.FirstOrDefault<DayPicker.CalendarDay>((Func<DayPicker.CalendarDay, bool>) (cd => cd.Year == date.Year && cd.Month == date.Month && cd.Day == date.Day));

@@ -24,7 +24,7 @@ namespace LANMELOR
     {
       FlatMenuItem.LabelProperty = DependencyProperty.Register(nameof (Label), typeof (string), typeof (FlatMenuItem), new PropertyMetadata((object) null));
       FlatMenuItem.ShortcutTextProperty = DependencyProperty.Register(nameof (ShortcutText), typeof (string), typeof (FlatMenuItem), new PropertyMetadata((object) null));
-      FlatMenuItem.IconProperty = DependencyProperty.Register(nameof (Icon), typeof (ImageSource), typeof (FlatMenuItem), new PropertyMetadata((object) null));
+      FlatMenuItem.IconProperty = DependencyProperty.Register(nameof (Icon), typeof (object), typeof (FlatMenuItem), new PropertyMetadata((object) null));
       // The default has to be a double literal; the property is typed double, so an int default
       // would make registration throw.
       FlatMenuItem.IconSizeProperty = DependencyProperty.Register("IconSize", typeof (double), typeof (FlatMenuItem), new PropertyMetadata((object) 16.0));
@@ -83,15 +83,17 @@ namespace LANMELOR
       set => this.SetValue(FlatMenuItem.LabelProperty, (object) value);
     }
 
+    public string Header { get => this.Label; set => this.Label = value; }
+
     public string ShortcutText
     {
       get => (string) this.GetValue(FlatMenuItem.ShortcutTextProperty);
       set => this.SetValue(FlatMenuItem.ShortcutTextProperty, (object) value);
     }
 
-    public ImageSource Icon
+    public object Icon
     {
-      get => (ImageSource) this.GetValue(FlatMenuItem.IconProperty);
+      get => this.GetValue(FlatMenuItem.IconProperty);
       set => this.SetValue(FlatMenuItem.IconProperty, (object) value);
     }
 
