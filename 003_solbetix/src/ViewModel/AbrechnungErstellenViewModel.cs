@@ -8,7 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using solbetix.Model;
-using solbetix.Model.Database;
+using Diagnose = solbetix.Sciphox.Diagnose;
 using solbetix.Sciphox;
 using VELMEDOR;
 using VELMEDOR.Core;

@@ -181,7 +181,7 @@ namespace solbetix.ViewModel
 
 					// Always false here, because Manuell and KartenTyp were already set and saved
 					// above.
-					if (kostenträger.KartenTyp == KartenTyp.Unbekannt || kostenträger.Manuell)
+					if (kostenträger.KartenTyp == (int)KartenTyp.Unbekannt || kostenträger.Manuell)
 					{
 						kostenträger.Manuell = false;
 						kostenträger.KartenTyp = GeleseneKarte.KartenTyp;

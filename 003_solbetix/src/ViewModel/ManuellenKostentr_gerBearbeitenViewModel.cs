@@ -58,7 +58,7 @@ public class ManuellenKostenträgerBearbeitenViewModel : DbDialogViewModel
         // the field empty.
         if (ktVersNummer != null && char.IsLetter(ktVersNummer.FirstOrDefault()))
             kostenträger.VersNummer = ktVersNummer;
-        kostenträger.KartenTyp  = (int)Kartentyp.Manuell;
+        kostenträger.KartenTyp  = (int)KartenTyp.Manuell;
         kostenträger.ErstelltAm = IntDate.Today;
 
         // Name, birth date and address are copied from the patient as starting values.

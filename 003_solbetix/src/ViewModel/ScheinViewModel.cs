@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using solbetix.Kbv;
 using solbetix.Model;
+using Diagnose = solbetix.Model.Diagnose;
 using solbetix.Util;
 using VELMEDOR.Core;
 using VELMEDOR.Core.View;

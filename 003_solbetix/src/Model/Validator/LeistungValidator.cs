@@ -23,14 +23,13 @@ namespace solbetix.Model.Validator
 
             RuleFor(l => l.ArztId)
                 .GreaterThan(0)
-                .WithMessage("Es wurde keine Benutzer-ID angegeben");
+                .WithMessage("Es wurde keine Arzt-ID angegeben");
 
             RuleFor(l => l.ScheinId)
                 .GreaterThan(0)
                 .WithMessage("Es wurde keine Schein-ID angegeben");
 
-            // Vertretung must be non-empty. Its message refers to the contract type.
-            RuleFor(l => l.Vertretung)
+            RuleFor(l => l.VertragsTyp)
                 .NotEmpty()
                 .WithMessage("Es wurde kein Vertragstyp angegeben");
         }

@@ -53,10 +53,6 @@ namespace solbetix.Model.Validator
                 .NotEmpty()
                 .WithMessage("Bitte eine Länderkennung angeben.");
 
-            RuleFor(pat => pat.PatNr)
-                .GreaterThan(0)
-                .WithMessage("Bitte eine gültige Patientennummer angeben.");
-
             // These optional dates are checked with IsValid(true), unlike the required dates
             // above, which use IsValid().
             RuleFor(pat => pat.Einschreibung)
