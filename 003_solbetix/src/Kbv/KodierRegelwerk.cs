@@ -269,12 +269,11 @@ namespace solbetix.Kbv
 
                     if (subbedng != null)
                     {
-                        bdng.SubBedingung = new SubBedingung();
-
-                        var subBdng = new SubBedingung()
+                        var subBdng = bdng.SubBedingung = new SubBedingung()
                         {
                             Parameter = subbedng.Element(nameParameter)?.Attribute("V")?.Value,
                             Existenz = subbedng.Element(nameExistenz)?.Attribute("V")?.Value == "TRUE",
+                            Werte = subbedng.Element(nameValueListe)?.Elements(nameValue).Select(x => x.Attribute("V")?.Value).ToList(),
                         };
 
                         switch (subbedng.Element(nameOperator)?.Attribute("V")?.Value)
@@ -299,7 +298,7 @@ namespace solbetix.Kbv
 
                 if (regelPruefung != null)
                 {
-                    var pfung = new Prüfung();
+                    var pfung = regel.Prüfung = new Prüfung();
 
                     pfung.Parameter = regelPruefung.Element(nameParameter)?.Attribute("V")?.Value;
                     pfung.Existenz = regelPruefung.Element(nameExistenz)?.Attribute("V")?.Value == "TRUE";
@@ -340,12 +339,11 @@ namespace solbetix.Kbv
 
                     if (subPfung != null)
                     {
-                        pfung.SubBedingung = new SubBedingung();
-
-                        var subBdng = new SubBedingung()
+                        var subBdng = pfung.SubBedingung = new SubBedingung()
                         {
                             Parameter = subPfung.Element(nameParameter)?.Attribute("V")?.Value,
                             Existenz = subPfung.Element(nameExistenz)?.Attribute("V")?.Value == "TRUE",
+                            Werte = subPfung.Element(nameValueListe)?.Elements(nameValue).Select(x => x.Attribute("V")?.Value).ToList(),
                         };
 
                         switch (subPfung.Element(nameOperator)?.Attribute("V")?.Value)
@@ -424,6 +422,8 @@ namespace solbetix.Kbv
 
         /// <summary>
         /// The three result lists are cleared first, so results from an earlier run never mix in.
+        /// A rule is broken when its condition and its check (if it has one) both hold; each broken
+        /// rule is added to Fehler with its error handling.
         /// </summary>
         public void Pruefen(KodierRegelwerkPrüfKontext context)
         {
@@ -435,10 +435,13 @@ namespace solbetix.Kbv
             {
                 if (!regel.Bedingung.IstErfüllt(context))
                 {
-                    return;
+                    continue;
                 }
 
-                regel.Prüfung.IstErfüllt(context);
+                if (regel.Prüfung?.IstErfüllt(context) ?? true)
+                {
+                    context.Fehler.Add(new RegelVerstoss { Status = RegelVerstoss.FehlerArt.Fehler, Korrektur = regel.FehlerBehandlung });
+                }
             }
         }
 

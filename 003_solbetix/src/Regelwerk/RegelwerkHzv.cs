@@ -124,8 +124,8 @@ public abstract class IvHomRegelwerk
         gnr: leistung.Code,
         vertragsTyp: vertragsTyp,
         bsnr: bsnr,
-        datumVon: leistung.Datum,
-        datumBis: leistung.Datum.PlusYears(-2),
+        datumVon: leistung.Datum.PlusYears(-2),
+        datumBis: leistung.Datum,
         andereNeueLeistungen: andereNeueLeistungen) > 0)
       {
         error = true;
@@ -142,7 +142,7 @@ public abstract class IvHomRegelwerk
         return this;
       }
 
-      if (kontext.GetAnzahlLeistungen(gnr, vertragsTyp, bsnr, leistung.Datum, leistung.Datum.PlusYears(-2),
+      if (kontext.GetAnzahlLeistungen(gnr, vertragsTyp, bsnr, leistung.Datum.PlusYears(-2), leistung.Datum,
         andereNeueLeistungen) > 0)
       {
         error = true;

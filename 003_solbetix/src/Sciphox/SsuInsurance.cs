@@ -25,7 +25,7 @@ public class SsuInsurance : SciphoxElement
     // in the Sciphox namespace rather than the default one.
     XElement container = new(LevelOne.DefaultNs + "local_header", new XAttribute("ignore", "all"), new XAttribute("descriptor", "sciphox"));
     XElement ssu_extension = new(LevelOne.Sciphox + "sciphox-ssu", new XAttribute("type", "insurance"), new XAttribute("country", "de"), new XAttribute("version", "v1"));
-    XElement kvkElement = new(LevelOne.Sciphox + "GesetzlicheKrankenversicherung")
+    XElement kvkElement = new(LevelOne.Sciphox + "GesetzlicheKrankenversicherung", new object[]
     {
       new XElement(LevelOne.Sciphox + "Kostentraegerbezeichnung", new XAttribute("V", KassenName ?? string.Empty)),
       new XElement(LevelOne.Sciphox + "KrankenkassennummerIK", new XAttribute("V", iknr)),
@@ -34,7 +34,7 @@ public class SsuInsurance : SciphoxElement
       new XElement(LevelOne.Sciphox + "Versichertenart", new XAttribute("S", "2.16.840.1.113883.3.7.1.1"), new XAttribute("V", Versichertenart ?? string.Empty)),
       new XElement(LevelOne.Sciphox + "BesonderePersonengruppe", new XAttribute("S", "1.2.276.0.76.5.222"), new XAttribute("V", BesonderePersonengruppe?.PadLeft(2, '0') ?? string.Empty)),
       new XElement(LevelOne.Sciphox + "DMP_Kennzeichnung", new XAttribute("S", "1.2.276.0.76.5.223"), new XAttribute("V", DmpKennzeichen?.PadLeft(2, '0') ?? string.Empty)),
-    };
+    });
 
     // An unset DateTime equals DateTime.MinValue, so the read date is left out entirely when no
     // card read was recorded.

@@ -92,9 +92,9 @@ namespace solbetix.Service
                         // The unit is read from attribute "U" rather than "V". An absent attribute
                         // gives an empty string, which passes the "Tag" check.
                         var einheit = oe(uAltersgrenzeEle, null, "U");
-                        // A lower limit is kept only if its value is not "0" and its unit is not
-                        // "Tag". If it is kept, int.Parse throws on an empty or non-numeric value.
-                        if (wert != "0" && einheit != "Tag")
+                        // "0 Tag" means no lower limit and is dropped; any other limit is kept.
+                        // If it is kept, int.Parse throws on an empty or non-numeric value.
+                        if (wert != "0" || einheit != "Tag")
                         {
                             item.UntereAltersgrenze = new Altersgrenze
                             {
@@ -115,10 +115,9 @@ namespace solbetix.Service
                     {
                         var wert = oe(oAltersgrenzeEle, null);
                         var einheit = oAltersgrenzeEle.Attribute("U")?.Value;
-                        // An upper limit is kept only if its value is not "124" and its unit is
-                        // not "Jahr", so for example 124 Tag is dropped and 17 Jahr is dropped
-                        // too.
-                        if (wert != "124" && einheit != "Jahr")
+                        // "124 Jahr" means no upper limit and is dropped; any other limit, for
+                        // example 17 Jahr, is kept.
+                        if (wert != "124" || einheit != "Jahr")
                         {
                             item.ObereAltersgrenze = new Altersgrenze
                             {

@@ -68,7 +68,7 @@ namespace solbetix.ViewModel
 
 			Title = "Versichertenkarte von " + GeleseneKarte.Nachname + ", " + GeleseneKarte.Vorname;
 
-			var kassenliste = ServiceLocator.Get<KassenlisteZalrolix>();
+			var kassenliste = ServiceLocator.Get<KassenlisteDzvhae>();
 			// Contract lists are looked up under the successor's number when the insurer was
 			// merged.
 			var kassenliste_eintrag = KasseFusioniert ? kassenliste.GetKassenInfo(FusionierteKassennummer) : kassenliste.GetKassenInfo(karte.KassenNummer);
@@ -139,7 +139,7 @@ namespace solbetix.ViewModel
 			if (kostenträger != null)
 			{
 				kostenträger.Assign(GeleseneKarte);
-				var kassenliste = ServiceLocator.Get<KassenlisteZalrolix>();
+				var kassenliste = ServiceLocator.Get<KassenlisteDzvhae>();
 				var kassenliste_eintrag = kassenliste.GetKassenInfo(GeleseneKarte.KassenNummer);
 
 				if (kassenliste_eintrag != null)

@@ -128,7 +128,7 @@ public class ManuellenKostenträgerBearbeitenViewModel : DbDialogViewModel
 
     private void VertragsTypAnzeigen()
     {
-        var info = ServiceLocator.Get<KassenlisteZalrolix>().GetKassenInfo(Kostenträger.KassenNummer);
+        var info = ServiceLocator.Get<KassenlisteDzvhae>().GetKassenInfo(Kostenträger.KassenNummer);
         // Only a complete nine-digit number can report non-participation; shorter or empty input
         // shows no warning.
         if (String.IsNullOrEmpty(Kostenträger.KassenNummer) || Kostenträger.KassenNummer.Length != 9)
