@@ -48,7 +48,7 @@ public class Benutzer : DatabaseObject
 
     public bool IsPasswordOk(string pw)
     {
-        return !string.IsNullOrEmpty(PwHash) && PwHash == CalcPasswordHash(Id, pw);
+        return PwHash == CalcPasswordHash(Id, pw);
     }
 
     /// <summary>
