@@ -204,9 +204,6 @@ namespace solbetix.ViewModel
                     p.PatientName = item.Nachname + ", " + item.Vorname;
                     p.VersNr = item.VersNr;
                     p.Kasse = item.Kasse;
-                    // Overwrites the number set above, so unknown patients show "Unbekannt"
-                    // instead of their insurance number.
-                    p.VersNr = pat == null ? "Unbekannt" : item.VersNr;
                     p.StartRuhezeitPria = new IntDate(item.StartRuhezeit);
                     if (pat != null)
                     {
