@@ -83,6 +83,7 @@ namespace solbetix.ViewModel
 
         protected override void Disposing()
         {
+            base.Disposing();
             if (worker == null)
                 return;
 

@@ -52,7 +52,15 @@ namespace solbetix.ViewModel
                 // all, SelDrucker stays null.
                 if (SelDrucker is null)
                 {
-                    var defPrinter = LocalPrintServer.GetDefaultPrintQueue().Name;
+                    string defPrinter = null;
+                    try
+                    {
+                        defPrinter = LocalPrintServer.GetDefaultPrintQueue()?.Name;
+                    }
+                    catch (PrintSystemException)
+                    {
+                        // no default printer set
+                    }
                     var drucker = Druckernamen.FirstOrDefault(d => d.Name == defPrinter);
                     SelDrucker = drucker ?? Druckernamen.FirstOrDefault();
                 }
@@ -75,9 +83,10 @@ namespace solbetix.ViewModel
 
         protected override bool CanOkCommandExecute()
         {
-            // At least one section has to be selected. LeistungsvergütungMitSumme alone does not
-            // count, which is why its setter does not refresh OkCommand.
-            return EinzelneDiagnosen || EinzelneLeistungen || ZusammenfassungDiagnosen || Prüfzeiten || Leistungsvergütung || ZusammenfassungLeistungen;
+            // A printer (unless the legacy printing ignores it) and at least one section have to
+            // be selected. LeistungsvergütungMitSumme alone does not count, which is why its setter
+            // does not refresh OkCommand.
+            return (SelDrucker != null || !SelectPrinterEnabled) && (EinzelneDiagnosen || EinzelneLeistungen || ZusammenfassungDiagnosen || Prüfzeiten || Leistungsvergütung || ZusammenfassungLeistungen);
         }
 
         protected override void OkCommandExecute(object o)

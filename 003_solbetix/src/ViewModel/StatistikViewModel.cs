@@ -133,7 +133,7 @@ public class StatistikViewModel : DbDialogViewModel
             p = new Paragraph(new Run("Übersicht Leistungen")) { FontSize = 14, Margin = new Thickness(0, 37.79527559055118, 0, 18.89763779527559), KeepWithNext = true };
             doc.Blocks.Add(p);
 
-            var headers = new List<Tuple<string, double>> { new Tuple<string, double>("Vetrag", 1.5), new Tuple<string, double>("Ziffer", 2.5), new Tuple<string, double>("Text", 12.5), new Tuple<string, double>("Anzahl", 1.5) };
+            var headers = new List<Tuple<string, double>> { new Tuple<string, double>("Vertrag", 1.5), new Tuple<string, double>("Ziffer", 2.5), new Tuple<string, double>("Text", 12.5), new Tuple<string, double>("Anzahl", 1.5) };
             static string Selector(LeistungAnzahlInfo data, int i)
             {
                 string text;
@@ -464,8 +464,7 @@ public class StatistikViewModel : DbDialogViewModel
         using var stream = File.Create(filename);
         using var writer = new StreamWriter(stream, Encoding.GetEncoding(1252));
         using var csv = new CsvWriter(writer, CultureInfo.CurrentCulture, false);
-        // No class map is registered here, so every public property of PrüfZeitInfo is written
-        // with CsvHelper's default conversion.
+        csv.Context.RegisterClassMap<PrüfZeitInfoCsvMap>();
         csv.WriteRecords(Prüfzeiten);
     }
 
@@ -1277,6 +1276,7 @@ public class StatistikViewModel : DbDialogViewModel
     /// </summary>
     protected override void Disposing()
     {
+        base.Disposing();
         if (worker == null)
         {
             return;
@@ -1546,6 +1546,22 @@ public class StatistikViewModel : DbDialogViewModel
         public int T99605 { get; set; }
         public int T99606 { get; set; }
         public int Gesamt { get; set; }
+    }
+
+    public sealed class PrüfZeitInfoCsvMap : ClassMap<PrüfZeitInfo>
+    {
+        public PrüfZeitInfoCsvMap()
+        {
+            Map(m => m.Datum).TypeConverter<IntDateConverter>();
+            Map(m => m.Gesamt);
+            Map(m => m.T99600).Name("99600");
+            Map(m => m.T99601).Name("99601");
+            Map(m => m.T99602).Name("99602");
+            Map(m => m.T99603).Name("99603");
+            Map(m => m.T99604).Name("99604");
+            Map(m => m.T99605).Name("99605");
+            Map(m => m.T99606).Name("99606");
+        }
     }
 
     public class EntgeltInfo
