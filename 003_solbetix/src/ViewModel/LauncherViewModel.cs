@@ -10,6 +10,7 @@ using VELMEDOR.Core;
 using VELMEDOR.Core.ViewModel;
 using System;
 using System.ComponentModel;
+using System.Threading;
 
 namespace solbetix.ViewModel;
 
@@ -112,68 +113,11 @@ public class LauncherViewModel : ViewModelBase
         }
     }
 
-    private void SynchronizeFolder(string source, string target)
-    {
-        if (!Directory.Exists(target))
-        {
-            Directory.CreateDirectory(target);
-        }
-
-        foreach (var file in Directory.EnumerateFiles(source))
-        {
-            var targetFile = Path.Combine(target, Path.GetFileName(file));
-            var lwt = File.GetLastWriteTime(file);
-            if ((File.Exists(targetFile) ? File.GetLastWriteTime(targetFile) : DateTime.MinValue) != lwt)
-            {
-                try
-                {
-                    SharedFile.Copy(file, targetFile);
-                    File.SetLastWriteTime(targetFile, lwt);
-                }
-                catch (Exception ex)
-                {
-                    throw new Exception($"Fehler beim Kopieren von {file}: {ex.Message}");
-                }
-            }
-        }
-
-        foreach (var file in Directory.EnumerateFiles(target))
-        {
-            if (!File.Exists(Path.Combine(source, Path.GetFileName(file))))
-            {
-                File.Delete(file);
-            }
-        }
-
-        foreach (var directory in Directory.EnumerateDirectories(source))
-        {
-            SynchronizeFolder(directory, Path.Combine(target, Path.GetFileName(directory)));
-        }
-    }
-
     private void WorkerOnDoWork(object sender, DoWorkEventArgs e)
     {
-        // lokale Methode:
-        void SyncAppDir(string name)
-        {
-            var sourceBasePath = Path.Combine(appDir, name);
-            var targetBasePath = Path.Combine(App.LocalAppDir, name);
-            SynchronizeFolder(sourceBasePath, targetBasePath);
-        }
-
         try
         {
-            // Bisherige Release-Notes laden
-            var releaseNotesPath = Path.Combine(App.LocalAppDir, "bin", "release.txt");
-            var lastModifiedBefore = File.Exists(releaseNotesPath) ? File.GetLastWriteTime(releaseNotesPath) : DateTime.MinValue;
-
-            SyncAppDir("stammdaten");
-            SyncAppDir("bin");
-
-            // Release-Notes sind aktualisiert worden?
-            var lastModifiedAfter = File.Exists(releaseNotesPath) ? File.GetLastWriteTime(releaseNotesPath) : DateTime.MinValue;
-            NeueReleaseNotesVerfügbar = lastModifiedAfter != lastModifiedBefore && lastModifiedBefore > DateTime.MinValue && lastModifiedAfter > DateTime.MinValue;
-            
+            NeueReleaseNotesVerfügbar = ProgrammAbgleich.Abgleichen(appDir, App.LocalAppDir);
             e.Result = null;
         }
         catch (Exception ex)
@@ -184,7 +128,8 @@ public class LauncherViewModel : ViewModelBase
 
     public void StartMainExe()
     {
-        var rest = string.Join(' ', Environment.GetCommandLineArgs().Skip(1));
+        // Arguments with spaces are quoted again, so the main program gets them as they came.
+        var rest = string.Join(' ', Environment.GetCommandLineArgs().Skip(1).Select(a => a.Contains(' ') ? $"\"{a}\"" : a));
         var arguments = "base=" + (appDir.Contains(' ') ? $"\"{appDir}\"" : appDir);
         if (!string.IsNullOrEmpty(rest))
         {
@@ -199,18 +144,13 @@ public class LauncherViewModel : ViewModelBase
 
         Process.Start(processStartInfo);
 
+        // The launcher window is closed by now and App shuts down right after this call, so the
+        // launcher waits here until the main program shows its login window, at most 10 s.
         var maxTick = Environment.TickCount64 + 10000;
-        var timer = ServiceLocator.Get<IDispatcherTimer>(true);
-        timer.Interval = TimeSpan.FromMilliseconds(250);
-        timer.Tick += (a, b) =>
+        while (FindWindow(null, "Nutzerauswahl") == IntPtr.Zero && Environment.TickCount64 <= maxTick)
         {
-            if (FindWindow(null, "SOLBETIX - Anmelden") != IntPtr.Zero || Environment.TickCount64 > maxTick)
-            {
-                timer.Stop();
-                View.DialogResult = true;
-            }
-        };
-        timer.Start();
+            Thread.Sleep(250);
+        }
     }
 
     public TaskbarItemInfo TaskbarItemInfo { get; }
