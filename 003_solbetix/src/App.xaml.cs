@@ -65,6 +65,9 @@ namespace solbetix
             }
             finally
             {
+                // Reported through the program's message service on the UI thread, like the
+                // command errors below; the launcher registers none and only the crash remains.
+                Dispatcher.Invoke(() => ServiceLocator.Get<IMessageBoxService>()?.Show(null, message + " (" + source + "):" + Environment.NewLine + exception?.Message + Environment.NewLine + exception?.StackTrace, "Unbehandelter Fehler", VELMEDOR.Core.ViewModel.MessageBoxButton.OK, VELMEDOR.Core.ViewModel.MessageBoxImage.Error));
             }
         }
 

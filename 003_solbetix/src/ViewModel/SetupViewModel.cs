@@ -89,9 +89,9 @@ namespace solbetix.ViewModel
             currentPage = -1;
             CurrentPage = 0;
 
-            // The lock file lives in the base directory for as long as this wizard is open;
-            // Disposing removes it again.
-            lockFile = Path.Combine(App.BaseDir, LockFileName);
+            // The lock file lives in the program folder, where the launcher looks for it, for as
+            // long as this wizard is open; Disposing removes it again.
+            lockFile = Path.Combine(App.BaseDir, "bin", LockFileName);
             File.WriteAllText(lockFile, "setup");
 
             Neuinstallation = true;
@@ -138,6 +138,7 @@ namespace solbetix.ViewModel
             {
                 File.Delete(lockFile);
             }
+            base.Disposing();
         }
 
         private void PraxisOnPropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -287,8 +288,21 @@ namespace solbetix.ViewModel
 
                 if (Rücksicherung)
                 {
+                    if (string.IsNullOrEmpty(SicherungsArchiv))
+                    {
+                        MessageBox("Bitte wählen Sie zuerst eine Datensicherung aus.", "Hinweis", MessageBoxButton.OK, MessageBoxImage.Information);
+                        return;
+                    }
+
                     StarteRücksicherung();
                     return;
+                }
+
+                // Neither a new installation nor a restore: the settings of the older product are
+                // taken over before the practice pages follow.
+                if (!Neuinstallation && !string.IsNullOrEmpty(JalrarixIvPfad))
+                {
+                    JalrarixIvEinstellungenÜbernehmen();
                 }
             }
 
@@ -317,7 +331,8 @@ namespace solbetix.ViewModel
             catch (Exception e)
             {
                 MessageBox("Fehler: " + e.Message, "Fehler beim Entpacken", MessageBoxButton.OK, MessageBoxImage.Error);
-                // On failure the dialog result is false and the database is not reopened.
+                // On failure the dialog result is false; the database is opened again as it was.
+                Db.ReOpen();
                 View.DialogResult = false;
                 return;
             }
