@@ -114,9 +114,9 @@ namespace solbetix.ViewModel
             {
                 using (var zip = ZipFile.Open(SicherungsArchiv, ZipArchiveMode.Read))
                 {
-                    // Entry names are lowercased and matched with a backslash separator, so an
-                    // archive whose entries use forward slashes does not match and is rejected.
-                    if (!zip.Entries.Any(e => e.FullName.ToLower().StartsWith(@"data\data.sqlite")))
+                    // Entry names are lowercased and matched with either separator: the zip format
+                    // writes forward slashes, older Windows tools backslashes.
+                    if (!zip.Entries.Any(e => e.FullName.ToLower().Replace('\\', '/').StartsWith("data/data.sqlite")))
                     {
                         throw new Exception("Das angegebene Archiv enthält keine Datensicherung!");
                     }
