@@ -14,7 +14,7 @@ public class Database : IDisposable
     /// <summary>
     /// Kept in the file as PRAGMA user_version; a smaller one means the file needs UpgradeDatabase.
     /// </summary>
-    private const int SchemaVersion = 1;
+    private const int SchemaVersion = 2;
 
     private static readonly Action<SqliteCommand>[] Tabellen =
     {

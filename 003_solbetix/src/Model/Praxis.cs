@@ -12,10 +12,11 @@ public class Praxis : DatabaseObject
     private const string TableName = "praxis";
     private static readonly PraxisValidator validator = new();
 
-    private string bsnr, strasse, hausnr, plz, ort, telefon, telefax, email;
+    private string name, bsnr, strasse, hausnr, plz, ort, telefon, telefax, email;
     private int bundesland;
     private bool aktiv;
 
+    public string Name { get => name; set => Set(ref name, value); }
     public string Bsnr { get => bsnr; set => Set(ref bsnr, value); }
     public string Strasse { get => strasse; set => Set(ref strasse, value); }
     public string Hausnr { get => hausnr; set => Set(ref hausnr, value); }
@@ -30,7 +31,7 @@ public class Praxis : DatabaseObject
     internal static void CreateTable(SqliteCommand cmd)
     {
         cmd.CommandText =
-            "create table praxis (id integer not null primary key,bsnr text,strasse text,hausnr text,plz text,ort text,bundesland integer,telefon text,telefax text,email text,aktiv integer)";
+            "create table praxis (id integer not null primary key,bsnr text,strasse text,hausnr text,plz text,ort text,bundesland integer,telefon text,telefax text,email text,aktiv integer,name text)";
         cmd.ExecuteNonQuery();
     }
 
@@ -51,6 +52,7 @@ public class Praxis : DatabaseObject
         telefax = GetText(reader, 8);
         email = GetText(reader, 9);
         aktiv = GetBool(reader, 10);
+        name = GetText(reader, 11);
     }
 
     public override ValidationResult GetValidationResult()
@@ -60,7 +62,7 @@ public class Praxis : DatabaseObject
 
     internal override void SaveToDatabase(SqliteCommand cmd)
     {
-        SaveColumns(cmd, "bsnr,strasse,hausnr,plz,ort,bundesland,telefon,telefax,email,aktiv", bsnr, strasse, hausnr, plz,
-            ort, bundesland, telefon, telefax, email, aktiv);
+        SaveColumns(cmd, "bsnr,strasse,hausnr,plz,ort,bundesland,telefon,telefax,email,aktiv,name", bsnr, strasse, hausnr, plz,
+            ort, bundesland, telefon, telefax, email, aktiv, name);
     }
 }
