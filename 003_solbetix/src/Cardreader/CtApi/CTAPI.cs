@@ -91,17 +91,17 @@ namespace solbetix.Cardreader.CtApi
 
             IntPtr pAddressOfFunctionToCall;
             pAddressOfFunctionToCall = GetProcAddress(hDLL, "CT_init");
-            if (pAddressOfFunctionToCall.ToInt32() == 0) throw new CtApiException($"CT_Init function not found in {driver.DLL}");
+            if (pAddressOfFunctionToCall == IntPtr.Zero) throw new CtApiException($"CT_Init function not found in {driver.DLL}");
             ct_init = (CT_Init_Proc)Marshal.GetDelegateForFunctionPointer(pAddressOfFunctionToCall,
                                                         typeof(CT_Init_Proc));
 
             pAddressOfFunctionToCall = GetProcAddress(hDLL, "CT_data");
-            if (pAddressOfFunctionToCall.ToInt32() == 0) throw new CtApiException($"CT_Data function not found in {driver.DLL}");
+            if (pAddressOfFunctionToCall == IntPtr.Zero) throw new CtApiException($"CT_Data function not found in {driver.DLL}");
             ct_data = (CT_Data_Proc)Marshal.GetDelegateForFunctionPointer(pAddressOfFunctionToCall,
                                                       typeof(CT_Data_Proc));
 
             pAddressOfFunctionToCall = GetProcAddress(hDLL, "CT_close");
-            if (pAddressOfFunctionToCall.ToInt32() == 0) throw new CtApiException($"CT_Close function not found in {driver.DLL}");
+            if (pAddressOfFunctionToCall == IntPtr.Zero) throw new CtApiException($"CT_Close function not found in {driver.DLL}");
             ct_close = (CT_Close_Proc)Marshal.GetDelegateForFunctionPointer(pAddressOfFunctionToCall,
                                                        typeof(CT_Close_Proc));
         }

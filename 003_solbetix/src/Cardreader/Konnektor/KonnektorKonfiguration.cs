@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Xml.Linq;
+using JetBrains.Annotations;
 
 namespace solbetix.Cardreader.Konnektor;
 
@@ -350,7 +351,7 @@ public class KonnektorKonfiguration : INotifyPropertyChanged
 
     public static string GetDefaultFileName()
     {
-        return GetDefaultFileName(App.HostName);
+        return GetDefaultFileName(Environment.MachineName);
     }
     /// <summary>
     /// Example: "PC01" gives "konnektor-PC01.xml", a name without a directory.

@@ -1,3 +1,5 @@
+using ProductInformation = solbetix.Cardreader.Konnektor.ProductInformation;
+
 namespace KonnektorCardReader.CardTerminalServiceReference {
     
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
