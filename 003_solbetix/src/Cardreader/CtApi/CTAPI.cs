@@ -811,7 +811,7 @@ namespace solbetix.Cardreader.CtApi
             return xdoc;
         }
 
-        private string ReadXmlNode(XElement root, string path)
+        private static string ReadXmlNode(XElement root, string path)
         {
             // The path is split on backslashes and walked one child at a time. A missing step
             // returns an empty string instead of throwing, so absent optional nodes show up as
@@ -831,7 +831,7 @@ namespace solbetix.Cardreader.CtApi
         /// <summary>
         /// Konvertiert Daten auf der EGK nach gdtv2 inkl. erweiterter Felder
         /// </summary>
-        private void EGKKonvertieren(VersichertenKarte karte)
+        internal static void EGKKonvertieren(VersichertenKarte karte)
         {
             // The numeric field keys are assigned straight from the card data without any
             // validation, so every key written below must keep its spelling.

@@ -52,7 +52,8 @@ public class VersichertenKarte
         public string Wert { get; set; }
     }
     /// <summary>
-    /// Each path segment is looked up in the root's default namespace. A null root or any missing
+    /// Each path segment is looked up in the root element's namespace, whether the VSD XML gives it
+    /// as default namespace or with a prefix. A null root or any missing
     /// segment yields an empty string, and the found text is trimmed.
     /// </summary>
     private static string ReadXmlNode(XElement root, string path)
@@ -62,7 +63,7 @@ public class VersichertenKarte
         var scan = root;
         foreach (var name in names)
         {
-            var el = scan.Element(XName.Get(name, root.GetDefaultNamespace().NamespaceName));
+            var el = scan.Element(XName.Get(name, root.Name.NamespaceName));
             if (el is null) return string.Empty;
             scan = el;
         }

@@ -96,6 +96,7 @@ namespace KonnektorCardReader.EventServiceReference {
         public string Iccsn;
         [XmlElement(Namespace=CARDCMN)]
         public string CtId;
+        public string Kvnr;
     }
 
     [XmlType(AnonymousType=true, Namespace="http://ws.gematik.de/tel/error/v2.0")]
