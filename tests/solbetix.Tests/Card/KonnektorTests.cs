@@ -1,5 +1,7 @@
 using System.ServiceModel;
+using solbetix.Cardreader;
 using solbetix.Cardreader.Konnektor;
+using solbetix.Model;
 using Xunit;
 
 namespace solbetix.Tests.Card;
@@ -79,6 +81,15 @@ public class KonnektorTests
         // the online check failed: its error code is shown as text
         Assert.Equal(3, karte.Pruefungsnachweis.Status);
         Assert.Equal("Die eGK ist defekt.", karte.Pruefungsnachweis.Fehlermeldung);
+
+        // as KonnektorCardReaderViewModel hands it on
+        var kostenträger = KvkRawConverter.Convert(karte.KvkFelder, KartenTyp.EGK);
+        Assert.Equal(("A123456789", "109999999", "BKK Abrechnung"), (kostenträger.VersNummer, kostenträger.KassenNummer, kostenträger.KassenName));
+        Assert.Equal(("Erika", "Mustermann", "W"), (kostenträger.Vorname, kostenträger.Nachname, kostenträger.Geschlecht));
+        Assert.Equal(new IntDate(1975, 3, 12), kostenträger.Geburtsdatum);
+        Assert.Equal(("Hauptstraße", "12a", "10117", "Berlin"), (kostenträger.Strasse, kostenträger.Hausnummer, kostenträger.Plz, kostenträger.Ort));
+        Assert.Equal(new IntDate(2030, 12, 31), kostenträger.VersSchutzEnde);
+        Assert.Equal("04", kostenträger.BesPersGruppe);
     }
 
     [Fact]
