@@ -8,6 +8,16 @@ using solbetix.Model;
 /// </summary>
 public static class KvkRawConverter
 {
+    /// <summary>
+    /// A card just read, as a new Kostenträger for EingeleseneKarteVerarbeitenViewModel.
+    /// </summary>
+    public static Kostenträger Convert(Dictionary<string, string> kvkFelder, KartenTyp kartenTyp)
+    {
+        var result = new Kostenträger { KartenTyp = (int)kartenTyp, ErstelltAm = IntDate.Today, LetztesEinleseDatum = IntDate.Today };
+        Convert(kvkFelder, result);
+        return result;
+    }
+
     public static void Convert(Dictionary<string, string> kvkFelder, Kostenträger result)
     {
         // A missing tag yields an empty string, so later steps see "" rather than null.
@@ -32,37 +42,44 @@ public static class KvkRawConverter
         string cbpd = GetKvkFeld("90") + " ";
         // The appended space keeps cbpd[0] valid when field 90 is empty, and the space then falls
         // through to default.
+        // Both codes are kept with two digits, as the lists and the validator read them. An eGK gives
+        // the special group with two digits ("04"), a KVK with one ("4").
+        if (cbpd.Length == 3 && cbpd[0] == '0') cbpd = cbpd.Substring(1);
         switch (cbpd[0])
         {
             case 'M':
             case 'X':
-                result.DmpKennzeichen = "1";
+                result.DmpKennzeichen = "01";
                 break;
             case 'A':
             case 'C':
-                result.DmpKennzeichen = "2";
+                result.DmpKennzeichen = "02";
                 break;
             case 'K':
             case 'L':
-                result.DmpKennzeichen = "3";
+                result.DmpKennzeichen = "03";
                 break;
             case 'E':
             case 'N':
-                result.DmpKennzeichen = "4";
+                result.DmpKennzeichen = "04";
                 break;
             case 'D':
             case 'F':
-                result.DmpKennzeichen = "5"; break;
+                result.DmpKennzeichen = "05"; break;
             case 'P':
             case 'S':
-                result.DmpKennzeichen = "6";
+                result.DmpKennzeichen = "06";
                 break;
 
             case '4':
             case '6':
             case '7':
             case '8':
-                result.BesPersGruppe = cbpd[0].ToString();
+                result.BesPersGruppe = "0" + cbpd[0];
+                break;
+            case '9':
+                // AsylbLG comes only from an eGK as "09"; a single 9 is the Rechtskreis.
+                if (GetKvkFeld("90") == "09") result.BesPersGruppe = "09";
                 break;
 
             default:
@@ -93,6 +110,9 @@ public static class KvkRawConverter
         if (!cerdat.Contains('.'))
             cerdat = cerdat.Substring(0, 2) + "." + cerdat.Substring(2, 2) + "." + cerdat.Substring(4, 4);
         result.Geburtsdatum = IntDate.Parse(cerdat);
+
+        // Geschlecht (nur eGK)
+        result.Geschlecht = GetKvkFeld("FK3110") switch { "1" => "M", "2" => "W", _ => result.Geschlecht };
 
         // Strasse und Hausnummer
         var cstr = GetKvkFeld("89");
