@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Windows;
-using solbetix.Vereinslogik.Abrechnung;
 using solbetix.ViewModel;
 using VELMEDOR.Core.View;
 

@@ -8,7 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using solbetix.Model;
-using solbetix.Model.Database;
+using Diagnose = solbetix.Sciphox.Diagnose;
 using solbetix.Sciphox;
 using VELMEDOR;
 using VELMEDOR.Core;
@@ -190,8 +190,8 @@ namespace solbetix.ViewModel
                 {
                     progressStep++;
                     // On cancellation the method returns with OpSuccess still false and no archive
-                    // or database entry written.
-                    if (worker?.CancellationPending == true)
+                    // or database entry written. The sender is asked, as Disposing clears the field.
+                    if (((BackgroundWorker)sender).CancellationPending)
                         return;
 
                     AbrechnungsDatei file = ErstelleAbrechnungsDatei(item, arzt, praxis, notationsKennzeichenErgänzen);

@@ -19,6 +19,7 @@ using VELMEDOR.Core;
 using VELMEDOR.Core.View;
 using VELMEDOR.Core.ViewModel;
 using Microsoft.Data.Sqlite;
+using JetBrains.Annotations;
 using MessageBoxButton = VELMEDOR.Core.ViewModel.MessageBoxButton;
 using MessageBoxImage = VELMEDOR.Core.ViewModel.MessageBoxImage;
 using MessageBoxResult = VELMEDOR.Core.ViewModel.MessageBoxResult;
@@ -185,6 +186,8 @@ namespace solbetix.ViewModel
 
 			Arzt = this.Db.Get<Arzt>(arztId);
 			Praxis = this.Db.Get<Praxis>(Arzt.PraxisId);
+			// The practice setting is the default; the dialog's checkbox can change it for this run.
+			NotationsKennzeichenÜbertragen = ServiceLocator.Get<GlobalSettings>().IcdNotationsKennzeichenErgänzenInAbrechnung;
 
 			// Month quartal*3 falls inside the quarter, so QuartalStart gives its first day. For
 			// example, quartal 2 gives month 6, which yields the start of April.

@@ -9,6 +9,7 @@ using solbetix.Util;
 using solbetix.Konfig;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 namespace solbetix.ViewModel
@@ -146,19 +147,19 @@ namespace solbetix.ViewModel
                     File.Delete(a.DateiName);
                 }
                 var folderName = Path.GetDirectoryName(a.DateiName) ?? string.Empty;
-                //will only work if the folder is empty
-                Directory.Delete(folderName);
                 // The unencrypted copy sits in a sibling folder named like
-                // "2023Q3_unverschluesselt", with the zip named after the run file plus
-                // "_unverschluesselt.zip".
+                // "2023Q3_unverschluesselt"; its zip carries "_unverschluesselt" before a same-day
+                // suffix: "<LANR>_<date>_2.zip" belongs to "<LANR>_<date>_unverschluesselt_2.zip".
                 var parentFolder = Path.Combine(folderName, "..", $"{a.DatumBis.Year}Q{a.DatumBis.Quartal}_unverschluesselt");
-                var unverschlZip = Path.Combine(parentFolder, Path.GetFileNameWithoutExtension(a.DateiName) + "_unverschluesselt.zip");
+                var unverschlZip = Path.Combine(parentFolder, Regex.Replace(Path.GetFileNameWithoutExtension(a.DateiName), "^[^_]*_[^_]*", "$0_unverschluesselt") + ".zip");
                 if (File.Exists(unverschlZip))
                 {
                     File.Delete(unverschlZip);
                 }
-                //will only work if the folder is empty
+                // Both folders go only when no other run is left in them; the files are gone by
+                // then.
                 Directory.Delete(parentFolder);
+                Directory.Delete(folderName);
             }
             catch (Exception)
             {

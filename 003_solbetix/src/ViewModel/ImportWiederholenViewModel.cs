@@ -1,12 +1,10 @@
 using CsvHelper;
 using solbetix.Kbv;
 using solbetix.Model;
-using solbetix.Probeabrechnung;
 using solbetix.Service;
 using VELMEDOR.Core;
 using VELMEDOR.Core.View;
 using VELMEDOR.Core.ViewModel;
-using Bezugsschein = solbetix.Kbv.Bezugsschein;
 using MessageBoxButton = VELMEDOR.Core.ViewModel.MessageBoxButton;
 using MessageBoxImage = VELMEDOR.Core.ViewModel.MessageBoxImage;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using FluentValidation;
 using VELMEDOR.Core;
 using VELMEDOR.Core.ViewModel;
-using VELMEDOR.NET8;
 using solbetix.Model;
 
 namespace solbetix.ViewModel
