@@ -37,6 +37,7 @@ namespace solbetix.ViewModel
         private readonly IntDate datumBis;
         private readonly bool notationsKennzeichenErgänzen;
         private readonly int abrechnungsTyp;
+        private readonly string installDir;
         private int progress;
         private bool isBusy;
 
@@ -48,8 +49,17 @@ namespace solbetix.ViewModel
             Arzt arzt,
             Praxis praxis,
             bool notationsKennzeichenErgänzen
-        )
+        ) : this(App.BaseDir, abrechnungsTyp, datumVon, datumBis, scheine, arzt, praxis, notationsKennzeichenErgänzen)
         {
+        }
+
+        /// <summary>
+        /// installDir is the install folder, which holds abrechnung\ and gpg\.
+        /// </summary>
+        protected AbrechnungErstellenViewModel(string installDir, int abrechnungsTyp, IntDate datumVon, IntDate datumBis,
+            IEnumerable<AbrechnungVorbereitenViewModel.AbrechnungScheinInfo> scheine, Arzt arzt, Praxis praxis, bool notationsKennzeichenErgänzen)
+        {
+            this.installDir = installDir;
             this.abrechnungsTyp = abrechnungsTyp;
             this.scheine = scheine.ToList();
             this.arzt = arzt;
@@ -66,7 +76,7 @@ namespace solbetix.ViewModel
 
             // Files are grouped per BSNR and quarter; year and quarter come from datumBis, so a
             // range spanning quarters is filed under the ending one.
-            string baseDir = Path.Combine(App.BaseDir, "abrechnung", "BSNR_" + praxis.Bsnr, $"{jahr}Q{quartal}");
+            string baseDir = Path.Combine(installDir, "abrechnung", "BSNR_" + praxis.Bsnr, $"{jahr}Q{quartal}");
             Directory.CreateDirectory(baseDir);
             DateTime now = DateTime.UtcNow;
             string archiv = $"{arzt.Lanr}_{now.Year}{now.Month:00}{now.Day:00}.zip";
@@ -74,7 +84,7 @@ namespace solbetix.ViewModel
             // an earlier archive.
             abrechnungsArchiv = UniqueFile(Path.Combine(baseDir, archiv));
 
-            string baseDirUnverschluesselt = Path.Combine(App.BaseDir, "abrechnung", "BSNR_" + praxis.Bsnr, $"{jahr}Q{quartal}_unverschluesselt");
+            string baseDirUnverschluesselt = Path.Combine(installDir, "abrechnung", "BSNR_" + praxis.Bsnr, $"{jahr}Q{quartal}_unverschluesselt");
             Directory.CreateDirectory(baseDirUnverschluesselt);
             string archivUnverschluesselt = $"{arzt.Lanr}_{now.Year}{now.Month:00}{now.Day:00}_unverschluesselt.zip";
             abrechnungsArchivUnverschluesselt = UniqueFile(Path.Combine(baseDirUnverschluesselt, archivUnverschluesselt));
@@ -275,9 +285,9 @@ namespace solbetix.ViewModel
 
         }
 
-        private void EncryptFile(string dateiname)
+        protected virtual void EncryptFile(string dateiname)
         {
-            string gpgExe = Path.Combine(App.BaseDir, "gpg", "gpg.exe");
+            string gpgExe = Path.Combine(installDir, "gpg", "gpg.exe");
             // The keyrings are given as relative paths, so they resolve against the working
             // directory set below, the folder holding gpg.exe.
             string args = @"--batch --no-options --quiet --always-trust " +
