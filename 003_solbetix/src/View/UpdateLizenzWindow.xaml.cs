@@ -41,8 +41,10 @@ public partial class UpdateLizenzWindow : Window, IViewBase
             return;
         }
 
-        // Only text that contains both the start and the end licence marker is taken.
-        if (text.Contains("=====LIZENZ_START=====") == false || text.Contains("=====LIZENZ_ENDE=====") == false)
+        // Only text that contains both the start and the end marker of a licence or of a licence
+        // extension is taken.
+        if ((text.Contains("=====LIZENZ_START=====") == false || text.Contains("=====LIZENZ_ENDE=====") == false)
+            && (text.Contains("=====LIZENZVERLAENGERUNG_START=====") == false || text.Contains("=====LIZENZVERLAENGERUNG_ENDE=====") == false))
         {
             return;
         }
@@ -80,6 +82,6 @@ public partial class UpdateLizenzWindow : Window, IViewBase
 
     private void UpdateLizenzWindow_OnClosed(object sender, EventArgs e)
     {
-        this.timer.Stop();
+        this.timer?.Stop();
     }
 }

@@ -71,7 +71,7 @@ namespace solbetix.ViewModel
             }
             if (Arzt.Lanr != origLanr && !callback.ArztBearbeitenLanrOk(Arzt.PraxisId, Arzt.Lanr))
             {
-                res.Errors.Add(new ValidationFailure("Kürzel", "Diese LANR wird bereits verwendet"));
+                res.Errors.Add(new ValidationFailure("Lanr", "Diese LANR wird bereits verwendet"));
             }
             // Forces bindings to re-read every property so the newly enabled validation errors
             // appear.
@@ -120,6 +120,7 @@ namespace solbetix.ViewModel
         protected override void Disposing()
         {
             Arzt = null;
+            base.Disposing();
         }
     }
 }

@@ -91,6 +91,7 @@ namespace solbetix.ViewModel
 		protected override void Disposing()
 		{
 			Praxis = null;
+			base.Disposing();
 		}
 
 		public Praxis Praxis { get; set; }
