@@ -28,6 +28,10 @@ public class TageslisteViewModel : DbViewModel, ITabbedContent
             if (o is Eintrag eintrag) host.PatientAnzeigen(eintrag.PatId, true, true);
         });
         CloseCommand = new RelayCommand(_ => host.CloseTabPage(this));
+        // the calendar opens on this month without a DisplayDate change, so its days are looked up here
+        KalenderJahr = datum.Year;
+        KalenderMonat = datum.Month;
+        StarteLeistungsTageSuche();
     }
 
     public event EventHandler ErgebnisVorhanden;
