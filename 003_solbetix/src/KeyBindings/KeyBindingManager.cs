@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -36,6 +37,9 @@ namespace solbetix.KeyBindings
             Load();
         }
 
+        /// <summary>Raised after the bindings were saved.</summary>
+        public event EventHandler KeyBindingsChanged;
+
         /// <summary>One entry per action of every group, in the groups' order.</summary>
         public IEnumerable<KeyActionBinding> KeyBindings => keyBindings;
 
@@ -71,6 +75,7 @@ namespace solbetix.KeyBindings
                     new XAttribute("key", k.KeyCode),
                     new XAttribute("modifiers", k.ModifierCode)))));
             xml.Save(filename);
+            KeyBindingsChanged?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>The binding of the action, or null when it has no key.</summary>
