@@ -232,12 +232,14 @@ namespace solbetix.View
 			}
 
 			SetShortcut(MainMenuPopup, "EinstellungenMenuItem", "einstellungen");
+			SetShortcut(MainMenuPopup, "ToDoListeMenuItem", "todoliste");
 			SetShortcut(MainMenuPopup, "NeueAbrechnungMenuItem", "neueabrechnung");
 			SetShortcut(MainMenuPopup, "AlteAbrechnungenMenuItem", "alteabrechnungen");
 			SetShortcut(MainMenuPopup, "AbrechnungsStatistikMenuItem", "statistik");
 			SetShortcut(MainMenuPopup, "RuhezeitMenuItem", "ruhezeit");
-			SetShortcut(MainMenuPopup, "EinstellungenMenuItem", "einstellungen");
-			SetShortcut(MainMenuPopup, "EinstellungenMenuItem", "einstellungen");
+			SetShortcut(MainMenuPopup, "TageslisteMenuItem", "tagesliste");
+			SetShortcut(MainMenuPopup, "HilfeMenuItem", "hilfe");
+			SetShortcut(MainMenuPopup, "VerschlüsselungsanleitungMenuItem", "verschlüsselungsanleitung");
 			SetShortcut(MainMenuPopup, "BackupMenuItem", "datensicherung");
 			SetShortcut(MainMenuPopup, "AbmeldenMenuItem", "abmelden");
 			SetShortcut(PatientErfassenPopup, "KarteLesenMenuItem", "paterfassen");
