@@ -12,7 +12,6 @@ using solbetix.Model;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Shell;
-using solbetix.Model.Abrechnungsfälle;
 using solbetix.Util;
 using solbetix.ViewModel;
 using solbetix.Cardreader.CtApi;

@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Windows;
+using Application = System.Windows.Application;
 using System.Windows.Input;
 using solbetix.KeyBindings;
 using solbetix.Konfig;
@@ -48,7 +48,7 @@ namespace solbetix.ViewModel
             AlteAbrechnungenCommand = new RelayCommand(AlteAbrechnungenExecute, _ => AktuellerBenutzerMitRechten?.DarfAbrechnungErstellen == true);
             AbrechnungsStatistikCommand = new RelayCommand(AbrechnungsStatistikExecute, _ => AktuellerBenutzerMitRechten?.DarfStatistikEinsehen == true);
             RuhezeitCommand = new RelayCommand(_ => DialogZeigen(new RuhezeitenImportViewModel(), RuhezeitenImportViewModel.ViewName));
-            TageslisteCommand = new RelayCommand(_ => TabAnzeigen(() => new TageslisteViewModel()));
+            TageslisteCommand = new RelayCommand(_ => TabAnzeigen(() => new TageslisteViewModel(AktuellerArzt.Id)));
             ClickHilfeCommand = new RelayCommand(_ => DialogZeigen(new HilfeViewModel(), HilfeViewModel.ViewName));
             ClickDeInstallanleitungCommand = new RelayCommand(_ => DialogZeigen(new SdvaBetrachterViewModel(), SdvaBetrachterViewModel.ViewName));
             ClickBackupCommand = new RelayCommand(ClickBackupExecute);
