@@ -378,6 +378,7 @@ namespace solbetix
             ViewService.RegisterWindowClass("RuhezeitenEntfernenWindow", () => new RuhezeitenEntfernenWindow());
             ViewService.RegisterWindowClass("AbrechnungErstellenWindow", () => new AbrechnungErstellenWindow());
             ViewService.RegisterWindowClass("AssignKeyWindow", () => new AssignKeyWindow());
+            ViewService.RegisterWindowClass("KeyBindingWindow", () => new KeyBindingWindow());
             ViewService.RegisterWindowClass("EinschreibungDruckenWindow", () => new EinschreibungDruckenWindow());
             ViewService.RegisterWindowClass("EinschreibungBearbeitenWindow", () => new EinschreibungBearbeitenWindow());
             ViewService.RegisterWindowClass("NeueLeistung2Window", () => new NeueLeistung2Window());

@@ -366,11 +366,15 @@ namespace solbetix.ViewModel
 
         #region Tabs
 
+        /// <summary>
+        /// The page is added before it gets its host, so a page that closes itself at once (a patient
+        /// that no longer exists) is removed again.
+        /// </summary>
         private void TabHinzufügen(ITabbedContent tab, bool aktivieren)
         {
-            tab.SetTabbedContentHost(this);
             Tabs.Add(tab);
-            if (aktivieren)
+            tab.SetTabbedContentHost(this);
+            if (aktivieren && Tabs.Contains(tab))
                 SelTab = tab;
         }
 
