@@ -12,7 +12,6 @@ using solbetix.Model;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Shell;
-using solbetix.Model.Abrechnungsfälle;
 using solbetix.Util;
 using solbetix.ViewModel;
 using solbetix.Cardreader.CtApi;
@@ -379,6 +378,7 @@ namespace solbetix
             ViewService.RegisterWindowClass("RuhezeitenEntfernenWindow", () => new RuhezeitenEntfernenWindow());
             ViewService.RegisterWindowClass("AbrechnungErstellenWindow", () => new AbrechnungErstellenWindow());
             ViewService.RegisterWindowClass("AssignKeyWindow", () => new AssignKeyWindow());
+            ViewService.RegisterWindowClass("KeyBindingWindow", () => new KeyBindingWindow());
             ViewService.RegisterWindowClass("EinschreibungDruckenWindow", () => new EinschreibungDruckenWindow());
             ViewService.RegisterWindowClass("EinschreibungBearbeitenWindow", () => new EinschreibungBearbeitenWindow());
             ViewService.RegisterWindowClass("NeueLeistung2Window", () => new NeueLeistung2Window());
