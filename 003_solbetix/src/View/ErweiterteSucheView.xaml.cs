@@ -70,6 +70,7 @@ namespace solbetix.View
             SetCol(ColErstanamnese, vm.SpaltenSettings.Erstanamnese);
             SetCol(ColKostenträger, vm.SpaltenSettings.Kostenträger);
             SetCol(ColVersNummer, vm.SpaltenSettings.Versichertennummer);
+            SetCol(ColVertragstyp, vm.SpaltenSettings.Vertragstyp);
 
             var newColOrder = GridView.Columns.ToList();
             // A column re-added at the end moves back to its place, e.g. headers [Name,

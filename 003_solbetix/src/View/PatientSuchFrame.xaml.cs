@@ -90,6 +90,7 @@ namespace solbetix.View
       SetCol(ColErstanamnese, vm.SpaltenSettings.Erstanamnese);
       SetCol(ColKostenträger, vm.SpaltenSettings.Kostenträger);
       SetCol(ColVersNummer, vm.SpaltenSettings.Versichertennummer);
+      SetCol(ColVertragstyp, vm.SpaltenSettings.Vertragstyp);
 
 
       List<GridViewColumn> sortedCols = this.GridView.Columns.ToList();

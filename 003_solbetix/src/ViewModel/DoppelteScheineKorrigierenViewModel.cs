@@ -1,6 +1,7 @@
 using solbetix.Model;
 using solbetix.Service;
 using solbetix.Util;
+using solbetix.View;
 using VELMEDOR.Core;
 using VELMEDOR.Core.View;
 using VELMEDOR.Core.ViewModel;

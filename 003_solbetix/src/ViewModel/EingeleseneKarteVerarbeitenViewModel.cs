@@ -1,6 +1,7 @@
 using solbetix.Gdt;
 using solbetix.Model;
 using solbetix.Service;
+using solbetix.View;
 using VELMEDOR.Core;
 using VELMEDOR.Core.View;
 using VELMEDOR.Core.ViewModel;
@@ -68,7 +69,7 @@ namespace solbetix.ViewModel
 
 			Title = "Versichertenkarte von " + GeleseneKarte.Nachname + ", " + GeleseneKarte.Vorname;
 
-			var kassenliste = ServiceLocator.Get<KassenlisteZalrolix>();
+			var kassenliste = ServiceLocator.Get<KassenlisteDzvhae>();
 			// Contract lists are looked up under the successor's number when the insurer was
 			// merged.
 			var kassenliste_eintrag = KasseFusioniert ? kassenliste.GetKassenInfo(FusionierteKassennummer) : kassenliste.GetKassenInfo(karte.KassenNummer);
@@ -139,7 +140,7 @@ namespace solbetix.ViewModel
 			if (kostenträger != null)
 			{
 				kostenträger.Assign(GeleseneKarte);
-				var kassenliste = ServiceLocator.Get<KassenlisteZalrolix>();
+				var kassenliste = ServiceLocator.Get<KassenlisteDzvhae>();
 				var kassenliste_eintrag = kassenliste.GetKassenInfo(GeleseneKarte.KassenNummer);
 
 				if (kassenliste_eintrag != null)
@@ -159,7 +160,7 @@ namespace solbetix.ViewModel
 
 				// At most one reading is recorded per card and quarter; a later reading in the
 				// same quarter only moves its date forward.
-				var einlesevorgang = Einlesevorgang.SucheFürQuartal(Db, kostenträger.Id, GeleseneKarte.LetztesEinleseDatum).FirstOrDefault();
+				var einlesevorgang = Einlesevorgang.SucheFürQuartal(Db, kostenträger.Id, GeleseneKarte.ErstelltAm).FirstOrDefault();
 				if (einlesevorgang == null)
 				{
 					einlesevorgang = new Einlesevorgang();
@@ -277,13 +278,12 @@ namespace solbetix.ViewModel
 			PatNr = patient.PatNr;
 
 			GeleseneKarte.PatientId = PatientId;
-			GeleseneKarte.VertragsTyp = ErmittelterVertragsTyp;
 			Db.SaveObject(GeleseneKarte);
 
 			patient.VertragsTyp = GeleseneKarte.VertragsTyp;
 			patient.AktKasseId = GeleseneKarte.Id;
 			patient.ÜbernehmeDatenAusKostenträger(GeleseneKarte);
-			patient.LetzteKarteGelesen = GeleseneKarte.LetztesEinleseDatum;
+			patient.LetzteKarteGelesen = GeleseneKarte.ErstelltAm;
 			Db.SaveObject(patient);
 
 			var einlesevorgang = new Einlesevorgang();

@@ -346,6 +346,7 @@ public class ErweiterteSucheViewModel : DbViewModel, ITabbedContent
         // errorMessage is written on the worker thread inside DoWork and read in the completed
         // handler. It is cleared here so an error from an earlier search is not shown again.
         errorMessage = null;
+        IsBusy = true;
         worker = new BackgroundWorker();
         worker.RunWorkerCompleted += WorkerOnRunWorkerCompleted;
         worker.DoWork += (_, ea) =>
@@ -365,9 +366,10 @@ public class ErweiterteSucheViewModel : DbViewModel, ITabbedContent
 
     private void WorkerOnRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
-        // Disposing sets worker to null. A search that finishes after disposal is therefore
-        // ignored instead of touching the view.
-        if (worker == null) return; // viewmodel was disposed in the meantime
+        // Disposing sets worker to null. A search that finishes after disposal, or after a later
+        // search was started, is therefore ignored instead of touching the view.
+        if (worker == null || sender != worker) return; // viewmodel was disposed in the meantime
+        IsBusy = false;
         if (errorMessage != null)
         {
             MessageBox(errorMessage, "Fehler", MessageBoxButton.OK, MessageBoxImage.Error);

@@ -5,7 +5,6 @@ using solbetix.Service;
 using VELMEDOR.Core;
 using VELMEDOR.Core.ViewModel;
 using System.Linq;
-using solbetix.Iknrzl;
 using solbetix.Util;
 using Microsoft.Win32;
 

@@ -224,8 +224,7 @@ namespace solbetix.ViewModel
 				// A time is only known when the card was read today; older card timestamps get no
 				// time of day.
 				ei.Uhrzeit = ei.Datum == IntDate.Today ? IntTime.Now : IntTime.Null;
-				// Saved with a null transaction, so this record is written outside tr.
-				Db.SaveObject(ei, null);
+				Db.SaveObject(ei, tr);
 
 				tr.Commit();
 

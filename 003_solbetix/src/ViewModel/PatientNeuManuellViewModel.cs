@@ -145,9 +145,9 @@ namespace solbetix.ViewModel
 				return;
 			}
 
-			// The pattern has no anchors, so any string containing a capital letter followed by
-			// nine digits passes. A failing number is only a warning the user can confirm.
-			Regex regex = new("[A-Z]\\d{9}");
+			// The whole number must be a capital letter followed by nine digits. A failing number is
+			// only a warning the user can confirm.
+			Regex regex = new("^[A-Z]\\d{9}$");
 			if (!regex.IsMatch(Kostenträger.VersNummer))
 			{
 				if (MessageBox($"Die Versichertennummer {Kostenträger.VersNummer} entspricht nicht " + "dem typischen Schema (A123456789), sind Sie sicher, dass diese Versichertennummer korrekt ist?",

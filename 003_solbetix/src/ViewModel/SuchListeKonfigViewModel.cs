@@ -26,7 +26,6 @@ namespace solbetix.ViewModel
         new SpaltenInfo { SpaltenName = "Geburtsdatum", IsSelected = konfig.Geburtsdatum, PropName = nameof(konfig.Geburtsdatum) },
         new SpaltenInfo { SpaltenName = "Geschlecht", IsSelected = konfig.Geschlecht, PropName = nameof(konfig.Geschlecht) },
         new SpaltenInfo { SpaltenName = "Wohnort", IsSelected = konfig.Wohnort, PropName = nameof(konfig.Wohnort) },
-        new SpaltenInfo { SpaltenName = "Geburtsdatum", IsSelected = konfig.Geburtsdatum, PropName = nameof(konfig.Geburtsdatum) },
         new SpaltenInfo { SpaltenName = "Kostenträger", IsSelected = konfig.Kostenträger, PropName = nameof(konfig.Kostenträger) },
         new SpaltenInfo { SpaltenName = "Versichertennummer", IsSelected = konfig.Versichertennummer, PropName = nameof(konfig.Versichertennummer) },
         new SpaltenInfo { SpaltenName = "Vertragstyp", IsSelected = konfig.Vertragstyp, PropName = nameof(konfig.Vertragstyp) },

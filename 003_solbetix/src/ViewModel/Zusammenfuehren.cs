@@ -1,6 +1,5 @@
 using VELMEDOR.Core.View;
 using VELMEDOR.Core.ViewModel;
-using Microsoft.Toolkit.Uwp.Notifications;
 using solbetix.Model;
 using System.Collections.Generic;
 using System.Data;
@@ -10,7 +9,8 @@ namespace solbetix.ViewModel
 {
 	/// <summary>
 	/// Merges two patient records: the one not kept loses its Scheine, services, diagnoses,
-	/// enrolments and insurers to the kept one and is then deleted.
+	/// enrolments, insurers, long-term diagnoses, to-dos and doctor's note to the kept one and is
+	/// then deleted.
 	/// </summary>
 	public class PatientZusammenführenViewModel : DbDialogViewModel
 	{
@@ -115,6 +115,29 @@ namespace solbetix.ViewModel
 			{
 				k.PatientId = ziel.Id;
 				Db.SaveObject(k);
+			}
+			foreach (Dauerdiagnose dd in Db.GetAll<Dauerdiagnose>("patientid = " + pat.Id))
+			{
+				dd.PatientId = ziel.Id;
+				Db.SaveObject(dd);
+			}
+			foreach (ToDo todo in ToDo.GetFürPatient(Db, pat.Id))
+			{
+				todo.PatientId = ziel.Id;
+				Db.SaveObject(todo);
+			}
+			// A patient has one note: when both have one, the moved text is appended to the kept one.
+			ArztNotiz notiz = ArztNotiz.Get(Db, pat.Id), zielNotiz = ArztNotiz.Get(Db, ziel.Id);
+			if (notiz != ArztNotiz.Empty && zielNotiz == ArztNotiz.Empty)
+			{
+				notiz.PatientId = ziel.Id;
+				Db.SaveObject(notiz);
+			}
+			else if (notiz != ArztNotiz.Empty)
+			{
+				zielNotiz.Inhalt += Environment.NewLine + notiz.Inhalt;
+				Db.SaveObject(zielNotiz);
+				Db.Delete(notiz);
 			}
 			// The source patient is deleted only after every dependent record has been moved to
 			// the target.
