@@ -58,7 +58,7 @@ public class ManuellenKostenträgerBearbeitenViewModel : DbDialogViewModel
         // the field empty.
         if (ktVersNummer != null && char.IsLetter(ktVersNummer.FirstOrDefault()))
             kostenträger.VersNummer = ktVersNummer;
-        kostenträger.KartenTyp  = (int)Kartentyp.Manuell;
+        kostenträger.KartenTyp  = (int)KartenTyp.Manuell;
         kostenträger.ErstelltAm = IntDate.Today;
 
         // Name, birth date and address are copied from the patient as starting values.
@@ -128,7 +128,7 @@ public class ManuellenKostenträgerBearbeitenViewModel : DbDialogViewModel
 
     private void VertragsTypAnzeigen()
     {
-        var info = ServiceLocator.Get<KassenlisteZalrolix>().GetKassenInfo(Kostenträger.KassenNummer);
+        var info = ServiceLocator.Get<KassenlisteDzvhae>().GetKassenInfo(Kostenträger.KassenNummer);
         // Only a complete nine-digit number can report non-participation; shorter or empty input
         // shows no warning.
         if (String.IsNullOrEmpty(Kostenträger.KassenNummer) || Kostenträger.KassenNummer.Length != 9)
