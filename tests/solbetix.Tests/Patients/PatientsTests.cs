@@ -15,7 +15,7 @@ namespace solbetix.Tests.Patients;
 /// Patient jobs on a fresh SQLite file, registered as App does; message boxes answer Yes.
 /// </summary>
 [Collection("ServiceLocator")]
-public sealed class PatientsTests : IDisposable
+public sealed partial class PatientsTests : IDisposable
 {
     private readonly string ordner = Directory.CreateTempSubdirectory("solbetix-pat").FullName;
     private readonly Database db;
