@@ -46,6 +46,24 @@ public sealed partial class PatientsTests : IDisposable
         return liste;
     }
 
+    /// <summary>
+    /// Insurer master file with a merged insurer; KH list with DE, and E for the successor.
+    /// </summary>
+    private void Stammdatei()
+    {
+        var pfad = Path.Combine(ordner, "sdkt.xml");
+        string Kasse(string vknr, string name, string iks, string ende = "") =>
+            $"<kostentraeger V=\"{vknr}\"><bezeichnung><name V=\"{name}\"/><kurzname V=\"{name}\"/></bezeichnung><ik_liste>{iks}</ik_liste>{ende}</kostentraeger>";
+        File.WriteAllText(pfad, "<ehd xmlns=\"urn:ehd/001\"><body><kostentraeger_liste xmlns=\"urn:ehd/kts/001\">" +
+            Kasse("01234", "BKK A", "<ik V=\"101234567\"/>") + Kasse("04444", "IKK IM", "<ik V=\"109999999\"/>") +
+            Kasse("01111", "BKK Alt", "<ik V=\"101111111\"/>", "<existenzbeendigung V=\"F\"><aufnehmender_kostentraeger V=\"05678\"/></existenzbeendigung>") +
+            Kasse("05678", "BKK Neu", "<ik V=\"102222222\"/><ik V=\"103333333\" R=\"abrechnungs_ik\"/>") + "</kostentraeger_liste></body></ehd>");
+        var stammdatei = new KostenträgerStammdatei(pfad);
+        stammdatei.Initialize(null);
+        ServiceLocator.RegisterService(stammdatei);
+        ServiceLocator.RegisterService(Liste<KassenlisteDzvhae>("kh2.csv", "101234567;DE;Klassische Homöopathie\n103333333;E;Homöopathie E"));
+    }
+
     private static Kostenträger Karte(string nachname = "Meyer", string versNummer = "A123456789") => new()
     {
         KassenNummer = "101234567", KassenName = "BKK A", VersNummer = versNummer, VersArt = "1", Nachname = nachname,
