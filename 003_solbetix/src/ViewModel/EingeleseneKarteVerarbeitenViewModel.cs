@@ -1,6 +1,7 @@
 using solbetix.Gdt;
 using solbetix.Model;
 using solbetix.Service;
+using solbetix.View;
 using VELMEDOR.Core;
 using VELMEDOR.Core.View;
 using VELMEDOR.Core.ViewModel;
@@ -159,7 +160,7 @@ namespace solbetix.ViewModel
 
 				// At most one reading is recorded per card and quarter; a later reading in the
 				// same quarter only moves its date forward.
-				var einlesevorgang = Einlesevorgang.SucheFürQuartal(Db, kostenträger.Id, GeleseneKarte.LetztesEinleseDatum).FirstOrDefault();
+				var einlesevorgang = Einlesevorgang.SucheFürQuartal(Db, kostenträger.Id, GeleseneKarte.ErstelltAm).FirstOrDefault();
 				if (einlesevorgang == null)
 				{
 					einlesevorgang = new Einlesevorgang();
@@ -277,13 +278,12 @@ namespace solbetix.ViewModel
 			PatNr = patient.PatNr;
 
 			GeleseneKarte.PatientId = PatientId;
-			GeleseneKarte.VertragsTyp = ErmittelterVertragsTyp;
 			Db.SaveObject(GeleseneKarte);
 
 			patient.VertragsTyp = GeleseneKarte.VertragsTyp;
 			patient.AktKasseId = GeleseneKarte.Id;
 			patient.ÜbernehmeDatenAusKostenträger(GeleseneKarte);
-			patient.LetzteKarteGelesen = GeleseneKarte.LetztesEinleseDatum;
+			patient.LetzteKarteGelesen = GeleseneKarte.ErstelltAm;
 			Db.SaveObject(patient);
 
 			var einlesevorgang = new Einlesevorgang();
