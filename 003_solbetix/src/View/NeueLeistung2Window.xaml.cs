@@ -1,6 +1,5 @@
 #nullable disable
 using System;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
@@ -54,9 +53,15 @@ public partial class NeueLeistung2Window : Window, IViewBase, IViewValidation
       }
    }
    
-   private async void NeueLeistungWindow_OnLoaded(object sender, RoutedEventArgs e)
+   /// <summary>
+   /// The calendar follows the view model's request to show the current date; Dispose detaches.
+   /// </summary>
+   private void NeueLeistungWindow_OnLoaded(object sender, RoutedEventArgs e)
    {
-      await Task.Delay(0);
+      if (DataContext is ViewModel.NeueLeistung2ViewModel vm)
+      {
+         vm.ZumAktuellenDatumScrollen += VmOnZumAktuellenDatumScrollen;
+      }
    }
    
    private void VmOnZumAktuellenDatumScrollen(object sender, EventArgs e)

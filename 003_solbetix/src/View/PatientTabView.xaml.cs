@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using solbetix.ViewModel;
 using VELMEDOR;
-using VELMEDOR.Helper;
 
 namespace solbetix.View
 {

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using solbetix.ViewModel;
 using VELMEDOR;
-using VELMEDOR.Helper;
 using System.Windows.Media;
 
 namespace solbetix.View

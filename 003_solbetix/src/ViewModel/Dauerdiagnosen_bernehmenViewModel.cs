@@ -78,9 +78,9 @@ namespace solbetix.ViewModel
             var icdStammdatei = ServiceLocator.GetTimedService<IcdStammdatei>(Datum.AsDate);
             foreach (var item in Items)
             {
-                // Only the first match is used; no match leaves the code invalid and NotKz
-                // untouched.
-                var icd = icdStammdatei.SucheIcdCode(item.Dauerdiagnose.Code).FirstOrDefault();
+                // Exactly this code: a parent code is invalid even when its children may be billed.
+                // No match leaves the code invalid and NotKz untouched.
+                var icd = icdStammdatei.GetDiagnose(item.Dauerdiagnose.Code);
                 item.CodeIstGültig = icd != null && icd.Abrechenbar;
                 if (!item.CodeIstGültig)
                 {
@@ -247,9 +247,12 @@ namespace solbetix.ViewModel
             Items.ForEach(i => i.IsSelected = false);
         }
 
+        /// <summary>
+        /// Selects every code that may be billed on the chosen date.
+        /// </summary>
         private void AlleWählenExecute(object obj)
         {
-            Items.ForEach(i => i.IsSelected = true);
+            Items.Where(i => i.CodeIstGültig).ToList().ForEach(i => i.IsSelected = true);
         }
     }
 

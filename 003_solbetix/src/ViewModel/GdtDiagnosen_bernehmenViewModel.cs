@@ -58,7 +58,7 @@ namespace solbetix.ViewModel
             List<ListItem> list = new List<ListItem>();
             foreach (GdtKostenträger.GdtDiagnose diag in kt.AbrechDiagnosen)
             {
-                Kbv.Diagnose icdDiag = icdService.SucheIcdCode(diag.Code).FirstOrDefault();
+                Kbv.Diagnose icdDiag = icdService.GetDiagnose(diag.Code);
                 // Codes unknown to the catalogue or not billable are dropped silently, so the list
                 // can be empty and OK then stays disabled.
                 if (icdDiag != null && icdDiag.Abrechenbar)

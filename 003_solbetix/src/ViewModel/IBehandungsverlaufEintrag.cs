@@ -8,17 +8,16 @@ namespace solbetix.ViewModel
         /// <summary>
         /// Datum, nach dem sortiert wird
         /// </summary>
-        int SortDatum { get; }
-
-        int SortZeit { get; }
+        IntDate SortDatum { get; }
 
         /// <summary>
         /// Priorität, falls zwei Elemente das gleiche Sortier-Datum haben
         /// </summary>
-        double Priority { get; }
+        int Priority { get; }
 
-        int Datum { get; }
-        int Zeit { get; }
+        bool IsSelected { get; set; }
+
+        int CompareTo(IBehandungsverlaufEintrag other);
     }
 
     public static class BehandungsVerlaufComparer
@@ -26,8 +25,7 @@ namespace solbetix.ViewModel
         public static int Compare(IBehandungsverlaufEintrag objA, IBehandungsverlaufEintrag objB)
         {
             int res = objA.SortDatum.CompareTo(objB.SortDatum);
-            // On the same sort date the lower Priority comes first; SortZeit is not taken into
-            // account.
+            // On the same sort date the lower Priority comes first.
             if (res == 0) { return objA.Priority.CompareTo(objB.Priority); }
             return res;
         }

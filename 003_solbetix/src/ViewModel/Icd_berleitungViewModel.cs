@@ -28,9 +28,9 @@ namespace solbetix.ViewModel
                 dvm.DiagnoseText = first.Bezeichnung;
                 dvm.NeueDiagnosen = mappingGroup.First().NeueDiagnosen;
                 dvm.AlteDiagnosen = mappingGroup.Select(g => g.AlteDiagnose).ToList();
-                // The last candidate is preselected, so each group needs at least one new
-                // diagnosis, otherwise Last throws.
-                dvm.SelDiagnose = dvm.NeueDiagnosen.Last();
+                // The last candidate is preselected; a group without candidates has none and is
+                // left unchanged on OK.
+                dvm.SelDiagnose = dvm.NeueDiagnosen.LastOrDefault();
                 this.Items.Add(dvm);
             }
         }
@@ -41,7 +41,7 @@ namespace solbetix.ViewModel
             // unchanged in the database.
             using (Model.Database.Transaction dbt = Db.CreateTransaction())
             {
-                foreach (DiagnoseAuswahlInfo item in Items)
+                foreach (DiagnoseAuswahlInfo item in Items.Where(i => i.SelDiagnose != null))
                 {
                     foreach (IDbDiagnose diag in item.AlteDiagnosen)
                     {

@@ -1243,14 +1243,16 @@ namespace solbetix.ViewModel
             }
             catch (ArgumentException)
             {
+                // On the first load from the constructor there is no host yet: the tab is closed
+                // as soon as it gets one (SetTabbedContentHost).
                 IsLoadingData = false;
-                host.CloseTabPage(this);
+                host?.CloseTabPage(this);
                 return;
             }
 
             var heute = IntDate.Today;
-            // Compares only month and day within the current year.
-            PatientHatGeburtstag = heute == new IntDate(heute.Year, Patient.Geburtsdatum.Month, Patient.Geburtsdatum.Day);
+            // Compares only month and day; a birth date without them never matches.
+            PatientHatGeburtstag = heute.Month == Patient.Geburtsdatum.Month && heute.Day == Patient.Geburtsdatum.Day;
             Ruhezeit.ErsteLeistung = Patient.ErsteLeistung;
             Ruhezeit.VertragHatRuhezeit = Patient.VertragsTyp == SelektivVertrag.DEQ.Kürzel || Patient.VertragsTyp == SelektivVertrag.DE.Kürzel;
             ArztNotiz = ArztNotiz.Get(Db, Patient.Id);
@@ -1519,10 +1521,9 @@ namespace solbetix.ViewModel
                                 Patient.VersNummer = vm2.Kostenträger.VersNummer;
                                 Patient.VertragsTyp = vm2.Kostenträger.VertragsTyp;
                                 Patient.SaveAktiveKasse(Db);
-                                ktVm.AktiverKostenträger = true;
-                                // Runs after the edited row was marked active, so all rows are
-                                // reset, including that one.
+                                // All rows are reset first, then the edited one is marked active.
                                 KostenträgerListe.ToList().ForEach(x => x.AktiverKostenträger = false);
+                                ktVm.AktiverKostenträger = true;
                                 Ruhezeit.VertragHatRuhezeit = Patient.VertragsTyp == SelektivVertrag.DEQ.Kürzel || Patient.VertragsTyp == SelektivVertrag.DE.Kürzel;
                             }
                             // Reloads directly, which clears any postponed request.
@@ -1676,6 +1677,7 @@ namespace solbetix.ViewModel
         public void SetTabbedContentHost(ITabbedContentHost contentHost)
         {
             host = contentHost;
+            if (patient == null) host.CloseTabPage(this);
         }
 
         public string HeaderText => Patient.NameVornameMitTitel;
@@ -1814,9 +1816,18 @@ namespace solbetix.ViewModel
             }
 
             var quartalStart = datum.QuartalStart;
+            // An enrolment inside the date's quarter comes before that quarter's forms in the
+            // list: it ends the search only after them, and nothing dated before it counts.
+            var einschreibungImQuartal = IntDate.Null;
             foreach (var eintrag in Behandungsverlauf)
             {
+                if (eintrag is EinschreibungViewModel && einschreibungImQuartal.IsNull && eintrag.SortDatum > quartalStart && eintrag.SortDatum <= datum)
+                {
+                    einschreibungImQuartal = eintrag.SortDatum;
+                    continue;
+                }
                 if (eintrag.SortDatum > quartalStart) continue;
+                if (!einschreibungImQuartal.IsNull && eintrag.SortDatum < quartalStart) return IntDate.Null;
 
                 if (eintrag is ScheinViewModel scheinVm && scheinVm.Schein.VertragsTyp == vertragsTyp && scheinVm.Schein.Bsnr == bsnr)
                 {
@@ -1824,7 +1835,7 @@ namespace solbetix.ViewModel
                     {
                         foreach (var leistung in zeile.Leistungen)
                         {
-                            if (leistung.Datum <= datum && SelektivVertrag.IstGesprächsleistung(leistung.Code)) return leistung.Datum;
+                            if (leistung.Datum <= datum && leistung.Datum >= einschreibungImQuartal && SelektivVertrag.IstGesprächsleistung(leistung.Code)) return leistung.Datum;
                         }
                     }
                     continue;
@@ -1846,9 +1857,18 @@ namespace solbetix.ViewModel
             }
 
             var quartalStart = datum.QuartalStart;
+            // An enrolment inside the date's quarter comes before that quarter's forms in the
+            // list: it ends the search only after them, and nothing dated before it counts.
+            var einschreibungImQuartal = IntDate.Null;
             foreach (var eintrag in Behandungsverlauf)
             {
+                if (eintrag is EinschreibungViewModel && einschreibungImQuartal.IsNull && eintrag.SortDatum > quartalStart && eintrag.SortDatum <= datum)
+                {
+                    einschreibungImQuartal = eintrag.SortDatum;
+                    continue;
+                }
                 if (eintrag.SortDatum > quartalStart) continue;
+                if (!einschreibungImQuartal.IsNull && eintrag.SortDatum < quartalStart) return IntDate.Null;
 
                 if (eintrag is ScheinViewModel scheinVm && scheinVm.Schein.VertragsTyp == vertragsTyp && scheinVm.Schein.Bsnr == bsnr)
                 {
@@ -1856,7 +1876,7 @@ namespace solbetix.ViewModel
                     {
                         foreach (var leistung in zeile.Leistungen)
                         {
-                            if (leistung.Datum <= datum && leistung.Code == gnr) return leistung.Datum;
+                            if (leistung.Datum <= datum && leistung.Datum >= einschreibungImQuartal && leistung.Code == gnr) return leistung.Datum;
                         }
                     }
                     continue;
@@ -1901,17 +1921,17 @@ namespace solbetix.ViewModel
 
         /// <summary>
         /// Counts services whose code is in the pipe-separated list, for example "99600|99601",
-        /// dated from von to bis on forms with this BSNR and contract type that lie fully inside
-        /// the covered quarters. Services not yet saved are added. The loop stops at the first form
-        /// starting before von's quarter, or at an enrolment on or before von, which relies on the
-        /// newest-first order.
+        /// dated from datumVon to datumBis on forms with this BSNR and contract type that lie fully
+        /// inside the covered quarters. Services not yet saved are added. The loop stops at the
+        /// first form starting before datumVon's quarter, or at an enrolment on or before datumVon,
+        /// which relies on the newest-first order.
         /// </summary>
-        public int GetAnzahlLeistungen(string gnr, string vertragsTyp, string bsnr, IntDate von, IntDate bis, IEnumerable<Leistung> andereNeueLeistungen)
+        public int GetAnzahlLeistungen(string gnr, string vertragsTyp, string bsnr, IntDate datumVon, IntDate datumBis, IEnumerable<Leistung> andereNeueLeistungen)
         {
             int anzahl = 0;
             string[] gnrs = gnr.Split('|', StringSplitOptions.None);
-            var quartalStart = von.QuartalStart;
-            var quartalEnde = bis.QuartalEnde;
+            var quartalStart = datumVon.QuartalStart;
+            var quartalEnde = datumBis.QuartalEnde;
 
             foreach (var eintrag in Behandungsverlauf)
             {
@@ -1921,17 +1941,17 @@ namespace solbetix.ViewModel
 
                     if (scheinVm.Schein.GültigVon >= quartalStart && scheinVm.Schein.GültigBis <= quartalEnde && scheinVm.Schein.VertragsTyp == vertragsTyp)
                     {
-                        anzahl += scheinVm.Zeilen.Sum(zeile => zeile.Leistungen.Count(l => gnrs.Contains(l.Code) && l.Datum >= von && l.Datum <= bis));
+                        anzahl += scheinVm.Zeilen.Sum(zeile => zeile.Leistungen.Count(l => gnrs.Contains(l.Code) && l.Datum >= datumVon && l.Datum <= datumBis));
                     }
                     continue;
                 }
 
-                if (eintrag is EinschreibungViewModel einschreibungVm && einschreibungVm.Einschreibung.Datum <= von) break;
+                if (eintrag is EinschreibungViewModel einschreibungVm && einschreibungVm.Einschreibung.Datum <= datumVon) break;
             }
 
             if (andereNeueLeistungen != null)
             {
-                anzahl += andereNeueLeistungen.Count(l => gnrs.Contains(l.Code) && l.Datum >= von && l.Datum <= bis);
+                anzahl += andereNeueLeistungen.Count(l => gnrs.Contains(l.Code) && l.Datum >= datumVon && l.Datum <= datumBis);
             }
             return anzahl;
         }

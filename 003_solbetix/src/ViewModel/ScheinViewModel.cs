@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using solbetix.Kbv;
 using solbetix.Model;
+using Diagnose = solbetix.Model.Diagnose;
 using solbetix.Util;
 using VELMEDOR.Core;
 using VELMEDOR.Core.View;
@@ -23,7 +24,7 @@ namespace solbetix.ViewModel
 		bool patientHatDauerdiagnosen;
 		object selectedItem;
 
-		public static IEnumerable<ScheinViewModel> CreateAll(PatientTabViewModel patVm,
+		public static IEnumerable<ScheinViewModel> CreateAll(IPatientKontext patVm,
 											solbetix.Model.Behandlungsverlauf behandlungsverlauf,
 											IEnumerable<Kostenträger> kostenträger)
 		{
@@ -97,9 +98,9 @@ namespace solbetix.ViewModel
 					if (!diagVm.DiagnoseGelöscht)
 					{
 						GetZeile(diagVm.Diagnose.Datum).Diagnosen.Add(diagVm.Diagnose.Clone());
-						if (!zeile.Diagnosen.Any() && !zeile.Leistungen.Any())
-							Zeilen.Remove(zeile);
 					}
+					if (!zeile.Diagnosen.Any() && !zeile.Leistungen.Any())
+						Zeilen.Remove(zeile);
 
 					updateWatcher.RaisePatientChanged(patKontext.Patient.PatNr);
 

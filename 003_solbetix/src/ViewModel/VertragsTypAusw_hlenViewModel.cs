@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using solbetix.Model;
-using VELMEDOR.Core.Command;
 using VELMEDOR.Core.ViewModel;
 
 namespace solbetix.ViewModel;
