@@ -5,6 +5,7 @@ using System.Linq;
 using solbetix.Kbv;
 using solbetix.Model;
 using Diagnose = solbetix.Model.Diagnose;
+using Kostenträger = solbetix.Model.Kostenträger;
 using solbetix.Util;
 using VELMEDOR.Core;
 using VELMEDOR.Core.View;
