@@ -2,7 +2,9 @@ using System.ServiceModel;
 using solbetix.Cardreader;
 using solbetix.Cardreader.Konnektor;
 using solbetix.Model;
+using solbetix.ViewModel;
 using Xunit;
+using ErrorType = solbetix.ViewModel.KonnektorErrorViewModel.ErrorType;
 
 namespace solbetix.Tests.Card;
 
@@ -121,6 +123,7 @@ public class KonnektorTests
 
         var fault = Assert.Throws<FaultException<KonnektorCardReader.EventServiceReference.Error>>(() => Client(konnektor, mandant: "M2").GetCardTerminals());
         Assert.Contains("Aufrufkontext", fault.Message);
+        Assert.Equal(ErrorType.Konnektor, Fehlerart(fault));
 
         var pin = Assert.Throws<Exception>(() => Client(konnektor).KarteEinlesen(_ => true));
         Assert.Contains("VERIFIABLE", pin.Message);
@@ -144,6 +147,13 @@ public class KonnektorTests
         falsch.Konfiguration.Authentication = KonnektorAuthMode.Basic;
         falsch.Konfiguration.AuthUsername = "praxis";
         falsch.Konfiguration.AuthPassword = "falsch";
-        Assert.ThrowsAny<Exception>(() => falsch.LoadEndPoints(true));
+        Assert.Equal(ErrorType.Authentication, Fehlerart(Assert.ThrowsAny<Exception>(() => falsch.LoadEndPoints(true))));
+
+        var keinKonnektor = Client(konnektor);
+        keinKonnektor.Konfiguration.KonnektorUrl = "http://127.0.0.1:1/connector.sds";
+        Assert.Equal(ErrorType.Connection, Fehlerart(Assert.ThrowsAny<Exception>(() => keinKonnektor.GetCardTerminals())));
     }
+
+    // as KonnektorKonfigViewModel and KonnektorCardReaderViewModel pick the hint they show
+    private static ErrorType Fehlerart(Exception e) => KonnektorErrorViewModel.GuessErrorTypeFromException(e.GetType().FullName, e.Message);
 }

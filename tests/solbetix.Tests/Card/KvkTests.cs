@@ -69,3 +69,53 @@ public class KvkTests
         Assert.Throws<CtApiException>(() => ASN1Decoder.Decode(new MemoryStream(cut)));
     }
 }
+
+public class CardReaderManagerTests
+{
+    private sealed class Leser(Func<VersichertenKarte> lesen) : ICardReader
+    {
+        public VersichertenKarte KarteEinlesen() { InsertCard?.Invoke(this, EventArgs.Empty); return lesen(); }
+        public bool AbortCurrentOperation { get; set; }
+        public event EventHandler InsertCard;
+        public event EventHandler RemoveCard;
+        public int Port { get; set; }
+        public string Name => "Test";
+        public string Id => "TEST";
+    }
+
+    [Fact]
+    public void ReadInTheBackgroundHandsOnTheCardOrTheError()
+    {
+        var karte = new VersichertenKarte { KartenTyp = VersichertenKartenTyp.EGK };
+        // created on a thread without the test runner's synchronization context (which would wait for
+        // the manager's never-completed operation), so its events come on pool threads
+        CardReaderManager manager = null;
+        var erzeugen = new Thread(() => manager = new CardReaderManager { Port = 48 });
+        erzeugen.Start();
+        erzeugen.Join();
+        var leser = new Leser(() => karte);
+        manager.AvailableDrivers.Add(leser);
+        manager.SelectedDriver = leser;
+        var fertig = new ManualResetEventSlim();
+        VersichertenKarte gelesen = null;
+        manager.ReadCard += (_, e) => { gelesen = e.Karte; fertig.Set(); };
+
+        manager.KarteEinlesen();
+        Assert.True(fertig.Wait(5000));
+        Assert.Same(karte, gelesen);
+        Assert.Equal(48, leser.Port);
+        Assert.Equal("Bitte Karte einlegen!", manager.StatusText);
+
+        var fehler = new Leser(() => throw new CtApiException("Gerät nicht bereit"));
+        manager.AvailableDrivers.Add(fehler);
+        SpinWait.SpinUntil(() => !manager.IsBusy, 5000);
+        manager.SelectedDriver = fehler;
+        fertig.Reset();
+        Exception gemeldet = null;
+        manager.ReaderException += (_, e) => { gemeldet = e.Exception; fertig.Set(); };
+        manager.KarteEinlesen();
+        Assert.True(fertig.Wait(5000));
+        Assert.Equal("Gerät nicht bereit", gemeldet.Message);
+        Assert.Equal("Gerät nicht bereit", manager.ErrorText);
+    }
+}
