@@ -12,7 +12,6 @@ using solbetix.Model;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Shell;
-using solbetix.Model.Abrechnungsfälle;
 using solbetix.Util;
 using solbetix.ViewModel;
 using solbetix.Cardreader.CtApi;
@@ -65,6 +64,9 @@ namespace solbetix
             }
             finally
             {
+                // Reported through the program's message service on the UI thread, like the
+                // command errors below; the launcher registers none and only the crash remains.
+                Dispatcher.Invoke(() => ServiceLocator.Get<IMessageBoxService>()?.Show(null, message + " (" + source + "):" + Environment.NewLine + exception?.Message + Environment.NewLine + exception?.StackTrace, "Unbehandelter Fehler", VELMEDOR.Core.ViewModel.MessageBoxButton.OK, VELMEDOR.Core.ViewModel.MessageBoxImage.Error));
             }
         }
 
@@ -376,6 +378,7 @@ namespace solbetix
             ViewService.RegisterWindowClass("RuhezeitenEntfernenWindow", () => new RuhezeitenEntfernenWindow());
             ViewService.RegisterWindowClass("AbrechnungErstellenWindow", () => new AbrechnungErstellenWindow());
             ViewService.RegisterWindowClass("AssignKeyWindow", () => new AssignKeyWindow());
+            ViewService.RegisterWindowClass("KeyBindingWindow", () => new KeyBindingWindow());
             ViewService.RegisterWindowClass("EinschreibungDruckenWindow", () => new EinschreibungDruckenWindow());
             ViewService.RegisterWindowClass("EinschreibungBearbeitenWindow", () => new EinschreibungBearbeitenWindow());
             ViewService.RegisterWindowClass("NeueLeistung2Window", () => new NeueLeistung2Window());
