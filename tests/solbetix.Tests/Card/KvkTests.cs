@@ -1,0 +1,71 @@
+using solbetix.Cardreader;
+using solbetix.Cardreader.CtApi;
+using solbetix.Model;
+using Xunit;
+
+namespace solbetix.Tests.Card;
+
+public class KvkTests
+{
+    /// <summary>
+    /// A KVK data template as the card holds it: tag 60 (long length form), fields in DIN 66003.
+    /// </summary>
+    internal static byte[] Template(params (byte Tag, string Text)[] fields)
+    {
+        var inner = fields.SelectMany(f => new[] { f.Tag, (byte)f.Text.Length }.Concat(f.Text.Select(c =>
+            (byte)(c switch { 'Ä' => '[', 'Ö' => '\\', 'Ü' => ']', 'ä' => '{', 'ö' => '|', 'ü' => '}', 'ß' => '~', _ => c })))).ToArray();
+        return [0x60, 0x81, (byte)inner.Length, .. inner, 0x00, 0x00];
+    }
+
+    [Fact]
+    public void KvkTemplateDecodedIntoFieldsAndKostentraeger()
+    {
+        // CTAPI.LiesKVK hands the stream over at its end
+        var stream = new MemoryStream();
+        stream.Write(Template((0x80, "AOK Bayern"), (0x81, "8800001"), (0x82, "123456789012"), (0x83, "1000"), (0x85, "Jürgen"),
+            (0x87, "Weiß"), (0x88, "01021960"), (0x89, "Königsweg 5"), (0x8D, "0228"), (0x90, "K")));
+
+        var fields = ASN1Decoder.Decode(stream);
+        Assert.Equal("Jürgen", fields["85"]);
+        Assert.Equal("Königsweg 5", fields["89"]);
+        Assert.Equal(10, fields.Count);
+
+        var karte = KvkRawConverter.Convert(fields, KartenTyp.KVK);
+        Assert.Equal((int)KartenTyp.KVK, karte.KartenTyp);
+        Assert.Equal(IntDate.Today, karte.ErstelltAm);
+        Assert.Equal("AOK Bayern", karte.KassenName);
+        Assert.Equal("108800001", karte.KassenNummer);
+        Assert.Equal("1", karte.VersArt);
+        Assert.Equal("Weiß", karte.Nachname);
+        Assert.Equal(new IntDate(1960, 2, 1), karte.Geburtsdatum);
+        Assert.Equal(("Königsweg", "5"), (karte.Strasse, karte.Hausnummer));
+        Assert.Equal("D", karte.Land);
+        Assert.Equal(new IntDate(2028, 2, 29), karte.VersSchutzEnde);
+        Assert.Equal("03", karte.DmpKennzeichen);
+    }
+
+    [Theory]
+    [InlineData("4", "04", null)]
+    [InlineData("04", "04", null)]
+    [InlineData("09", "09", null)]
+    [InlineData("9", null, null)]
+    [InlineData("1", null, null)]
+    [InlineData("X", null, "01")]
+    [InlineData("P", null, "06")]
+    public void SpecialGroupAndDmpKeptWithTwoDigits(string feld90, string besPersGruppe, string dmp)
+    {
+        var karte = KvkRawConverter.Convert(new Dictionary<string, string> { ["83"] = "1", ["88"] = "01.01.1980", ["90"] = feld90 }, KartenTyp.EGK);
+        Assert.Equal(besPersGruppe, karte.BesPersGruppe);
+        Assert.Equal(dmp, karte.DmpKennzeichen);
+        if (besPersGruppe != null) Assert.Contains(BesonderePersonengruppe.BesonderePersonengruppen, g => g.Kürzel == besPersGruppe);
+        if (dmp != null) Assert.Contains(DmpKennzeichen.AlleDmpKennzeichen, d => d.Kürzel == dmp);
+    }
+
+    [Fact]
+    public void DataWithoutTemplateOrCutShortIsRefused()
+    {
+        Assert.Throws<CtApiException>(() => ASN1Decoder.Decode(new MemoryStream([0x80, 0x02, 0x41, 0x42])));
+        var cut = Template((0x80, "AOK Bayern"))[..8];
+        Assert.Throws<CtApiException>(() => ASN1Decoder.Decode(new MemoryStream(cut)));
+    }
+}
