@@ -85,14 +85,22 @@ public sealed partial class TabTests : IDisposable
     [Fact]
     public void GdtDateiLiefertPatientKasseUndNurAbrechenbareDiagnosen()
     {
-        var datei = Path.Combine(ordner, "import.gdt");
+        var gdtOrdner = Directory.CreateDirectory(Path.Combine(ordner, "gdt")).FullName;
+        var datei = Path.Combine(gdtOrdner, "import.gdt");
         string Feld(string id, string inhalt) => $"{7 + inhalt.Length + 2:000}{id}{inhalt}\r\n";
         File.WriteAllText(datei, Feld("8000", "6302") + Feld("3000", "4711") + Feld("3101", "Müller") + Feld("3102", "Jörg") +
             Feld("3103", "01021970") + Feld("3110", "1") + Feld("3106", "50667 Köln") + Feld("4111", "101234567") +
             Feld("6001", "E11.9") + Feld("6003", "G") + Feld("6004", "R") + Feld("6001", "E11") + Feld("6003", "V") +
             Feld("3673", "J45.0") + Feld("3674", "G"), Encoding.Latin1);
 
-        var kt = GdtKostenträger.Lade(datei, Encoding.Latin1);
+        // As the program starts with /gdt after the practice system wrote the file: the import reads and removes it.
+        GdtKostenträger kt = null;
+        using (var import = new GdtImport(gdtOrdner, Encoding.Latin1))
+        {
+            import.DatensatzEingegangen += (_, datensatz) => kt = datensatz;
+            import.VorhandeneDateienLesen();
+        }
+        Assert.False(File.Exists(datei));
         Assert.Equal((4711, "Müller", "Jörg", new IntDate(1970, 2, 1), "M", "50667", "Köln", "101234567"),
             (kt.PatNr, kt.Nachname, kt.Vorname, kt.Geburtsdatum, kt.Geschlecht, kt.Plz, kt.Ort, kt.KassenNummer));
         Assert.Equal(("J45.0", "G"), (kt.Dauerdiagnosen.Single().Code, kt.Dauerdiagnosen.Single().Qualifizierung));
