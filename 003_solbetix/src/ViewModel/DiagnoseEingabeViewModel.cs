@@ -130,12 +130,12 @@ namespace solbetix.ViewModel
 
         /// <summary>
         /// Searches the catalogue valid on the diagnosis date (today while the date is invalid);
-        /// without a catalogue for that date nothing is found.
+        /// without a catalogue for that date, or while it is still loading, nothing is found.
         /// </summary>
         private IList<Kbv.Diagnose> Suche(string text)
         {
             var katalog = ServiceLocator.GetTimedService<IcdStammdatei>(EingabeDatum.IsValid() ? EingabeDatum.AsDate : DateTime.Today);
-            if (katalog == null || string.IsNullOrWhiteSpace(text)) return new List<Kbv.Diagnose>();
+            if (katalog == null || !katalog.Loaded || string.IsNullOrWhiteSpace(text)) return new List<Kbv.Diagnose>();
 
             var treffer = CodeAnfang.IsMatch(text.Trim()) ? katalog.SucheIcdCode(text.Trim()) : katalog.SucheIcdText(text);
             return treffer.OrderBy(d => d.Code).ThenBy(d => d.Bezeichnung).ToList();
