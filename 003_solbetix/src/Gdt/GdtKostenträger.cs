@@ -61,8 +61,8 @@ namespace solbetix.Gdt
                         break;
                     case "3107": kt.Strasse = inhalt; break;
                     case "3108": kt.VersArt = inhalt; break;
-                    // GDT 2.1 sends 1 and 2, later versions the letter
-                    case "3110": kt.Geschlecht = inhalt == "1" ? "M" : inhalt == "2" ? "W" : inhalt.ToUpperInvariant(); break;
+                    // 1, 2, 3 or the letter
+                    case "3110": kt.Geschlecht = inhalt switch { "1" => "M", "2" => "W", "3" => "D", _ => inhalt.ToUpperInvariant() }; break;
                     case "3112": kt.Plz = inhalt; break;
                     case "3113": kt.Ort = inhalt; break;
                     case "3120": kt.Vorsatzwort = inhalt; break;
