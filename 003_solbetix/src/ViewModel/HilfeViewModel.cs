@@ -31,12 +31,12 @@ namespace solbetix.ViewModel
 
             using (LizenzCheckViewModel lvm = new LizenzCheckViewModel(System.IO.Path.Combine(App.KonfigDir, "lizenz_features.xml"), System.IO.Path.Combine(App.KonfigDir, "lizenz_time.xml")))
             {
-                if (lvm.LizenzOk)
+                // An expired licence is checked before demo mode, so an expired demo shows the
+                // expiry text.
+                if (lvm.Abgelaufen) { LizenzGültigBis = $"Lizenz war bis zum {lvm.GültigBis} gültig, bitte Update einspielen."; }
+                else if (lvm.LizenzOk)
                 {
-                    // An expired licence is checked before demo mode, so an expired demo shows the
-                    // expiry text.
-                    if (lvm.Abgelaufen) { LizenzGültigBis = $"Lizenz war bis zum {lvm.GültigBis} gültig, bitte Update einspielen."; }
-                    else if (lvm.DemoVersion) { LizenzGültigBis = "Demo-Version"; }
+                    if (lvm.DemoVersion) { LizenzGültigBis = "Demo-Version"; }
                     else
                     {
                         string txt = $"Lizenz gültig bis {lvm.GültigBis}";
