@@ -14,14 +14,14 @@ public class Database : IDisposable
     /// <summary>
     /// Kept in the file as PRAGMA user_version; a smaller one means the file needs UpgradeDatabase.
     /// </summary>
-    private const int SchemaVersion = 2;
+    private const int SchemaVersion = 3;
 
     private static readonly Action<SqliteCommand>[] Tabellen =
     {
         Patient.CreateTable, Kostenträger.CreateTable, Schein.CreateTable, Leistung.CreateTable, Diagnose.CreateTable,
         Dauerdiagnose.CreateTable, Einlesevorgang.CreateTable, Einschreibung.CreateTable, Abrechnung.CreateTable,
         Arzt.CreateTable, Praxis.CreateTable, Benutzer.CreateTable, BenutzerAcl.CreateTable, ToDo.CreateTable,
-        ArztNotiz.CreateTable
+        ArztNotiz.CreateTable, Textbaustein.CreateTable
     };
 
     private readonly string connectionString;

@@ -6,7 +6,7 @@ namespace solbetix.Model;
 
 /// <summary>
 /// A patient's enrolment in a selective contract, done in this practice or (ExterneEinschreibung)
-/// elsewhere.
+/// elsewhere; DatumÜbermittlung and DatumBestätigt note when it was sent off and confirmed.
 /// </summary>
 public class Einschreibung : DatabaseObject
 {
@@ -14,13 +14,15 @@ public class Einschreibung : DatabaseObject
     private static readonly EinschreibungValidator validator = new();
 
     private int patientId, kostenträgerId;
-    private IntDate datum;
+    private IntDate datum, datumÜbermittlung, datumBestätigt;
     private string vertragsTyp;
     private bool externeEinschreibung;
 
     public int PatientId { get => patientId; set => Set(ref patientId, value); }
     public int KostenträgerId { get => kostenträgerId; set => Set(ref kostenträgerId, value); }
     public IntDate Datum { get => datum; set => Set(ref datum, value); }
+    public IntDate DatumÜbermittlung { get => datumÜbermittlung; set => Set(ref datumÜbermittlung, value); }
+    public IntDate DatumBestätigt { get => datumBestätigt; set => Set(ref datumBestätigt, value); }
     public string VertragsTyp { get => vertragsTyp; set => Set(ref vertragsTyp, value); }
     public bool ExterneEinschreibung { get => externeEinschreibung; set => Set(ref externeEinschreibung, value); }
 
@@ -32,14 +34,14 @@ public class Einschreibung : DatabaseObject
         return new Einschreibung
         {
             Id = Id, patientId = patientId, kostenträgerId = kostenträgerId, datum = datum, vertragsTyp = vertragsTyp,
-            externeEinschreibung = externeEinschreibung
+            externeEinschreibung = externeEinschreibung, datumÜbermittlung = datumÜbermittlung, datumBestätigt = datumBestätigt
         };
     }
 
     internal static void CreateTable(SqliteCommand cmd)
     {
         cmd.CommandText =
-            "create table einschreibung (id integer not null primary key,patientid integer,kostentraegerid integer,datum integer,vertragstyp text,externeeinschreibung integer)";
+            "create table einschreibung (id integer not null primary key,patientid integer,kostentraegerid integer,datum integer,vertragstyp text,externeeinschreibung integer,datumuebermittlung integer,datumbestaetigt integer)";
         cmd.ExecuteNonQuery();
         cmd.CommandText = "create index IdxEinschreibungPatient on einschreibung(patientid)";
         cmd.ExecuteNonQuery();
@@ -57,6 +59,8 @@ public class Einschreibung : DatabaseObject
         datum = GetDate(reader, 3);
         vertragsTyp = GetText(reader, 4);
         externeEinschreibung = GetBool(reader, 5);
+        datumÜbermittlung = GetDate(reader, 6);
+        datumBestätigt = GetDate(reader, 7);
     }
 
     public override ValidationResult GetValidationResult()
@@ -66,7 +70,7 @@ public class Einschreibung : DatabaseObject
 
     internal override void SaveToDatabase(SqliteCommand cmd)
     {
-        SaveColumns(cmd, "patientid,kostentraegerid,datum,vertragstyp,externeeinschreibung", patientId, kostenträgerId,
-            datum, vertragsTyp, externeEinschreibung);
+        SaveColumns(cmd, "patientid,kostentraegerid,datum,vertragstyp,externeeinschreibung,datumuebermittlung,datumbestaetigt",
+            patientId, kostenträgerId, datum, vertragsTyp, externeEinschreibung, datumÜbermittlung, datumBestätigt);
     }
 }

@@ -9,7 +9,6 @@ using solbetix.Service;
 using VELMEDOR.Core;
 using VELMEDOR.Core.View;
 using VELMEDOR.Core.ViewModel;
-using VELMEDOR.NET8;
 
 namespace solbetix.ViewModel;
 
@@ -214,8 +213,7 @@ public class ManuellenKostenträgerBearbeitenViewModel : DbDialogViewModel
         }
 
         Kostenträger.AbrechKasse      = abrechIk.Name;
-        // Overwrites the print name set by the lookup with the short name.
-        Kostenträger.AbrechKasseDruck = abrechIk.KurzName;
+        Kostenträger.AbrechKasseDruck = abrechIk.GetBedruckungsname("00");
         Kostenträger.AbrechVknr       = abrechIk.VKNR;
 
         var existingPatient = Patient.SucheVersNummer(Db, Kostenträger.VersNummer);

@@ -35,6 +35,8 @@ public class PatientBearbeitenViewModel : DbDialogViewModel
         }
 
         Patient.ValidationEnabled = true;
+        // Makes the bindings read every error, so an invalid field shows why OK did nothing.
+        Patient.TriggerAllPropertiesChanged();
         var validationResult = Patient.GetValidationResult();
         if (!validationResult.IsValid)
             return;

@@ -277,7 +277,7 @@ namespace solbetix.ViewModel
 				Kostenträger.Land = Patient.Land;
 				// Marks the record as a manually entered card, matching Manuell set in the
 				// constructor.
-				Kostenträger.KartenTyp = 1;
+				Kostenträger.KartenTyp = (int)KartenTyp.Manuell;
 				Kostenträger.ComputeHashValue();
 
 				Db.SaveObject(Kostenträger, tr);

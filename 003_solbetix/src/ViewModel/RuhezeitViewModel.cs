@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-
+using JetBrains.Annotations;
 using solbetix.Model;
 
 namespace solbetix.ViewModel
@@ -41,7 +41,8 @@ namespace solbetix.ViewModel
 				OnPropertyChanged();
 				if (startRuhezeit.IsNull)
 				{
-					prozent = 0;
+					Prozent = 0;
+					InRuhezeit = false;
 					StartLeistungszeitraum = IntDate.Null;
 					EndeRuhezeit = IntDate.Null;
 					ersteLeistung = IntDate.Null; 
