@@ -38,7 +38,8 @@ public sealed partial class TabTests : IDisposable
             Icd("N40", "Prostatahyperplasie", "<geschlechtsbezug V=\"m\"/>")));
         var icd = new IcdStammdatei(datei, DateTime.Today.Year);
         icd.Initialize(null);
-        ServiceLocator.RegisterTimedService(DateTime.MinValue, icd);
+        // From last year on, so a catalogue another test registered for an earlier year does not win.
+        ServiceLocator.RegisterTimedService(new DateTime(DateTime.Today.Year - 1, 1, 1), icd);
 
         patient = new Patient { PatNr = 1, Nachname = "Muster", Vorname = "Anna", Geburtsdatum = new IntDate(1980, 3, 1), Geschlecht = "W", Aktiv = true };
         db.SaveObject(patient);
