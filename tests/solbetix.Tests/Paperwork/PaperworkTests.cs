@@ -122,6 +122,22 @@ public sealed class PaperworkTests : IDisposable
     }
 
     [Fact]
+    public void VertragsangabenWerdenGespeichertUndEineZwischenzeitlicheÄnderungAbgewiesen()
+    {
+        var erster = new VertragsangabenBearbeitenViewModel(patient.Id) { View = new TestView() };
+        var zweiter = new VertragsangabenBearbeitenViewModel(patient.Id) { View = new TestView() };
+        erster.Patient.Erstanamnese = new IntDate(2024, 2, 5);
+        erster.Ruhezeit.ErsteLeistung = new IntDate(2024, 2, 5);
+        erster.OkCommand.Execute(null);
+        zweiter.Patient.LetzterBesuch = new IntDate(2024, 3, 1);
+        zweiter.OkCommand.Execute(null);
+
+        var stand = db.Get<Patient>(patient.Id);
+        Assert.Equal((new IntDate(2024, 2, 5), erster.Ruhezeit.ErsteLeistung, IntDate.Null), (stand.Erstanamnese, stand.ErsteLeistung, stand.LetzterBesuch));
+        Assert.StartsWith("Der Datensatz konnte nicht gespeichert werden", meldungen.Shown.Single().Message);
+    }
+
+    [Fact]
     public void ToDoFürEinQuartalWirdMitDessenErstemTagGefunden()
     {
         var vm = new TodoErstellenViewModel(patient.Id, 3) { View = new TestView(), Jahr = 2024, Quartal = 1 };
