@@ -1,6 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
 using solbetix.Model;
+using solbetix.Service;
+using VELMEDOR.Core;
+using VELMEDOR.Core.View;
 using VELMEDOR.Core.ViewModel;
 
 namespace solbetix.ViewModel
@@ -129,6 +132,14 @@ namespace solbetix.ViewModel
                     }
                     var icd = AbrechenbarerCode(Diagnose.Code, Diagnose.Datum);
                     if (icd == null) return;
+                    // The coding guide's entries for this code are shown before the diagnosis is taken.
+                    var anleitungen = (icd.Verschlüsselungsanleitungen ?? []).Select(nr => ServiceLocator.Get<VerschlüsselungsanleitungStammdatei>()?.GetKnoten(nr)).Where(k => k != null).ToList();
+                    if (anleitungen.Count > 0)
+                    {
+                        using var hinweis = new VerschlüsselungsHinweisViewModel(anleitungen);
+                        hinweis.View = ViewService.CreateView(View, VerschlüsselungsHinweisViewModel.ViewName);
+                        hinweis.View.ShowDialog();
+                    }
                     Diagnose.NotationsKennzeichen = icd.Notationskennzeichen ?? string.Empty;
                     Diagnose.IcdJahr = Diagnose.Datum.Year;
                     if (schein != null) Db.SaveObject(Diagnose);

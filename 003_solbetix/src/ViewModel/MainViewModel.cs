@@ -4,8 +4,11 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text;
 using Application = System.Windows.Application;
 using System.Windows.Input;
+using solbetix.Cardreader.Konnektor;
+using solbetix.Gdt;
 using solbetix.KeyBindings;
 using solbetix.Konfig;
 using solbetix.Model;
@@ -29,6 +32,7 @@ namespace solbetix.ViewModel
         private ServiceLoader serviceLoader;
         private PatientUpdateWatcher updateWatcher;
         private Kartenleser kartenleser;
+        private GdtImport gdtImport;
         private IDispatcherTimer mruTimer;
         private ITabbedContent selTab;
         private Arzt aktuellerArzt;
@@ -212,6 +216,7 @@ namespace solbetix.ViewModel
             };
             mruTimer.Start();
 
+            KonnektorClient.LogFile = Path.Combine(App.TempDir, "konnektor_log.txt");
             kartenleser = new Kartenleser(this);
             kartenleser.KarteVerarbeitet += (_, patId) => PatientAnzeigen(patId, true, true);
 
@@ -227,6 +232,37 @@ namespace solbetix.ViewModel
                 DialogZeigen(doppelteScheine, DoppelteScheineKorrigierenViewModel.ViewName, View, doppelteScheine.Start);
                 RegistryHelper.SetValue("DoppelteScheineKorrigiert", doppelteScheine.OpSuccess);
             }
+
+            // The practice system puts its records into the import folder and starts the program with /gdt.
+            var lokal = ServiceLocator.Get<LocalSettings>();
+            if (lokal.GdtImportAktiv)
+            {
+                gdtImport = new GdtImport(lokal.GdtImportDirectory, Encoding.GetEncoding(lokal.GdtImportZeichensatz));
+                gdtImport.DatensatzEingegangen += (_, kt) => Application.Current.Dispatcher.BeginInvoke(() => GdtDatensatzVerarbeiten(kt));
+                gdtImport.VorhandeneDateienLesen();
+            }
+        }
+
+        /// <summary>
+        /// A GDT record is taken like a read card (with the practice system's patient number for a
+        /// new patient); the patient opens and his record's diagnoses may be taken over.
+        /// </summary>
+        private void GdtDatensatzVerarbeiten(GdtKostenträger kt)
+        {
+            int patId;
+            using (var karte = new EingeleseneKarteVerarbeitenViewModel(kt, this) { GdtImportPatNr = kt.PatNr })
+            {
+                if (!karte.KarteVerarbeiten(View))
+                    return;
+                patId = karte.PatientId;
+            }
+            PatientAnzeigen(patId, true, true);
+            var tab = Tabs.OfType<PatientTabViewModel>().FirstOrDefault(t => t.Patient?.Id == patId);
+            if (tab == null || !kt.AbrechDiagnosen.Any())
+                return;
+            using var diagnosen = new GdtDiagnosenÜbernehmenViewModel(kt, patId);
+            if (DialogZeigen(diagnosen, GdtDiagnosenÜbernehmenViewModel.ViewName, View))
+                tab.FügeGdtDiagnosenHinzu(diagnosen.Datum, diagnosen.GetSelectedDiagnosen());
         }
 
         /// <summary>
@@ -460,7 +496,8 @@ namespace solbetix.ViewModel
         /// </summary>
         private void PatientLöschen(int patId)
         {
-            var patient = Db.Get<Patient>(patId);
+            // A merged patient's row is already gone.
+            var patient = Db.Get<Patient>(new[] { patId }).FirstOrDefault();
             if (patient != null)
             {
                 patient.Aktiv = false;
@@ -603,6 +640,7 @@ namespace solbetix.ViewModel
             foreach (var tab in Tabs.ToList())
                 CloseTabPage(tab);
             kartenleser?.Dispose();
+            gdtImport?.Dispose();
             updateWatcher?.Dispose();
         }
     }
