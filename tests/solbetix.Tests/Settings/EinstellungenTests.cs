@@ -12,8 +12,7 @@ namespace solbetix.Tests.Settings;
 
 /// <summary>
 /// The settings dialog as EinstellungenViewModel joins its parts (its constructor taking the
-/// settings folders instead of App's), on a fresh database and settings folder. Pending until
-/// App.xaml.cs joins the build (EinstellungenViewModel reads App).
+/// settings folders instead of App's), on a fresh database and settings folder.
 /// </summary>
 [Collection("ServiceLocator")]
 public sealed class EinstellungenTests : IDisposable
