@@ -1,5 +1,7 @@
 using System.IO.Compression;
 using Microsoft.Data.Sqlite;
+using solbetix.Cardreader.CtApi;
+using solbetix.Konfig;
 using solbetix.Model;
 using Xunit;
 
@@ -29,7 +31,7 @@ public sealed class SetupTests : IDisposable
     }
 
     [Fact]
-    public void FirstUserGetsEveryRightTheProgramReadsAndHisPassword()
+    public void FirstRunSavesPracticeDoctorUserWithEveryRightAndTheReader()
     {
         var praxis = new Praxis { Aktiv = true, Name = "Praxis am Markt", Bsnr = "123456789", Strasse = "Markt", Plz = "50667", Ort = "Köln" };
         db.SaveObject(praxis);
@@ -43,6 +45,19 @@ public sealed class SetupTests : IDisposable
             db.SaveObject(new BenutzerAcl(benutzer.Id, recht, 0));
         db.SaveObject(new BenutzerAcl(benutzer.Id, Rechte.PraxisZugriff, arzt.Id));
 
+        string ctapiXml = Path.Combine(dir, "ctapi.xml");
+        File.WriteAllText(ctapiXml, "<ctapi><treiber id=\"T1\" name=\"Leser A\" modus=\"1\" dll=\"a.dll\"/><treiber id=\"T2\" name=\"Leser B\" modus=\"0\" dll=\"b.dll\"/></ctapi>");
+        // made without the test's synchronization context, which would wait for the manager's open AsyncOperation
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(null);
+        var cardreader = new CardReaderManager();
+        SynchronizationContext.SetSynchronizationContext(context);
+        cardreader.LoadCtapiConfig(ctapiXml);
+        string readerFile = Path.Combine(dir, CardReaderSettings.GetFilenameForCurrentComputer());
+        new CardReaderSettings(readerFile) { Modus = "CTAPI", CtApiDriver = cardreader.AvailableDrivers.FirstOrDefault(d => d.Name == "Leser B")?.Id }.Save();
+
+        var reader = new CardReaderSettings(readerFile);
+        Assert.Equal(("CTAPI", "T2"), (reader.Modus, reader.CtApiDriver));
         using var reopened = new Database(file);
         var user = reopened.GetAll<Benutzer>().Single();
         Assert.Equal("Dr. Anna Berg", user.Name);
