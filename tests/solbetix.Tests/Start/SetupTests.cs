@@ -3,6 +3,7 @@ using Microsoft.Data.Sqlite;
 using solbetix.Cardreader.CtApi;
 using solbetix.Konfig;
 using solbetix.Model;
+using solbetix.Util;
 using Xunit;
 
 namespace solbetix.Tests.Start;
@@ -87,5 +88,21 @@ public sealed class SetupTests : IDisposable
         db.ReOpen();
 
         Assert.Equal(["111111111"], db.GetAll<Praxis>().Select(p => p.Bsnr));
+    }
+
+    [Fact]
+    public void TakeoverReadsTheOlderProductsIniFilesWithDefaultsForWhatIsMissing()
+    {
+        string ini = Path.Combine(dir, "optionen.ini");
+        File.WriteAllText(ini, "; Kommentar\n[GDT]\naktiviert = 1\nVerzeichnis=C:\\gdt\n[Diagnosen]\nNotationskennzeichenErgaenzen=nein\n[PC01]\nPort=3\n");
+        var reader = new IniReader(ini);
+
+        Assert.True(reader.GetBoolValue("gdt", "Aktiviert", false));
+        Assert.False(reader.GetBoolValue("Diagnosen", "NotationskennzeichenErgaenzen", true));
+        Assert.Equal(@"C:\gdt", reader.GetStringValue("gdt", "verzeichnis", ""));
+        Assert.Equal(3, reader.GetIntValue("PC01", "Port", 0));
+        Assert.Equal(["GDT", "Diagnosen", "PC01"], reader.GetSections());
+        Assert.True(reader.GetBoolValue("Konnektor", "Aktiv", true));
+        Assert.Equal("", new IniReader(Path.Combine(dir, "fehlt.ini")).GetStringValue("gdt", "aisid", ""));
     }
 }
