@@ -65,8 +65,8 @@ namespace solbetix
             finally
             {
                 // Reported through the program's message service on the UI thread, like the
-                // command errors below; the launcher registers none and only the crash remains.
-                Dispatcher.Invoke(() => ServiceLocator.Get<IMessageBoxService>()?.Show(null, message + " (" + source + "):" + Environment.NewLine + exception?.Message + Environment.NewLine + exception?.StackTrace, "Unbehandelter Fehler", VELMEDOR.Core.ViewModel.MessageBoxButton.OK, VELMEDOR.Core.ViewModel.MessageBoxImage.Error));
+                // command errors below; the launcher registers none and gets the default one.
+                Dispatcher.Invoke(() => (ServiceLocator.Get<IMessageBoxService>() ?? new VELMEDOR.Core.ViewModel.ViewModelHelpers.DefaultMessageBoxService()).Show(null, message + " (" + source + "):" + Environment.NewLine + exception?.Message + Environment.NewLine + exception?.StackTrace, "Unbehandelter Fehler", VELMEDOR.Core.ViewModel.MessageBoxButton.OK, VELMEDOR.Core.ViewModel.MessageBoxImage.Error));
             }
         }
 
