@@ -8,11 +8,9 @@ namespace solbetix.Util;
 /// </summary>
 public static class RegistryHelper
 {
-    private const string RegPath = "SOFTWARE\\SOLBETIX";
-
     private static object GetValue(string name)
     {
-        using var key = Registry.CurrentUser.OpenSubKey(RegPath);
+        using var key = Registry.CurrentUser.OpenSubKey(App.RegPath);
         return key?.GetValue(name);
     }
 
@@ -33,7 +31,7 @@ public static class RegistryHelper
 
     public static void SetValue(string name, object value)
     {
-        using var key = Registry.CurrentUser.CreateSubKey(RegPath);
+        using var key = Registry.CurrentUser.CreateSubKey(App.RegPath);
         if (value is bool b)
             key.SetValue(name, b ? 1 : 0, RegistryValueKind.DWord);
         else
