@@ -353,7 +353,16 @@ public class Database : IDisposable
         {
             this.db = db;
             Connection = db.Open();
-            transaction = Connection.BeginTransaction();
+            try
+            {
+                transaction = Connection.BeginTransaction();
+            }
+            catch
+            {
+                // e.g. another writer held the file past the timeout: the connection goes back to the pool
+                Connection.Dispose();
+                throw;
+            }
             db.offeneTransaktionen[threadId] = this;
         }
 
