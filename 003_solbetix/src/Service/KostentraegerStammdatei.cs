@@ -17,7 +17,7 @@ namespace solbetix.Service
         private static readonly XNamespace kts = XNamespace.Get("urn:ehd/kts/001");
         private readonly string datei;
         private List<Kostenträger> kostenträger = new List<Kostenträger>();
-        private readonly Dictionary<string, Kostenträger> nachVknr = new Dictionary<string, Kostenträger>();
+        private Dictionary<string, Kostenträger> nachVknr = new Dictionary<string, Kostenträger>();
 
         public KostenträgerStammdatei(string datei)
         {
@@ -79,6 +79,7 @@ namespace solbetix.Service
             {
                 using var stream = new FileStream(datei, FileMode.Open, FileAccess.Read, FileShare.Read);
                 var liste = new List<Kostenträger>();
+                var vknrListe = new Dictionary<string, Kostenträger>();
                 foreach (var ele in XDocument.Load(stream).Descendants(kts + "kostentraeger"))
                 {
                     var bezeichnung = ele.Element(kts + "bezeichnung");
@@ -117,10 +118,11 @@ namespace solbetix.Service
                     }
 
                     liste.Add(kt);
-                    nachVknr[kt.VKNR] = kt;
+                    vknrListe[kt.VKNR] = kt;
                 }
 
                 kostenträger = liste;
+                nachVknr = vknrListe;
                 Loaded = true;
             }
             finally
