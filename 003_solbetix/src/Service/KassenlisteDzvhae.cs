@@ -15,7 +15,7 @@ namespace solbetix.Service
     public class KassenlisteDzvhae : IService
     {
         private readonly string csvFile;
-        private readonly Dictionary<string, KassenInfo> kassen = new Dictionary<string, KassenInfo>();
+        private Dictionary<string, KassenInfo> kassen = new Dictionary<string, KassenInfo>();
 
         public class KassenInfo
         {
@@ -54,10 +54,14 @@ namespace solbetix.Service
             {
                 using var reader = new StreamReader(csvFile);
                 using var csv = new CsvReader(reader, new CsvConfiguration(CultureInfo.InvariantCulture) { Delimiter = ";" });
+                var liste = new Dictionary<string, KassenInfo>();
                 foreach (var info in csv.GetRecords<KassenInfo>())
                 {
-                    kassen.TryAdd(info.Ik.Trim(), info);
+                    liste.TryAdd(info.Ik.Trim(), info);
                 }
+
+                // Replaced as a whole: lookups made while the list loads on the loader's thread see the old one.
+                kassen = liste;
 
                 Loaded = true;
             }
