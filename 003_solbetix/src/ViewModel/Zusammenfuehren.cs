@@ -116,7 +116,7 @@ namespace solbetix.ViewModel
 				k.PatientId = ziel.Id;
 				Db.SaveObject(k);
 			}
-			foreach (Dauerdiagnose dd in Db.GetAll<Dauerdiagnose>("patientid = " + pat.Id))
+			foreach (Dauerdiagnose dd in Db.GetAll<Dauerdiagnose>("patientid=@patientid", new[] { new Microsoft.Data.Sqlite.SqliteParameter("@patientid", pat.Id) }))
 			{
 				dd.PatientId = ziel.Id;
 				Db.SaveObject(dd);
