@@ -361,5 +361,24 @@ namespace solbetix.View
 			// Stops the context menu from opening on right-click.
 			e.Handled = true;
 		}
+
+		private GridViewColumnHeader todoLastHeaderClicked;
+		private ListSortDirection todoLastDirection;
+
+		/// <summary>
+		/// Sorts the to-do tab by the clicked column (in the order of the printed columns); the same
+		/// header clicked again after an ascending sort sorts descending.
+		/// </summary>
+		private void TodoListView_OnHeaderClick(object sender, RoutedEventArgs e)
+		{
+			if (e.OriginalSource is not GridViewColumnHeader headerClicked)
+				return;
+			var direction = headerClicked == todoLastHeaderClicked && todoLastDirection == ListSortDirection.Ascending
+				? ListSortDirection.Descending : ListSortDirection.Ascending;
+			var listView = (ListView)sender;
+			(listView.DataContext as ToDoListeViewModel)?.Sortiere(((GridView)listView.View).Columns.IndexOf(headerClicked.Column), direction);
+			todoLastHeaderClicked = headerClicked;
+			todoLastDirection = direction;
+		}
 	}
 }
