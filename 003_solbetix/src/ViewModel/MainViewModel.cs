@@ -440,12 +440,7 @@ namespace solbetix.ViewModel
             else
             {
                 if (neuLaden)
-                {
-                    if (SelTab == tab)
-                        tab.NotifyPatientWasChanged();
-                    else
-                        tab.NotifyRefreshOnNextActivation();
-                }
+                    PatientGeändert(patientId);
                 if (aktivieren)
                     SelTab = tab;
             }
