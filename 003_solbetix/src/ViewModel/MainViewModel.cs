@@ -590,7 +590,7 @@ namespace solbetix.ViewModel
             {
                 // The database is copied first, so the program can keep it open.
                 var kopie = Path.Combine(App.LocalTempDir, "data.sqlite");
-                File.Copy(Path.Combine(App.BaseDir, "data", "data.sqlite"), kopie, true);
+                File.Copy(Db.Filename, kopie, true);
                 zip.CreateEntryFromFile(kopie, @"data\data.sqlite");
                 File.Delete(kopie);
                 foreach (var datei in Directory.EnumerateFiles(App.KonfigDir))
