@@ -3,6 +3,7 @@ namespace Updater;
 using System;
 using System.IO;
 using System.IO.Compression;
+using Updater.Webupdate;
 
 /// <summary>
 /// Ein Update-Paket: ein ZIP-Archiv, dessen Einträge relativ zum Installationsverzeichnis liegen
@@ -22,6 +23,9 @@ public class SetupPackage
     /// </summary>
     public void Execute(string baseDir)
     {
+        // Solange die Dateien ersetzt werden, zeigt bin\setup.lock dem Launcher, dass ein Update läuft.
+        using var setupLock = new UpdateLock(Path.Combine(baseDir, "bin", "setup.lock"));
+        setupLock.TryLock();
         try
         {
             ZipFile.ExtractToDirectory(packageFile, baseDir, true);

@@ -1,6 +1,7 @@
 using FluentValidation.Results;
 using Microsoft.Data.Sqlite;
 using solbetix.Model.Validator;
+using solbetix.Regelwerk;
 
 namespace solbetix.Model;
 
@@ -76,6 +77,9 @@ public class Leistung : DatabaseObject
 
     internal override void SaveToDatabase(SqliteCommand cmd)
     {
+        // A new service takes the text of its code from its contract's service list.
+        if (Id == 0 && bezeichnung == null && vertragsTyp != null)
+            bezeichnung = IvHomRegelwerk.Get(vertragsTyp).Leistungen.FirstOrDefault(l => l.Kürzel == code)?.Text;
         SaveColumns(cmd, Spalten, patientId, scheinId, arztId, benutzerId, datum, uhrzeit, code, bezeichnung, vertragsTyp, vertretung);
     }
 }

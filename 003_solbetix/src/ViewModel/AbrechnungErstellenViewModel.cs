@@ -267,6 +267,8 @@ namespace solbetix.ViewModel
                     // The cases are saved after the Abrechnung so that abrechnung.Id is assigned
                     // and can be stored on each case.
                     Db.SaveObjects(scheine.Select(item => item.Schein), trans);
+                    arzt.LetzteAbrechnung = new IntDate(abrechnung.ErstelltAm);
+                    Db.SaveObject(arzt, trans);
                     trans.Commit();
                     ErstellteAbrechnungId = abrechnung.Id;
                     worker?.ReportProgress(progressStep + lastProgressStep * 2);

@@ -55,6 +55,15 @@ namespace solbetix.ViewModel
 
         public Benutzer Benutzer => BenutzerMitRechten.Benutzer;
 
+        /// <summary>
+        /// The picture list's index; the symbol counts from 1, as in the setup wizard.
+        /// </summary>
+        public int SelectedAvatarIndex
+        {
+            get => Benutzer.Symbol - 1;
+            set => Benutzer.Symbol = value + 1;
+        }
+
         public List<ArztRecht> Ärzte { get; }
 
         public bool LöschenMöglich { get; }

@@ -170,6 +170,9 @@ namespace solbetix.ViewModel
                     Application.Current.Shutdown();
                     return;
                 }
+                // The wizard's takeover or restore may have written the settings files.
+                ServiceLocator.Get<GlobalSettings>().Load();
+                ServiceLocator.Get<LocalSettings>().Load();
             }
 
             if (!Anmelden())
@@ -189,7 +192,7 @@ namespace solbetix.ViewModel
             textbausteine.LoadFromDatabase();
             ServiceLocator.RegisterService(textbausteine);
 
-            PatSuchViewModel = new PatientSuchViewModel();
+            PatSuchViewModel = new PatientSuchViewModel { ZeigeErweiterteSuche = true };
             PatSuchViewModel.PatientAusgewählt += patId => PatientAnzeigen(patId, true, false);
             PatSuchViewModel.PatientLöschenRequested += PatientLöschen;
             PatSuchViewModel.PatientSperreGeändert += PatientGeändert;
@@ -217,8 +220,6 @@ namespace solbetix.ViewModel
             mruTimer.Start();
 
             KonnektorClient.LogFile = Path.Combine(App.TempDir, "konnektor_log.txt");
-            kartenleser = new Kartenleser(this);
-            kartenleser.KarteVerarbeitet += (_, patId) => PatientAnzeigen(patId, true, true);
 
             MehrereTabs = RegistryHelper.GetBoolValue("MehrereTabs", true);
             TabHinzufügen(new WelcomeTabViewModel(AktuellerBenutzerMitRechten.Benutzer.Name), true);
@@ -233,9 +234,25 @@ namespace solbetix.ViewModel
                 RegistryHelper.SetValue("DoppelteScheineKorrigiert", doppelteScheine.OpSuccess);
             }
 
+            KartenleserUndGdtEinrichten();
+        }
+
+        /// <summary>
+        /// Sets up the card reader and the GDT import from the saved settings, at the start and
+        /// after the settings were changed.
+        /// </summary>
+        private void KartenleserUndGdtEinrichten()
+        {
+            kartenleser?.Dispose();
+            kartenleser = new Kartenleser(this);
+            kartenleser.KarteVerarbeitet += (_, patId) => PatientAnzeigen(patId, true, true);
+
             // The practice system puts its records into the import folder and starts the program with /gdt.
+            // Without that folder the program runs without the GDT import.
+            gdtImport?.Dispose();
+            gdtImport = null;
             var lokal = ServiceLocator.Get<LocalSettings>();
-            if (lokal.GdtImportAktiv)
+            if (lokal.GdtImportAktiv && Directory.Exists(lokal.GdtImportDirectory))
             {
                 gdtImport = new GdtImport(lokal.GdtImportDirectory, Encoding.GetEncoding(lokal.GdtImportZeichensatz));
                 gdtImport.DatensatzEingegangen += (_, kt) => Application.Current.Dispatcher.BeginInvoke(() => GdtDatensatzVerarbeiten(kt));
@@ -526,7 +543,8 @@ namespace solbetix.ViewModel
 
         private void EinstellungenExecute(object obj)
         {
-            DialogZeigen(new EinstellungenViewModel(), EinstellungenViewModel.ViewName);
+            if (DialogZeigen(new EinstellungenViewModel(), EinstellungenViewModel.ViewName))
+                KartenleserUndGdtEinrichten();
             // Doctors, rights and practices may have changed.
             AktuellerBenutzerMitRechten = new BenutzerMitRechten(Db, Db.Get<Benutzer>(AktuellerBenutzerMitRechten.Benutzer.Id));
             ÄrzteLaden();
@@ -550,7 +568,10 @@ namespace solbetix.ViewModel
 
         private void AlteAbrechnungenExecute(object obj)
         {
-            DialogZeigen(new AlteAbrechnungenViewModel(AktuellerArzt.Id), AlteAbrechnungenViewModel.ViewName);
+            using var alte = new AlteAbrechnungenViewModel(AktuellerArzt.Id);
+            DialogZeigen(alte, AlteAbrechnungenViewModel.ViewName, View);
+            if (alte.AbrechnungenGeändert)
+                NotifyTabPatientenChanged(Tabs.OfType<PatientTabViewModel>().Where(t => t.Patient != null).Select(t => t.Patient.Id).ToList());
         }
 
         private void AbrechnungsStatistikExecute(object obj)

@@ -172,6 +172,7 @@ public sealed class AbrechnungErstellenTests : IDisposable
         Assert.Equal(new[] { (lauf.Id, 2), (lauf.Id, 2), (0, 0), (0, 0) },
             kh.Append(im).Append(offen).Select(s => daten.Db.Get<Schein>(s.Id)).Select(s => (s.AbrechnungId, s.Status)));
         Assert.False(Directory.Exists(Path.Combine(ordner + "_unverschluesselt", "temp")));
+        Assert.Equal(new IntDate(lauf.ErstelltAm), daten.Db.Get<Arzt>(daten.Arzt.Id).LetzteAbrechnung);
 
         // The second contract type on the same day gets its own archives.
         var lauf2 = Erstellen(2, im);

@@ -63,7 +63,7 @@ public sealed class DatabaseTests : IDisposable
         db.SaveObject(schein);
         db.SaveObjects(new DatabaseObject[]
         {
-            new Leistung { PatientId = patient.Id, ScheinId = schein.Id, ArztId = 3, BenutzerId = 4, Code = "99604", Datum = kt.ErstelltAm, Uhrzeit = IntTime.Now, Vertretung = true },
+            new Leistung { PatientId = patient.Id, ScheinId = schein.Id, ArztId = 3, BenutzerId = 4, Code = "99604", VertragsTyp = "DE", Datum = kt.ErstelltAm, Uhrzeit = IntTime.Now, Vertretung = true },
             new Diagnose { PatientId = patient.Id, ScheinId = schein.Id, ArztId = 3, Code = "J45.0", NotationsKennzeichen = "!", Qualifizierung = "G", Bezeichnung = "Asthma", Datum = kt.ErstelltAm }
         });
         return (patient, kt, schein);
@@ -94,7 +94,8 @@ public sealed class DatabaseTests : IDisposable
         var verlauf = new Behandlungsverlauf(db, patient.Id);
         Assert.Equal(schein.Id, Assert.Single(verlauf.Scheine).Id);
         var leistung = Assert.Single(verlauf.Leistungen);
-        Assert.Equal(("99604", new IntDate(2024, 5, 2), true, schein.Id), (leistung.Code, leistung.Datum, leistung.Vertretung, leistung.ScheinId));
+        Assert.Equal(("99604", "Folgeanamnese (mind. 15 Min)", new IntDate(2024, 5, 2), true, schein.Id),
+            (leistung.Code, leistung.Bezeichnung, leistung.Datum, leistung.Vertretung, leistung.ScheinId));
         Assert.Equal("J45.0! G Asthma", Assert.Single(verlauf.Diagnosen).AsText);
         Assert.Empty(verlauf.Einschreibungen);
         Assert.Equal(schein.Id, Assert.Single(Schein.GetScheineInZeitraum(db, new IntDate(2024, 4, 1), new IntDate(2024, 6, 30), kt.Id, 0)).Id);

@@ -123,6 +123,18 @@ public sealed class UpdaterTests : IDisposable
     }
 
     [Fact]
+    public void SetupLockIsHeldWhileThePackageIsExtractedAndRemovedAfterwards()
+    {
+        string baseDir = Directory.CreateDirectory(Path.Combine(dir, "install", "bin")).Parent!.FullName;
+        string package = MakePackage("lock.pkg", ("bin/setup.lock", "überschrieben"));
+
+        // the package cannot replace bin/setup.lock because the install holds it
+        Assert.Throws<ScriptException>(() => new SetupPackage(package).Execute(baseDir));
+
+        Assert.False(File.Exists(Path.Combine(baseDir, "bin", "setup.lock")));
+    }
+
+    [Fact]
     public void UpdateLockIsRefusedWhileHeldAndExpiresAfterAnHour()
     {
         string lockFile = Path.Combine(dir, UpdateLock.DefaultFileName);
