@@ -47,10 +47,12 @@ public class Abrechnung : DatabaseObject
     }
 
     /// <summary>
-    /// The doctor's run ending in that quarter, or null.
+    /// The doctor's run ending in that quarter, or null (also for a quarter outside 1 to 4).
     /// </summary>
     public static Abrechnung SucheFürQuartal(Database db, int arztId, int jahr, int quartal)
     {
+        if (quartal is < 1 or > 4)
+            return null;
         var start = new IntDate(jahr, quartal * 3 - 2, 1);
         return db.GetAll<Abrechnung>("arztid=@arztid and datumbis>=@von and datumbis<=@bis", new[]
         {

@@ -5,7 +5,7 @@ namespace solbetix.Model;
 /// <summary>
 /// A calendar date stored as the number yyyyMMdd; 0 (the default) is Null, no date.
 /// </summary>
-public readonly struct IntDate : IComparable<IntDate>, IEquatable<IntDate>
+public readonly struct IntDate : IComparable<IntDate>, IComparable, IEquatable<IntDate>
 {
     public static readonly IntDate Null = new(0);
     public static readonly IntDate Max = new(9999, 12, 31);
@@ -82,6 +82,8 @@ public readonly struct IntDate : IComparable<IntDate>, IEquatable<IntDate>
     public override string ToString() => IsNull ? string.Empty : $"{Day:00}.{Month:00}.{Year:0000}";
 
     public int CompareTo(IntDate other) => Value.CompareTo(other.Value);
+    /// <summary>For the lists' sorting, which compares through the non-generic interface.</summary>
+    public int CompareTo(object obj) => obj is IntDate other ? CompareTo(other) : 1;
     public bool Equals(IntDate other) => Value == other.Value;
     public override bool Equals(object obj) => obj is IntDate other && Equals(other);
     public override int GetHashCode() => Value;

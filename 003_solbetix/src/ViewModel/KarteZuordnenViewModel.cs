@@ -19,6 +19,8 @@ namespace solbetix.ViewModel
             PatientSuchViewModel.NurSuchenModus = true;
             // OK is only available while a patient is selected in the search.
             PatientSuchViewModel.SelPatientChanged += (a, b) => OkCommand.RaiseCanExecuteChanged();
+            // A double click in the list picks the patient like OK.
+            PatientSuchViewModel.PatientAusgewählt += _ => OkCommand.Execute(null);
             GeleseneKarte = geleseneKarte;
         }
 

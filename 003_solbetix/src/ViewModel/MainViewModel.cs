@@ -451,7 +451,7 @@ namespace solbetix.ViewModel
                     foreach (var alt in Tabs.OfType<PatientTabViewModel>().ToList())
                         CloseTabPage(alt);
                 }
-                tab = new PatientTabViewModel(this, patientId);
+                tab = new PatientTabViewModel(this, patientId) { SetFocusOnLoad = aktivieren };
                 TabHinzufügen(tab, aktivieren);
             }
             else
@@ -489,6 +489,11 @@ namespace solbetix.ViewModel
         {
             foreach (var patId in patientIds.Distinct())
                 PatientGeändert(patId);
+        }
+
+        private void OffenePatientenNeuLaden()
+        {
+            NotifyTabPatientenChanged(Tabs.OfType<PatientTabViewModel>().Where(t => t.Patient != null).Select(t => t.Patient.Id).ToList());
         }
 
         private void PatientGeändert(int patId)
@@ -560,7 +565,9 @@ namespace solbetix.ViewModel
             using var vorbereiten = new AbrechnungVorbereitenViewModel(AktuellerArzt.Id, neu.Jahr, neu.Quartal, neu.AuchVorQuartal,
                 neu.KlassischeHomöopathieAbrechnen, neu.IntegrativeMedizinAbrechnen);
             vorbereiten.PatientÖffnenRequested += (_, args) => PatientAnzeigen(args.PatId, true, false);
-            DialogZeigen(vorbereiten, AbrechnungVorbereitenViewModel.ViewName, View);
+            // The billed Scheine become read-only in the open tabs.
+            if (DialogZeigen(vorbereiten, AbrechnungVorbereitenViewModel.ViewName, View))
+                OffenePatientenNeuLaden();
             // "Unvollständige öffnen" ends the dialog and opens those patients.
             foreach (var patId in vorbereiten.UnvollständigePatienten ?? Enumerable.Empty<int>())
                 PatientAnzeigen(patId, false, true);
@@ -571,7 +578,7 @@ namespace solbetix.ViewModel
             using var alte = new AlteAbrechnungenViewModel(AktuellerArzt.Id);
             DialogZeigen(alte, AlteAbrechnungenViewModel.ViewName, View);
             if (alte.AbrechnungenGeändert)
-                NotifyTabPatientenChanged(Tabs.OfType<PatientTabViewModel>().Where(t => t.Patient != null).Select(t => t.Patient.Id).ToList());
+                OffenePatientenNeuLaden();
         }
 
         private void AbrechnungsStatistikExecute(object obj)

@@ -450,6 +450,8 @@ namespace solbetix.ViewModel
                     });
                 }
             }
+            // A deleted patient is kept inactive and found no more.
+            pl.RemoveAll(p => !p.Aktiv);
             // A new default view is created for each new list, so sort descriptions set earlier do
             // not carry over.
             Suchergebnis = CollectionViewSource.GetDefaultView(pl);
@@ -490,6 +492,7 @@ namespace solbetix.ViewModel
             }
 
             newItem.Zeitpunkt = DateTime.Now;
+            newItem.CalcZeit();
 
             // For an empty list, Add and Insert at 0 give the same result.
             if (ZuletztAufgerufenePatienten.Count == 0)

@@ -92,6 +92,12 @@ namespace solbetix.ViewModel
             // including the chunked filling.
             Behandungsverlauf.CollectionChanged += (s, e) => BehandungsverlaufIstLeer = Behandungsverlauf.Count == 0;
             Dauerdiagnosen = new ObservableCollection<Dauerdiagnose>();
+            // "Dauerdiagnosen übernehmen" on the Scheine follows the list.
+            Dauerdiagnosen.CollectionChanged += (s, e) =>
+            {
+                foreach (var scheinVm in Behandungsverlauf.OfType<ScheinViewModel>())
+                    scheinVm.PatientHatDauerdiagnosen = Dauerdiagnosen.Any();
+            };
             KostenträgerListe = new ObservableCollection<KostenträgerViewModel>();
             ToDoViewModels = new ObservableCollection<ToDoViewModel>();
             Ruhezeit = new RuhezeitViewModel();
@@ -289,6 +295,8 @@ namespace solbetix.ViewModel
                             scheinVm.Zeilen.SelectMany(z => z.Leistungen).ToList(),
                             scheinVm.Zeilen.SelectMany(z => z.Diagnosen).ToList(),
                             KostenträgerListe.First(k => k.Kostenträger.Id == vm.SelKostenträger.Kostenträger.Id).Kostenträger);
+                        neuesScheinVm.AndererArzt = scheinVm.AndererArzt;
+                        neuesScheinVm.PatientHatDauerdiagnosen = scheinVm.PatientHatDauerdiagnosen;
                         int index = Behandungsverlauf.IndexOf(scheinVm);
                         Behandungsverlauf[index] = neuesScheinVm;
                     }
@@ -366,6 +374,8 @@ namespace solbetix.ViewModel
                             dauerdiagnose.Qualifizierung = gespeichert.Qualifizierung;
                             dauerdiagnose.Datum = gespeichert.Datum;
                             dauerdiagnose.CodeIstUngültig = false;
+                            // AsText is computed from the fields and shows the new code only after this.
+                            dauerdiagnose.TriggerAllPropertiesChanged();
                             return;
                         }
                     }
@@ -2045,6 +2055,8 @@ namespace solbetix.ViewModel
                 }
                 transaction.Commit();
             }
+            scheinVm.RaiseHatKeineDiagnosenChanged();
+            RaisePatientChanged();
         }
     }
 }

@@ -216,6 +216,8 @@ public sealed class DatabaseTests : IDisposable
         var gefunden = Abrechnung.SucheFürQuartal(db, 3, 2024, 2);
         Assert.Equal((abrechnung.Id, new DateTime(2024, 7, 3, 9, 30, 0)), (gefunden.Id, gefunden.ErstelltAm));
         Assert.Null(Abrechnung.SucheFürQuartal(db, 3, 2024, 3));
+        // A half-typed quarter ("Q" gives 0) finds nothing.
+        Assert.Null(Abrechnung.SucheFürQuartal(db, 3, 2024, 0));
         Assert.Equal(new[] { new IntDate(2024, 4, 1) }, Schein.GetScheinDatumFürKostenträger(db, schein.KostenträgerId));
 
         gefunden.Stornieren(db);

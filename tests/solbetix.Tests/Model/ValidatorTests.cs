@@ -109,5 +109,7 @@ public class ValidatorTests
         Assert.Throws<FormatException>(() => IntDate.Parse("gestern"));
         Assert.True(IntDate.Null.IsValid(true) && !IntDate.Null.IsValid() && !new IntDate(2023, 2, 29).IsValid());
         Assert.True(IntDate.Null < datum && datum < IntDate.Max && IntDate.Null.PlusYears(2).IsNull);
+        // The lists sort date columns through the non-generic comparer.
+        Assert.True(System.Collections.Comparer.Default.Compare(datum, IntDate.Null) > 0);
     }
 }
