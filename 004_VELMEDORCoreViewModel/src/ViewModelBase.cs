@@ -48,8 +48,9 @@ namespace VELMEDOR.Core.ViewModel
                 backgroundWorker.DoWork += delegate { this.AsyncInit?.Invoke(this, EventArgs.Empty); };
                 backgroundWorker.ProgressChanged += delegate(object sender, ProgressChangedEventArgs args) { this.AsyncInitProgressChanged?.Invoke(this, new ProgressChangedEventArgs(args.ProgressPercentage, args.UserState)); };
                 // When started from the UI thread, this completion event is raised back on that
-                // thread.
-                backgroundWorker.RunWorkerCompleted += delegate { this.AsyncComplete?.Invoke(this, EventArgs.Empty); };
+                // thread. Its args are the worker's AsyncCompletedEventArgs, whose Error holds what
+                // an AsyncInit handler threw (null when loading succeeded).
+                backgroundWorker.RunWorkerCompleted += delegate(object sender, RunWorkerCompletedEventArgs args) { this.AsyncComplete?.Invoke(this, args); };
                 backgroundWorker.RunWorkerAsync();
             }
         }

@@ -23,8 +23,8 @@ namespace LANMELOR
 
     public BorderPasswordBox()
     {
-      // Template parts exist only once the template is applied, so they are wired up on Loaded;
-      // handled events are included.
+      // Template parts exist only once the template is applied, so they are wired up on the first
+      // Loaded that finds them; handled events are included.
       this.AddHandler(FrameworkElement.LoadedEvent, (Delegate) new RoutedEventHandler(this.TbLoaded), true);
     }
 
@@ -49,6 +49,8 @@ namespace LANMELOR
       PasswordBox passwordBox = this.GetTemplateChild("PART_PasswordBox") as PasswordBox;
       if (passwordBox == null)
         return;
+      // Wired once: a later Loaded (e.g. after switching tabs) would attach every handler again.
+      this.RemoveHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(this.TbLoaded));
       passwordBox.PasswordChanged += new RoutedEventHandler(this.PwboxOnPasswordChanged);
       // The Focused and Unfocused visual states follow the inner box, not this control.
       passwordBox.GotFocus += (RoutedEventHandler) ((o, args) => VisualStateManager.GoToState((FrameworkElement) this, "Focused", true));

@@ -224,8 +224,8 @@ namespace LANMELOR
                   }
                   break;
                 case 3:
-                  // 3 to 9 cannot start a month either, so "12." then 4 gives "12.04.".
-                  if (key >= Key.D3 && key <= Key.D9)
+                  // 2 to 9 cannot start a month either, so "12." then 4 gives "12.04.".
+                  if (key >= Key.D2 && key <= Key.D9)
                   {
                     e.Handled = true;
                     this.Text = this.Text + "0" + ((char) ('0' + (key - Key.D0))).ToString() + ".";

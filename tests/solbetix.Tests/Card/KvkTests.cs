@@ -81,6 +81,7 @@ public class CardReaderManagerTests
         public int Port { get; set; }
         public string Name => "Test";
         public string Id => "TEST";
+        public bool HatHandler => InsertCard != null || RemoveCard != null;
     }
 
     [Fact]
@@ -117,5 +118,40 @@ public class CardReaderManagerTests
         Assert.True(fertig.Wait(5000));
         Assert.Equal("Gerät nicht bereit", gemeldet.Message);
         Assert.Equal("Gerät nicht bereit", manager.ErrorText);
+    }
+
+    [Fact]
+    public void ReadStaysWithItsDriverWhenTheSelectionChangesOrIsCleared()
+    {
+        CardReaderManager manager = null;
+        var erzeugen = new Thread(() => manager = new CardReaderManager());
+        erzeugen.Start();
+        erzeugen.Join();
+        var läuft = new ManualResetEventSlim();
+        Leser erster = null;
+        // waits for the abort like the CT-API request loop
+        erster = new Leser(() => { läuft.Set(); SpinWait.SpinUntil(() => erster.AbortCurrentOperation, 5000); throw new OperationCanceledException(); });
+        var zweiter = new Leser(() => null);
+        manager.AvailableDrivers.AddRange([erster, zweiter]);
+        manager.SelectedDriver = erster;
+        manager.KarteEinlesen();
+        Assert.True(läuft.Wait(5000));
+        manager.SelectedDriver = zweiter;
+        manager.Abort();
+        Assert.True(SpinWait.SpinUntil(() => !manager.IsBusy, 10000));
+        Assert.True(erster.AbortCurrentOperation);
+        Assert.False(erster.HatHandler);
+
+        läuft.Reset();
+        var weiter = new ManualResetEventSlim();
+        var dritter = new Leser(() => { läuft.Set(); weiter.Wait(5000); return new VersichertenKarte(); });
+        manager.AvailableDrivers.Add(dritter);
+        manager.SelectedDriver = dritter;
+        manager.KarteEinlesen();
+        Assert.True(läuft.Wait(5000));
+        manager.SelectedDriver = null;
+        weiter.Set();
+        Assert.True(SpinWait.SpinUntil(() => !manager.IsBusy, 5000));
+        Assert.False(dritter.HatHandler);
     }
 }

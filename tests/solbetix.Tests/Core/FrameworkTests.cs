@@ -104,4 +104,26 @@ public class FrameworkTests
         Assert.True(view.Disposed);
         Assert.Null(vm.View);
     }
+
+    private class LadeViewModel : ViewModelBase
+    {
+        public void Geladen() => ViewLoaded();
+    }
+
+    [Fact]
+    public void AsyncInitErrorReachesAsyncComplete()
+    {
+        var vm = new LadeViewModel();
+        vm.AsyncInit += (_, _) => throw new InvalidOperationException("Daten fehlen");
+        var fertig = new ManualResetEventSlim();
+        EventArgs abschluss = null;
+        vm.AsyncComplete += (_, e) => { abschluss = e; fertig.Set(); };
+        // started on a thread without the test runner's synchronization context
+        var start = new Thread(vm.Geladen);
+        start.Start();
+        start.Join();
+
+        Assert.True(fertig.Wait(5000));
+        Assert.Equal("Daten fehlen", Assert.IsAssignableFrom<System.ComponentModel.AsyncCompletedEventArgs>(abschluss).Error?.Message);
+    }
 }

@@ -77,6 +77,7 @@ namespace solbetix.Cardreader.CtApi
 
         private void LoadDll()
         {            
+            UnloadDll(); // the reference of an earlier read is released before loading again
             hDLL = LoadLibrary(driver.DLL);
             if (hDLL == IntPtr.Zero) // try old driver drectories
             {

@@ -18,6 +18,8 @@ namespace solbetix.Cardreader.CtApi
     private readonly AsyncOperation asyncOp;
 
     private ICardReader selectedDriver;
+    // The driver of the running read; SelectedDriver may change or be cleared meanwhile.
+    private ICardReader readDriver;
     private string statusText;
     private string errorText;
     private int port;
@@ -104,14 +106,14 @@ namespace solbetix.Cardreader.CtApi
       try
       {
         // Cleared so an earlier Abort does not cancel this read.
-        SelectedDriver.AbortCurrentOperation = false;
-        SelectedDriver.InsertCard += ThreadInsertCardNotification;
-        SelectedDriver.RemoveCard += ThreadRemoveCardNotification;
+        readDriver.AbortCurrentOperation = false;
+        readDriver.InsertCard += ThreadInsertCardNotification;
+        readDriver.RemoveCard += ThreadRemoveCardNotification;
         try
         {
           StatusText = "Initialisiere Kartenleser...";
-          SelectedDriver.Port = Port;
-          VersichertenKarte karte = SelectedDriver.KarteEinlesen();
+          readDriver.Port = Port;
+          VersichertenKarte karte = readDriver.KarteEinlesen();
 
           var evt = ReadCard;
           if (evt != null)
@@ -123,8 +125,8 @@ namespace solbetix.Cardreader.CtApi
         {
           // This runs before the catch below. Handlers are detached and IsBusy is false before
           // ReaderException is posted, so a new read can already start by then.
-          SelectedDriver.InsertCard -= ThreadInsertCardNotification;
-          SelectedDriver.RemoveCard -= ThreadRemoveCardNotification;
+          readDriver.InsertCard -= ThreadInsertCardNotification;
+          readDriver.RemoveCard -= ThreadRemoveCardNotification;
 
           IsBusy = false;
           thread = null;
@@ -155,6 +157,7 @@ namespace solbetix.Cardreader.CtApi
       StatusText = string.Empty;
       IsBusy = true;
 
+      readDriver = SelectedDriver;
       thread = new Thread(DoKarteEinlesen);
       thread.Start();
     }
@@ -225,9 +228,9 @@ namespace solbetix.Cardreader.CtApi
     /// </summary>
     public void Abort()
     {
-      if (thread != null && SelectedDriver != null && isBusy)
+      if (thread != null && readDriver != null && isBusy)
       {
-        SelectedDriver.AbortCurrentOperation = true;
+        readDriver.AbortCurrentOperation = true;
       }
     }
   }
