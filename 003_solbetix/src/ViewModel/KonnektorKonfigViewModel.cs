@@ -177,14 +177,10 @@ public class KonnektorKonfigViewModel : DialogViewModel
             var bgWorker = new BackgroundWorker();
             bgWorker.DoWork += (sender, args) =>
             {
-                // Every server certificate is accepted for the test's own connections only; the
-                // check in force before is put back when the test ends.
-                var pruefung = ServicePointManager.ServerCertificateValidationCallback;
-                ServicePointManager.ServerCertificateValidationCallback = (o, certificate, chain, sslPolicyErrors) => true;
-
                 try
                 {
                     var client = new KonnektorClient(tempKonfigFile);
+                    client.ServerCertificateValidationCallback = (o, certificate, chain, sslPolicyErrors) => true;
                     client.Konfiguration.Assign(Konfiguration);
                     client.LoadEndPoints(true);
                     args.Result = client.GetCardTerminals();
@@ -194,10 +190,6 @@ public class KonnektorKonfigViewModel : DialogViewModel
                     IsBusy = false;
                     errorMsg = ex.Message;
                     errorExceptionClass = ex.GetType().FullName;
-                }
-                finally
-                {
-                    ServicePointManager.ServerCertificateValidationCallback = pruefung;
                 }
             };
             bgWorker.RunWorkerCompleted += (sender, args) =>

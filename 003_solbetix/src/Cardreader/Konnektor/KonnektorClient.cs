@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
@@ -37,6 +38,12 @@ public class KonnektorClient
     }
 
     public KonnektorKonfiguration Konfiguration { get; }
+
+    /// <summary>
+    /// The server certificate check for this client's own connections (the connection test
+    /// accepts every certificate); null keeps the default check.
+    /// </summary>
+    public RemoteCertificateValidationCallback ServerCertificateValidationCallback { get; set; }
 
     /// <summary>
     /// Where the debug log goes when the settings switch it on; the program sets it at start.
@@ -196,9 +203,7 @@ public class KonnektorClient
     }
 
     /// <summary>
-    /// The authentication the settings hold and the server certificate check the program set in
-    /// ServicePointManager (the connection test accepts every certificate), which HttpClient does
-    /// not read there itself.
+    /// The authentication the settings hold and this client's server certificate check.
     /// </summary>
     private HttpMessageHandler CreateHandler(HttpClientHandler handler)
     {
@@ -211,9 +216,7 @@ public class KonnektorClient
                 handler.ClientCertificates.Add(X509CertificateLoader.LoadPkcs12FromFile(Konfiguration.AuthCertificateFile, Konfiguration.AuthCertificatePassword));
                 break;
         }
-#pragma warning disable SYSLIB0014
-        var pruefung = ServicePointManager.ServerCertificateValidationCallback;
-#pragma warning restore SYSLIB0014
+        var pruefung = ServerCertificateValidationCallback;
         if (pruefung != null)
             handler.ServerCertificateCustomValidationCallback = (request, zertifikat, kette, fehler) => pruefung(request, zertifikat, kette, fehler);
         return handler;
