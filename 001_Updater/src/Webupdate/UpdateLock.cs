@@ -46,6 +46,16 @@ namespace Updater.Webupdate
             }
             catch (Exception)
             {
+                // Geöffnet, aber nicht geschrieben: Handle schließen und Datei löschen, damit die
+                // Sperre nicht hängen bleibt
+                try
+                {
+                    Unlock();
+                }
+                catch (Exception)
+                {
+                    lockStream = null;
+                }
                 return false;
             }
         }

@@ -51,8 +51,8 @@ namespace solbetix.View
 
         private void TageslisteView_OnLoaded(object sender, RoutedEventArgs e)
         {
-            // Unsubscribing here makes the code below run only on the first Loaded of this
-            // instance.
+            // Unsubscribing here makes the code below run once per Loaded; Unloaded subscribes it
+            // again for the next one.
             Loaded -= this.TageslisteView_OnLoaded;
 
             var vm = DataContext as TageslisteViewModel;
@@ -77,6 +77,8 @@ namespace solbetix.View
 
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
+            Loaded += this.TageslisteView_OnLoaded;
+
             var vm = DataContext as TageslisteViewModel;
 
             if (vm == null)

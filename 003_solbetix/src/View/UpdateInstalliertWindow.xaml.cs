@@ -66,7 +66,7 @@ public partial class UpdateInstalliertWindow : Window, IViewBase
 
         wasShown = true;
 
-        Process process = new()
+        using Process process = new()
         {
             StartInfo = new ProcessStartInfo(vm.HtmlReleaseNotesFile)
             {

@@ -163,9 +163,9 @@ namespace solbetix.ViewModel
 							// The most recently created record survives; all others are folded
 							// into it and deleted.
 							var ursprSchein = scheine.OrderByDescending(s => s.ErstelltAm).First();
-							// Loaded once before the loop, so diagnoses moved over from another
-							// duplicate are not in this list; a code present on two deleted
-							// records can end up twice on the survivor.
+							// Loaded once before the loop; diagnoses moved over from another
+							// duplicate are added to it, so a code present on two deleted records
+							// is moved only once.
 							var ursprScheinDiagnosen = Db.GetAll<Diagnose>("scheinid=" + ursprSchein.Id).ToList();
 
 							foreach (var schein in scheine)
@@ -191,6 +191,7 @@ namespace solbetix.ViewModel
 										{
 											diagnose.ScheinId = ursprSchein.Id;
 											Db.SaveObject(diagnose, trans);
+											ursprScheinDiagnosen.Add(diagnose);
 										}
 									}
 

@@ -128,19 +128,17 @@ public class LauncherViewModel : ViewModelBase
 
     public void StartMainExe()
     {
-        // Arguments with spaces are quoted again, so the main program gets them as they came.
-        var rest = string.Join(' ', Environment.GetCommandLineArgs().Skip(1).Select(a => a.Contains(' ') ? $"\"{a}\"" : a));
-        var arguments = "base=" + (appDir.Contains(' ') ? $"\"{appDir}\"" : appDir);
-        if (!string.IsNullOrEmpty(rest))
-        {
-            arguments += " " + rest;
-        }
-
-        var processStartInfo = new ProcessStartInfo(Path.Combine(App.LocalAppDir, "bin", "solbetix.exe"),
-            arguments)
+        var processStartInfo = new ProcessStartInfo(Path.Combine(App.LocalAppDir, "bin", "solbetix.exe"))
         {
             UseShellExecute = false
         };
+        // "base=" comes first; the arguments go as a list, so the main program gets each one as
+        // it came, spaces, quotes and trailing backslashes included.
+        processStartInfo.ArgumentList.Add("base=" + appDir);
+        foreach (var arg in Environment.GetCommandLineArgs().Skip(1))
+        {
+            processStartInfo.ArgumentList.Add(arg);
+        }
 
         Process.Start(processStartInfo);
 

@@ -51,6 +51,7 @@ namespace solbetix.ViewModel
          BenutzerListe = benutzerdetails;
          EsGibtMehrereÄrzte = ärzte.Count > 1;
 
+         LetztenAbrechnerMerken = RegistryHelper.GetBoolValue("LetztenAbrechnerMerken", true);
          var lastUserId = RegistryHelper.GetIntValue("LastUser", 0);
          if (lastUserId < 1)
          {
@@ -58,7 +59,6 @@ namespace solbetix.ViewModel
          }
 
          SelBenutzer = BenutzerListe.FirstOrDefault(b => b.Benutzer.Id == lastUserId);
-         LetztenAbrechnerMerken = RegistryHelper.GetBoolValue("LetztenAbrechnerMerken", true);
       }
 
       protected override void Disposing()

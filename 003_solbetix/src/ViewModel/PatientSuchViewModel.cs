@@ -441,13 +441,13 @@ namespace solbetix.ViewModel
                         }
                     }
 
-                    // nach Ähnlichkeit sortieren
-                    pl.Sort(delegate (Patient a, Patient b)
+                    // nach Ähnlichkeit sortieren; OrderBy is stable, so equally similar names keep
+                    // the surname/first-name order
+                    pl = pl.OrderBy(p =>
                     {
-                        var cmpA = a.Nachname.Length < maxlen ? a.Nachname : a.Nachname.Substring(0, maxlen);
-                        var cmpB = b.Nachname.Length < maxlen ? b.Nachname : b.Nachname.Substring(0, maxlen);
-                        return leven.DistanceFrom(cmpA).CompareTo(leven.DistanceFrom(cmpB));
-                    });
+                        var cmp = p.Nachname.Length < maxlen ? p.Nachname : p.Nachname.Substring(0, maxlen);
+                        return leven.DistanceFrom(cmp);
+                    }).ToList();
                 }
             }
             // A deleted patient is kept inactive and found no more.

@@ -833,7 +833,11 @@ namespace solbetix.ViewModel
                 throw new Exception("Druckvorlage nicht gefunden");
             }
 
-            var grid = (System.Windows.Controls.Grid)System.Windows.Markup.XamlReader.Load(resource.Stream);
+            System.Windows.Controls.Grid grid;
+            using (var stream = resource.Stream)
+            {
+                grid = (System.Windows.Controls.Grid)System.Windows.Markup.XamlReader.Load(stream);
+            }
             grid.DataContext = druckVm;
 
             var document = new System.Windows.Documents.FlowDocument

@@ -202,9 +202,9 @@ namespace solbetix.ViewModel
 				leistVm.View = ViewService.CreateView(ViewService.MainView, "NeueLeistung2Window");
 
 				leistVm.ErsteLeistung = this.HatKeineLeistungen;
-				if (leistVm.ErsteLeistung)
-					Schein.Vertretung = false;
-				leistVm.Vertretung = Schein.Vertretung;
+				// The first service starts with the flag off; the form's flag changes only when
+				// it is saved below.
+				leistVm.Vertretung = !leistVm.ErsteLeistung && Schein.Vertretung;
 				if (leistVm.View.ShowDialog() == true)
 				{
 					int count = 0;

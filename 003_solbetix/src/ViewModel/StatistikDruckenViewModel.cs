@@ -36,6 +36,8 @@ namespace solbetix.ViewModel
                     Offline = p.IsOffline,
                     Opacity = p.IsOffline ? 0.5 : 1.0
                 }).ToList();
+                // Only the names are kept, so the queues are released here.
+                privatePrinters.ForEach(p => p.Dispose());
 
                 var lastDrucker = RegistryHelper.GetStringValue("StatistikDruckerName", string.Empty);
                 if (!string.IsNullOrEmpty(lastDrucker))
@@ -55,7 +57,10 @@ namespace solbetix.ViewModel
                     string defPrinter = null;
                     try
                     {
-                        defPrinter = LocalPrintServer.GetDefaultPrintQueue()?.Name;
+                        using (var defQueue = LocalPrintServer.GetDefaultPrintQueue())
+                        {
+                            defPrinter = defQueue?.Name;
+                        }
                     }
                     catch (PrintSystemException)
                     {

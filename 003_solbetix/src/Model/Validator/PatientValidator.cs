@@ -37,10 +37,10 @@ namespace solbetix.Model.Validator
                 .WithMessage("Bitte eine Postleitzahl angeben.");
 
             // This check runs only when Land is exactly "D". Leading and trailing spaces are
-            // trimmed, so " 01067 " parses to 1067 and passes, while "00000" parses to 0 and
-            // fails.
+            // trimmed, so " 01067 " has five digits, parses to 1067 and passes, while "00000"
+            // parses to 0 and "067" is too short, and both fail.
             RuleFor(pat => pat.Plz)
-                .Must(plz => int.TryParse(plz?.Trim(), out int plzInt)
+                .Must(plz => plz?.Trim().Length == 5 && int.TryParse(plz.Trim(), out int plzInt)
                         && plzInt > 0 && plzInt <= 99999)
                 .When(pat => pat.Land == "D")
                 .WithMessage("Bitte eine 5-stellige Postleitzahl angeben.");
