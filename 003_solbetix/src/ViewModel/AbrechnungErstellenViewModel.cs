@@ -90,11 +90,13 @@ namespace solbetix.ViewModel
             abrechnungsArchivUnverschluesselt = UniqueFile(Path.Combine(baseDirUnverschluesselt, archivUnverschluesselt));
             tempDir = Path.Combine(baseDirUnverschluesselt, "temp");
             Directory.CreateDirectory(tempDir);
-            // Leftover .KH and .zip files from an aborted run are removed so they cannot enter
-            // this run's archives; the match is case-insensitive.
+            // Leftover .KH, .gpg and .zip files from an aborted run are removed so they cannot
+            // enter this run's archives; the match is case-insensitive.
             foreach (var file in Directory.GetFiles(tempDir))
             {
                 if (file.ToLowerInvariant().EndsWith(".kh"))
+                    File.Delete(file);
+                if (file.ToLowerInvariant().EndsWith(".gpg"))
                     File.Delete(file);
                 if (file.ToLowerInvariant().EndsWith(".zip"))
                     File.Delete(file);
@@ -369,7 +371,7 @@ namespace solbetix.ViewModel
             header.Patient.Geburtsdatum = scheinInfo.Patient.Geburtsdatum.AsDate;
             string geschlecht;
             // Only "m" and "w" are mapped to M and F; any other value is passed on unchanged.
-            switch (scheinInfo.Patient.Geschlecht.ToLower())
+            switch (scheinInfo.Patient.Geschlecht?.ToLower())
             {
                 case "m": geschlecht = "M"; break;
                 case "w": geschlecht = "F"; break;

@@ -127,6 +127,12 @@ public class ErweiterteSucheViewModel : DbViewModel, ITabbedContent
 
     private void ExportExecute(object obj)
     {
+        // Before the first search there is no list to export.
+        if (Suchergebnis == null)
+        {
+            return;
+        }
+
         var dialog = new SaveFileDialog { Filter = "CSV Datei|*.csv", DefaultExt = "csv" };
         if (dialog.ShowDialog(MainViewModel.Current.View as Window).GetValueOrDefault())
         {
@@ -343,9 +349,6 @@ public class ErweiterteSucheViewModel : DbViewModel, ITabbedContent
 
     private void StartSearch<T>(Func<T, IEnumerable<Patient>> proc, T param = default)
     {
-        // errorMessage is written on the worker thread inside DoWork and read in the completed
-        // handler. It is cleared here so an error from an earlier search is not shown again.
-        errorMessage = null;
         IsBusy = true;
         worker = new BackgroundWorker();
         worker.RunWorkerCompleted += WorkerOnRunWorkerCompleted;
@@ -357,8 +360,9 @@ public class ErweiterteSucheViewModel : DbViewModel, ITabbedContent
             }
             catch (Exception ex)
             {
-                errorMessage = ex.Message;
-                ea.Result = null;
+                // The message is this search's result, so a search running alongside cannot
+                // take or clear it.
+                ea.Result = ex.Message;
             }
         };
         worker.RunWorkerAsync();
@@ -370,13 +374,14 @@ public class ErweiterteSucheViewModel : DbViewModel, ITabbedContent
         // search was started, is therefore ignored instead of touching the view.
         if (worker == null || sender != worker) return; // viewmodel was disposed in the meantime
         IsBusy = false;
+        errorMessage = e.Result as string;
         if (errorMessage != null)
         {
             MessageBox(errorMessage, "Fehler", MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
         var result = (IEnumerable<Patient>)e.Result;
-        // After an exception, Result is null. The previous result list then stays in place.
+        // Without a result the previous result list stays in place.
         if (result != null) Suchergebnis = CollectionViewSource.GetDefaultView(result);
     }
 

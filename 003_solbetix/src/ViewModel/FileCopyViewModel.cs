@@ -86,9 +86,6 @@ namespace solbetix.ViewModel
                                 worker?.ReportProgress(0, bytesCopied);
                                 nextProgressTime = Environment.TickCount + 50;
                             }
-                            // A short read is taken as end of file, so the loop ends one Read
-                            // earlier than waiting for zero.
-                            if (bytes < 64 * 1024) { break; }
                         }
                         inputFile.Close();
                         outputFile.Close();

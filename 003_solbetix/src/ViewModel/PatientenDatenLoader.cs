@@ -52,7 +52,7 @@ public class PatientenDatenLoader
 
     /// <summary>
     /// Each call replaces loadWorker, so CancelAsync reaches only the latest load; an older
-    /// worker's completion still clears loadWorker to null.
+    /// worker's completion leaves it in place.
     /// </summary>
     public void PatientendatenLadenAsync(int loadFlags = LoadFlagAlles)
     {
@@ -77,7 +77,8 @@ public class PatientenDatenLoader
 
         LoadingFinished?.Invoke(this, EventArgs.Empty);
         errorMessage = null;
-        loadWorker = null;
+        if (sender == loadWorker)
+            loadWorker = null;
     }
     
     private void LadeBehandlungsDatenOnProgressChanged(object? sender, ProgressChangedEventArgs e)
@@ -105,9 +106,12 @@ public class PatientenDatenLoader
     /// </summary>
     private void WorkerLadeDaten(object? sender, DoWorkEventArgs e)
     {
+        // The worker is taken from the sender, as a later load replaces loadWorker.
+        var worker = (BackgroundWorker)sender!;
+
         void CheckCancellation()
         {
-            if (loadWorker!.CancellationPending)
+            if (worker.CancellationPending)
                 throw new OperationCanceledException();
         }
         
@@ -130,7 +134,7 @@ public class PatientenDatenLoader
                 // Sorted by LetztesEinleseDatum descending, newest first.
                 kostenträgerListe.Sort((a, b) => b.Kostenträger.LetztesEinleseDatum.CompareTo(a.Kostenträger.LetztesEinleseDatum));
                 CheckCancellation();
-                loadWorker.ReportProgress(LoadFlagKostenträger, kostenträgerListe);
+                worker.ReportProgress(LoadFlagKostenträger, kostenträgerListe);
                 CheckCancellation();
             }
             
@@ -138,7 +142,7 @@ public class PatientenDatenLoader
             {
                 CheckCancellation();
                 var dauerdiagnosen = db.GetAll<Dauerdiagnose>("patientid=" + patientId.ToString()).ToList();
-                loadWorker.ReportProgress(LoadFlagDauerdiagnosen, dauerdiagnosen);
+                worker.ReportProgress(LoadFlagDauerdiagnosen, dauerdiagnosen);
                 CheckCancellation();
             }
 
@@ -146,7 +150,7 @@ public class PatientenDatenLoader
             {
                 var bhv = new Behandlungsverlauf(db, patientId);
                 CheckCancellation();
-                loadWorker.ReportProgress(LoadFlagBehandlungsverlauf, bhv);
+                worker.ReportProgress(LoadFlagBehandlungsverlauf, bhv);
                 CheckCancellation();
             }
             
@@ -154,7 +158,7 @@ public class PatientenDatenLoader
             {
                 var todos = ToDo.GetFürPatient(db, patientId);
                 CheckCancellation();
-                loadWorker.ReportProgress(LoadFlagToDo, todos);
+                worker.ReportProgress(LoadFlagToDo, todos);
                 CheckCancellation();
             }
 

@@ -172,6 +172,7 @@ namespace solbetix.ViewModel
 				OnPropertyChanged();
 				if (ersteLeistung.IsNull)
 				{
+					StartLeistungszeitraum = IntDate.Null;
 					EndeRuhezeit = IntDate.Null;
 					// Writing the field skips the StartRuhezeit setter's own reset, so the change
 					// events are raised by hand below.

@@ -131,6 +131,8 @@ namespace solbetix.ViewModel
                         // Materialised here because the reader and the file are disposed before
                         // the worker runs.
                         var items = csv.GetRecords<CsvItem>().ToList();
+                        // A comparison still running for an earlier file is stopped.
+                        worker?.CancelAsync();
                         worker = new BackgroundWorker();
                         worker.WorkerReportsProgress = true;
                         worker.WorkerSupportsCancellation = true;
@@ -152,6 +154,9 @@ namespace solbetix.ViewModel
 
         private void WorkerOnRunWorkerCompleted(object? sender, RunWorkerCompletedEventArgs e)
         {
+            // A worker of an earlier file or of a disposed dialog no longer counts.
+            if (sender != worker)
+                return;
             IsBusy = false;
             worker = null;
             // errorMessage is only set by the worker, so a missing value means every row was
@@ -162,8 +167,8 @@ namespace solbetix.ViewModel
 
         private void WorkerOnProgressChanged(object? sender, ProgressChangedEventArgs e)
         {
-            // Progress arriving after disposal or completion is ignored.
-            if (worker == null)
+            // Progress arriving after disposal or completion, or from an earlier file, is ignored.
+            if (sender != worker)
                 return;
 
             // A negative percentage is the error signal sent from the worker's catch block.
@@ -187,14 +192,15 @@ namespace solbetix.ViewModel
                 return;
 
             var items = src.ToList();
+            // The field is cleared or replaced when the dialog is disposed or another file is read.
+            var thisWorker = (BackgroundWorker)sender!;
 
             try
             {
                 foreach (var item in items)
                 {
-                    // worker becomes null once the dialog is disposed, and that ends the loop as
-                    // well.
-                    if (worker?.CancellationPending ?? false)
+                    // Disposing the dialog cancels the worker, and that ends the loop as well.
+                    if (thisWorker.CancellationPending)
                         return;
 
                     // Patients are matched only by insurance number; name and birth date are shown
@@ -229,7 +235,7 @@ namespace solbetix.ViewModel
 
                     // Rows are handed to the UI thread through progress events, because the
                     // collection is bound to the view.
-                    worker?.ReportProgress(0, p);
+                    thisWorker.ReportProgress(0, p);
                 }
 
                 // Candidates for removal are DE and DEQ patients with no visit in the last three
@@ -256,7 +262,7 @@ namespace solbetix.ViewModel
                 errorMessage = ex.Message;
                 // The UI is notified of the failure, and the completed handler then keeps OK
                 // disabled.
-                worker?.ReportProgress(-1);
+                thisWorker.ReportProgress(-1);
             }
         }
 

@@ -872,8 +872,8 @@ public class StatistikViewModel : DbDialogViewModel
     }
 
     /// <summary>
-    /// A failure or cancellation still marks the statistic as computed, so printing becomes
-    /// available even when some sections are null or stale.
+    /// Only a computation that ran to its end makes printing available; after a failure or
+    /// cancellation some sections are null or stale.
     /// </summary>
     private void WorkerOnRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
@@ -890,7 +890,7 @@ public class StatistikViewModel : DbDialogViewModel
             worker = null;
         }
         IsBusy = false;
-        wurdeBerechnet = true;
+        wurdeBerechnet = e.Error == null;
         AllesDruckenCommand.RaiseCanExecuteChanged();
     }
 

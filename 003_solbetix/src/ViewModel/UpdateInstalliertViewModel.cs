@@ -7,15 +7,15 @@ using System.Xml.Serialization;
 namespace solbetix.ViewModel
 {
     /// <summary>
-    /// Shows the notes after an update; the HTML notes are looked up by a fixed version in the
-    /// manual folder.
+    /// Shows the notes after an update; the HTML notes are looked up by the program's version in
+    /// the manual folder.
     /// </summary>
     public class UpdateInstalliertViewModel : DialogViewModel
     {
         public UpdateInstalliertViewModel(string releaseNotesFile)
         {
             // Dots become underscores, so "1.9.6" maps to neu_in_1_9_6.html.
-            string basename = "1.9.6".Replace(".", "_");
+            string basename = App.Version.Replace(".", "_");
             HtmlReleaseNotesFile = Path.Combine(App.BaseDir, "handbuch", "neu_in_" + basename + ".html");
             HtmlReleaseNotesVerfügbar = File.Exists(HtmlReleaseNotesFile);
             // A missing notes file leads to a fallback text and no exception.

@@ -7,6 +7,7 @@ using solbetix.Model;
 using solbetix.Tests.Core;
 using solbetix.ViewModel;
 using VELMEDOR.Core;
+using VELMEDOR.Core.ViewModel;
 using Xunit;
 using ScheinInfo = solbetix.ViewModel.AbrechnungVorbereitenViewModel.AbrechnungScheinInfo;
 
@@ -179,5 +180,20 @@ public sealed class AbrechnungErstellenTests : IDisposable
         Assert.Equal(("Quartalsabrechnung Q2 2024 Integrative Medizin", Path.Combine(ordner, heute + "_2.zip")), (lauf2.Beschreibung, lauf2.DateiName));
         Assert.True(File.Exists(Path.Combine(ordner + "_unverschluesselt", heute + "_unverschluesselt_2.zip")));
         Assert.Equal((lauf2.Id, 2), (daten.Db.Get<Schein>(im.Id).AbrechnungId, daten.Db.Get<Schein>(im.Id).Status));
+    }
+
+    [Fact]
+    public void VerschlüsselteDateiEinesAbgebrochenenLaufsWirdNichtAbgerechnet()
+    {
+        var fall = daten.Fall("Adler", Q2);
+        var temp = Directory.CreateDirectory(Path.Combine(daten.Ordner, "abrechnung", "BSNR_123456700", "2024Q2_unverschluesselt", "temp"));
+        File.WriteAllText(Path.Combine(temp.FullName, $"987654321_{fall.Id}.KH.gpg"), "alt");
+        ServiceLocator.RegisterService<IMessageBoxService>(new TestMessageBoxService());
+
+        var lauf = Erstellen(1, fall);
+
+        using var archiv = ZipFile.OpenRead(lauf.DateiName);
+        using var inhalt = new StreamReader(archiv.Entries.Single().Open());
+        Assert.Contains("Adler", inhalt.ReadToEnd());
     }
 }

@@ -187,7 +187,7 @@ public sealed class PaperworkTests : IDisposable
     }
 
     [Fact]
-    public void LeereRuhezeitSetztRuhezeitflagUndProzentZurück()
+    public void LeereRuhezeitOderErsteLeistungSetztDieBerechnetenWerteZurück()
     {
         var ruhezeit = new RuhezeitViewModel { ErsteLeistung = IntDate.Today.PlusYears(-2).PlusDays(-30) };
         Assert.True(ruhezeit.InRuhezeit);
@@ -200,5 +200,10 @@ public sealed class PaperworkTests : IDisposable
         Assert.Equal((false, 0, IntDate.Null), (ruhezeit.InRuhezeit, ruhezeit.Prozent, ruhezeit.ErsteLeistung));
         Assert.Contains(nameof(RuhezeitViewModel.InRuhezeit), geändert);
         Assert.Contains(nameof(RuhezeitViewModel.Prozent), geändert);
+
+        // Clearing the first service clears every date computed from it.
+        ruhezeit.ErsteLeistung = IntDate.Today.PlusYears(-1);
+        ruhezeit.ErsteLeistung = IntDate.Null;
+        Assert.Equal((IntDate.Null, IntDate.Null, IntDate.Null), (ruhezeit.StartLeistungszeitraum, ruhezeit.StartRuhezeit, ruhezeit.EndeRuhezeit));
     }
 }

@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Xml.Linq;
 using Microsoft.Data.Sqlite;
 using solbetix.Model;
@@ -116,6 +117,33 @@ public sealed class SettingsTests : IDisposable
         Assert.True(SpinWait.SpinUntil(() => fehlt.View.DialogResult != null, 10_000));
         Assert.False(fehlt.View.DialogResult);
         Assert.NotNull(fehlt.ErrorMessage);
+    }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int mkfifo(string pfad, int modus);
+
+    [Fact]
+    public async Task BackupCopyReadsOnAfterAShortRead()
+    {
+        // A pipe hands over what is written so far, as a share or a file still being written does.
+        var quelle = Path.Combine(ordner, "backup.zip");
+        Assert.Equal(0, mkfifo(quelle, 0b110_000_000));
+        var ziel = Directory.CreateDirectory(Path.Combine(ordner, "usb")).FullName;
+        var schreiber = Task.Run(() =>
+        {
+            using var pipe = new FileStream(quelle, FileMode.Open, FileAccess.Write);
+            pipe.Write("erster Teil;"u8);
+            pipe.Flush();
+            Thread.Sleep(300);
+            pipe.Write("zweiter Teil"u8);
+        });
+
+        var vm = MitView(new FileCopyViewModel([quelle], ziel));
+        vm.Start();
+        Assert.True(SpinWait.SpinUntil(() => vm.View.DialogResult != null, 10_000));
+        Assert.True(vm.View.DialogResult);
+        Assert.Equal("erster Teil;zweiter Teil", File.ReadAllText(Path.Combine(ziel, "backup.zip")));
+        await schreiber;
     }
 
     [Fact]

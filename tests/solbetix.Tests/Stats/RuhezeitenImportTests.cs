@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
+using System.Reflection;
 using System.Text;
 using solbetix.Model;
 using solbetix.ViewModel;
@@ -18,7 +19,30 @@ public sealed class RuhezeitenImportTests : StatsDatenbank
     private sealed class Warteschlange : SynchronizationContext
     {
         public readonly BlockingCollection<(SendOrPostCallback, object)> Posts = new();
-        public override void Post(SendOrPostCallback d, object state) => Posts.Add((d, state));
+        /// <summary>When given, the worker waits after each report until it is set.</summary>
+        public ManualResetEventSlim Weiter;
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            Posts.Add((d, state));
+            Weiter?.Wait();
+        }
+    }
+
+    private static void Lies(RuhezeitenImportViewModel vm, string datei, Warteschlange warteschlange)
+    {
+        var kultur = CultureInfo.CurrentUICulture;
+        CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("de-DE");
+        SynchronizationContext.SetSynchronizationContext(warteschlange);
+        try
+        {
+            vm.LiesCsvDatei(datei);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+            CultureInfo.CurrentUICulture = kultur;
+        }
     }
 
     [Fact]
@@ -33,18 +57,7 @@ public sealed class RuhezeitenImportTests : StatsDatenbank
             "Zyklus;Eva;01.01.1970;A3;AOK;01.03.2020\nNeu;Max;02.02.1980;Z9;BKK;01.03.2017\n", Encoding.GetEncoding(1252));
         var vm = new RuhezeitenImportViewModel();
         var warteschlange = new Warteschlange();
-        var kultur = CultureInfo.CurrentUICulture;
-        CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("de-DE");
-        SynchronizationContext.SetSynchronizationContext(warteschlange);
-        try
-        {
-            vm.LiesCsvDatei(datei);
-        }
-        finally
-        {
-            SynchronizationContext.SetSynchronizationContext(null);
-            CultureInfo.CurrentUICulture = kultur;
-        }
+        Lies(vm, datei, warteschlange);
         while (vm.IsBusy)
         {
             Assert.True(warteschlange.Posts.TryTake(out var post, 10000));
@@ -58,5 +71,28 @@ public sealed class RuhezeitenImportTests : StatsDatenbank
             ("1", "A1", "OK", false, false), ("2", "A2", "Weicht ab", true, true), ("3", "A3", "OK", true, false),
             ("", "Z9", "Unbekannter Patient", false, false)
         }, vm.InhaltCsvDatei.Select(r => (r.PatNr, r.VersNr, r.Status, r.AktualisierungErforderlich, r.WeichtAb)));
+    }
+
+    [Fact]
+    public void ClosingTheDialogStopsTheComparison()
+    {
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        Patient(1, "Gleich", "A1", ersteLeistung: ErsteLeistung);
+        // In the rest period, not seen for three years and not in the file: a candidate for removal.
+        Patient(2, "Ruhe", "A3", ersteLeistung: IntDate.Today.PlusYears(-2).PlusDays(-30), letzterBesuch: IntDate.Today.PlusYears(-4));
+        var datei = Path.Combine(Ordner, "ruhezeiten.csv");
+        File.WriteAllText(datei, "Gleich;Eva;01.01.1970;A1;AOK;01.03.2017\nAnders;Eva;01.01.1970;A2;AOK;01.04.2017\n", Encoding.GetEncoding(1252));
+        var vm = new RuhezeitenImportViewModel();
+        var warteschlange = new Warteschlange { Weiter = new ManualResetEventSlim() };
+        Lies(vm, datei, warteschlange);
+
+        // The dialog is closed while the worker reports its first row.
+        Assert.True(warteschlange.Posts.TryTake(out _, 10000));
+        vm.Dispose();
+        warteschlange.Weiter.Set();
+        Assert.True(warteschlange.Posts.TryTake(out _, 10000));
+
+        var ohneRuhezeit = (List<Patient>)typeof(RuhezeitenImportViewModel).GetField("patientenOhneRuhezeit", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(vm);
+        Assert.Empty(ohneRuhezeit);
     }
 }

@@ -173,4 +173,49 @@ public sealed partial class TabTests : IDisposable
         Assert.Equal("J45.0", dauerdiagnosen.Single().Code);
         Assert.Equal(1, todos.Single().Kategorie);
     }
+
+    /// <summary>Runs each event at once on the worker's thread, so a handler can hold a load.</summary>
+    private sealed class Sofort : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object state) => d(state);
+    }
+
+    [Fact]
+    public void LoaderLädtZuEndeAuchWennEinNeuerLadevorgangBeginnt()
+    {
+        var loader = new PatientenDatenLoader(db, patient.Id);
+        using var ersterGemeldet = new ManualResetEventSlim();
+        using var weiter = new ManualResetEventSlim();
+        var fehler = new List<string>();
+        int dauerdiagnosen = 0, fertig = 0;
+        loader.KostenträgerGeladen += _ =>
+        {
+            if (ersterGemeldet.IsSet) return;
+            ersterGemeldet.Set();
+            weiter.Wait(TimeSpan.FromSeconds(20));
+        };
+        loader.DauerdiagnosenGeladen += _ => Interlocked.Increment(ref dauerdiagnosen);
+        loader.LoadingError += (_, meldung) => fehler.Add(meldung);
+        loader.LoadingFinished += (_, _) => Interlocked.Increment(ref fertig);
+        var kontext = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new Sofort());
+        try
+        {
+            loader.PatientendatenLadenAsync();
+            Assert.True(ersterGemeldet.Wait(TimeSpan.FromSeconds(20)));
+            // The second load runs to its end while the first one waits.
+            loader.PatientendatenLadenAsync();
+            Assert.True(SpinWait.SpinUntil(() => fertig == 1, 20_000));
+            weiter.Set();
+            Assert.True(SpinWait.SpinUntil(() => fertig == 2, 20_000));
+        }
+        finally
+        {
+            weiter.Set();
+            SynchronizationContext.SetSynchronizationContext(kontext);
+        }
+
+        Assert.Empty(fehler);
+        Assert.Equal(2, dauerdiagnosen);
+    }
 }
