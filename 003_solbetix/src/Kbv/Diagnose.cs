@@ -147,6 +147,11 @@ namespace solbetix.Kbv
                 c.Verschlüsselungsanleitungen = new List<int>(Verschlüsselungsanleitungen);
             }
 
+            if (ArztGruppen != null)
+            {
+                c.ArztGruppen = new List<string>(ArztGruppen);
+            }
+
             return c;
         }
     }

@@ -422,8 +422,8 @@ namespace solbetix.Kbv
 
         /// <summary>
         /// The three result lists are cleared first, so results from an earlier run never mix in.
-        /// A rule is broken when its condition and its check (if it has one) both hold; each broken
-        /// rule is added to Fehler with its error handling.
+        /// A rule is broken when its condition and its check (each if it has one) both hold; each
+        /// broken rule is added to Fehler with its error handling.
         /// </summary>
         public void Pruefen(KodierRegelwerkPrüfKontext context)
         {
@@ -433,7 +433,7 @@ namespace solbetix.Kbv
 
             foreach (var regel in Regeln)
             {
-                if (!regel.Bedingung.IstErfüllt(context))
+                if (!(regel.Bedingung?.IstErfüllt(context) ?? true))
                 {
                     continue;
                 }

@@ -182,12 +182,11 @@ namespace solbetix.Service
                     {
                         foreach (var tele in thesaurus)
                         {
-                            // Each synonym is cloned from the previous clone, so an arztgruppen
-                            // list set on one synonym carries over to later synonyms that have no
-                            // list of their own. The base entry itself stays unchanged.
-                            item = (Diagnose) item.Clone();
-                            item.Bezeichnung = tele.Attribute("V")?.Value;
-                            item.AusThesaurus = true;
+                            // Each synonym is cloned from the base entry, so it carries only its
+                            // own arztgruppen list. The base entry itself stays unchanged.
+                            var synonym = (Diagnose) item.Clone();
+                            synonym.Bezeichnung = tele.Attribute("V")?.Value;
+                            synonym.AusThesaurus = true;
 
                             var arztgruppenEle = tele.Element(xmlns + "arztgruppen_liste");
                             if (arztgruppenEle != null)
@@ -195,10 +194,10 @@ namespace solbetix.Service
                                 var arztgruppen = new List<string>();
                                 arztgruppenEle.Elements(xmlns + "arztgruppe").ToList()
                                     .ForEach(x => arztgruppen.Add(oe(x)));
-                                item.ArztGruppen = arztgruppen;
+                                synonym.ArztGruppen = arztgruppen;
                             }
 
-                            diagnosen.Add(item);
+                            diagnosen.Add(synonym);
                         }
                     }
                 }

@@ -84,9 +84,15 @@ namespace solbetix.Service
         public void Initialize(IProgress<int> callback)
         {
             Loading = true;
-            LoadCsvFile(dataFile);
-            Loading = false;
-            Loaded = true;
+            try
+            {
+                LoadCsvFile(dataFile);
+                Loaded = true;
+            }
+            finally
+            {
+                Loading = false;
+            }
         }
 
         public string GetServiceId()

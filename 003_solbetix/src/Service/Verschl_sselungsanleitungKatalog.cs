@@ -162,9 +162,10 @@ namespace solbetix.Service
             try
             {
                 Loading = true;
-                // Only the lookup is cleared here. A second call appends to HauptZweige and
-                // HauptKapitelListe again.
+                // A second call reloads the file, so the tree and the lookup start empty.
                 inhaltsverzeichnis.Clear();
+                HauptZweige.Clear();
+                HauptKapitelListe.Clear();
                 using var fs = new FileStream(datei, FileMode.Open, FileAccess.Read, FileShare.Read);
                 var document = XDocument.Load(fs);
                 if (document.Root == null)

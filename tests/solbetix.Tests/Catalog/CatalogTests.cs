@@ -34,10 +34,12 @@ public sealed class CatalogTests : IDisposable
     {
         var icd = new IcdStammdatei(Datei("icd.xml", IcdDatei(
             Icd("N40", "Prostatahyperplasie", "<geschlechtsbezug V=\"m\"/><untere_altersgrenze V=\"18\" U=\"Jahr\"/>" +
-                "<diagnosethesaurus_liste><diagnosethesaurus V=\"Vergrößerte Prostata\"/></diagnosethesaurus_liste>"),
+                "<diagnosethesaurus_liste><diagnosethesaurus V=\"Vergrößerte Prostata\"><arztgruppen_liste><arztgruppe V=\"26\"/></arztgruppen_liste>" +
+                "</diagnosethesaurus></diagnosethesaurus_liste>"),
             Icd("F90.0", "Aufmerksamkeitsstörung", "<untere_altersgrenze V=\"0\" U=\"Tag\"/><obere_altersgrenze V=\"17\" U=\"Jahr\"/>" +
                 "<altersbezug_fehlerart V=\"m\"/>"),
             Icd("P07.3", "Frühgeborenes", "<untere_altersgrenze V=\"0\" U=\"Tag\"/><obere_altersgrenze V=\"28\" U=\"Tag\"/>"),
+            Icd("R95", "Plötzlicher Kindstod", "<untere_altersgrenze V=\"7\" U=\"Tag\"/>"),
             Icd("F90", "Hyperkinetische Störungen", abrechenbar: "n"),
             Icd("F91", "Nicht belegt", belegt: "n"))), DateTime.Today.Year);
         icd.Initialize(null);
@@ -47,6 +49,7 @@ public sealed class CatalogTests : IDisposable
         var thesaurus = Assert.Single(icd.SucheIcdText("prostata VERGRÖ"));
         Assert.True(thesaurus.AusThesaurus);
         Assert.Equal(Geschlecht.Männlich, thesaurus.Geschlechtsbezug);
+        Assert.Equal(["26"], ((Kbv.Diagnose)thesaurus.Clone()).ArztGruppen);
         Assert.Equal(Geschlecht.Unbekannt, icd.GetDiagnose("F90.0").Geschlechtsbezug);
 
         // "0 Tag" and "124 Jahr" mean no limit; every other limit counts, in years or in days.
@@ -62,11 +65,12 @@ public sealed class CatalogTests : IDisposable
         Assert.False(frühchen.AltersFehler(stichtag.AddDays(-28), stichtag, out _));
         Assert.True(frühchen.AltersFehler(stichtag.AddDays(-29), stichtag, out text));
         Assert.EndsWith("28 Tagen", text);
+        Assert.True(icd.GetDiagnose("R95").AltersFehler(stichtag.AddDays(-6), stichtag, out _));
     }
 
     private static string Regel(string bedingung, string prüfung, string hinweis) =>
         "<kodierregel><bezugsraum V=\"7\"/><regelkategorie V=\"1\"/>" +
-        $"<bedingung>{bedingung}</bedingung>{(prüfung == null ? "" : $"<pruefung>{prüfung}</pruefung>")}" +
+        $"{(bedingung == null ? "" : $"<bedingung>{bedingung}</bedingung>")}{(prüfung == null ? "" : $"<pruefung>{prüfung}</pruefung>")}" +
         $"<fehlerbehandlung><hinweis V=\"{hinweis}\"/><korrektur><parameter V=\"ICD\"/><regel V=\"DELETE\"/></korrektur></fehlerbehandlung></kodierregel>";
 
     private static string Icds(bool existenz, string op, params string[] codes) =>
@@ -88,6 +92,8 @@ public sealed class CatalogTests : IDisposable
             Regel(Icds(true, "OR", "E11.90"), null, "Diabetes") +
             Regel(Icds(true, "OR", "I21.0", "I21.1") + "<subbedingung><parameter V=\"DS\"/><existenz V=\"TRUE\"/><value_liste><value V=\"Z\"/></value_liste></subbedingung>",
                 Icds(false, "AND", "I25.2"), "Zustand nach Infarkt: I25.2 kodieren") +
+            Regel(null, Icds(true, "OR", "Z95.1") + "<subbedingung><parameter V=\"DS\"/><existenz V=\"TRUE\"/><value_liste><value V=\"V\"/></value_liste></subbedingung>",
+                "Z95.1 nicht als Verdacht") +
             "</kodierregel_liste></body></ehd>"));
 
         KodierRegelwerkPrüfKontext Prüfe(params Dia[] diagnosen)
@@ -104,6 +110,9 @@ public sealed class CatalogTests : IDisposable
         Assert.Empty(Prüfe(new Dia("I21.0", "G")).Fehler);
         Assert.Empty(Prüfe(new Dia("I21.1", "Z"), new Dia("I25.2", "G")).Fehler);
         Assert.Single(Prüfe(new Dia("E11.90", "G")).Fehler);
+        // A rule without a condition is decided by its check, including the check's subcondition.
+        Assert.Equal("Z95.1 nicht als Verdacht", Assert.Single(Prüfe(new Dia("Z95.1", "V")).Fehler).Korrektur.Hinweis);
+        Assert.Empty(Prüfe(new Dia("Z95.1", "G")).Fehler);
     }
 
     [Fact]
